@@ -103,15 +103,14 @@ public static class WellaliaLicenseBlockStore
         => ClearMatchingAsync(statePath, productCode, machineCode, licenseKey, licenseId, sharedSecret, cancellationToken);
 
     public static bool IsDurableServerDenial(WellaliaOnlineLicenseFailureReason reason)
-        => reason is WellaliaOnlineLicenseFailureReason.Missing
+        => reason is WellaliaOnlineLicenseFailureReason.NotFound
             or WellaliaOnlineLicenseFailureReason.Revoked
             or WellaliaOnlineLicenseFailureReason.Suspended
-            or WellaliaOnlineLicenseFailureReason.Disabled
+            or WellaliaOnlineLicenseFailureReason.ProductDisabled
             or WellaliaOnlineLicenseFailureReason.Expired
-            or WellaliaOnlineLicenseFailureReason.Inactive
-            or WellaliaOnlineLicenseFailureReason.WrongMachine
-            or WellaliaOnlineLicenseFailureReason.WrongProduct
-            or WellaliaOnlineLicenseFailureReason.ActivationLimitReached;
+            or WellaliaOnlineLicenseFailureReason.MachineNotActivated
+            or WellaliaOnlineLicenseFailureReason.ProductMismatch
+            or WellaliaOnlineLicenseFailureReason.MachineLimitReached;
 
     private static async Task ClearMatchingAsync(
         string statePath,

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Net.NetworkInformation;
@@ -267,8 +268,8 @@ public static class WellaliaReadOnlyLicensePolicy
         // The failure code is parsed case-insensitively. The message text is consulted only when
         // the code does not parse.
         return Enum.TryParse<WellaliaOnlineLicenseFailureReason>(validation.FailureCode, true, out var reason)
-            ? reason is WellaliaOnlineLicenseFailureReason.LicenseExpired
-                or WellaliaOnlineLicenseFailureReason.LicenseRevoked
+            ? reason is WellaliaOnlineLicenseFailureReason.Expired
+                or WellaliaOnlineLicenseFailureReason.Revoked
                 or WellaliaOnlineLicenseFailureReason.NotFound
             : validation.Message?.Contains("expired", StringComparison.OrdinalIgnoreCase) == true;
     }
@@ -278,4 +279,244 @@ public static class WellaliaReadOnlyLicensePolicy
 
     private static DateTime NormalizeUtc(DateTime value)
         => value.Kind == DateTimeKind.Utc ? value : value.ToUniversalTime();
+}
+
+/// <summary>
+/// HTTP client of the licensing server. Each call posts its request record as JSON in web casing
+/// to a path relative to the activation endpoint and reads back the matching response record. A
+/// network failure, a timeout or an unusable reply is returned as a failure record worded for
+/// WellaliaOnlineFailureClassifier; only the caller's own cancellation is thrown.
+/// </summary>
+public sealed class WellaliaOnlineActivationClient
+{
+    /// <summary>
+    /// Every path the licensing server answers, resolved against the activation endpoint, so with
+    /// ".../api/licensing/activate" the status check goes to ".../api/licensing/status". All are
+    /// POST with a JSON body except Health, a GET.
+    /// </summary>
+    private static class Paths
+    {
+        public const string Activate = "activate";
+        public const string Status = "status";
+        public const string DeviceSessionExchange = "device-session/exchange";
+        public const string TrialSignup = "account/trial";
+        public const string SignIn = "account/signin";
+        public const string SignUp = "account/signup";
+        public const string VerifyEmail = "account/verify-email";
+        public const string PasswordReset = "account/password-reset";
+        public const string PasswordResetConfirm = "account/password-reset/confirm";
+        public const string AdminRecovery = "admin-recovery";
+        public const string AdminRecoveryApply = "admin-recovery/apply";
+        public const string ReleaseCheck = "releases/check";
+        public const string Health = "health";
+    }
+
+    private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
+    private static readonly HttpClient SharedHttpClient = new() { Timeout = TimeSpan.FromSeconds(30) };
+    private static readonly IReadOnlyDictionary<string, string> NoMetadata = new Dictionary<string, string>();
+    private readonly HttpClient _httpClient;
+
+    public WellaliaOnlineActivationClient(HttpClient? httpClient, Uri activationEndpoint)
+    {
+        _httpClient = httpClient ?? SharedHttpClient;
+        ActivationEndpoint = activationEndpoint;
+    }
+
+    /// <summary>
+    /// The reserved ".invalid" domain never resolves, so without a configured endpoint every call
+    /// fails as unreachable.
+    /// </summary>
+    public static Uri DefaultActivationEndpoint { get; } = new("https://licensing.invalid/api/licensing/activate");
+
+    public Uri ActivationEndpoint { get; }
+
+    public Task<WellaliaOnlineActivationResponse> ActivateAsync(WellaliaOnlineActivationRequest request, CancellationToken cancellationToken)
+        => PostAsync(Paths.Activate, request, message => new WellaliaOnlineActivationResponse(false, message, null, null, null, null, NoMetadata), cancellationToken);
+
+    public Task<WellaliaOnlineLicenseStatusResponse> CheckStatusAsync(WellaliaOnlineLicenseStatusRequest request, CancellationToken cancellationToken)
+        => PostAsync(Paths.Status, request, message => new WellaliaOnlineLicenseStatusResponse(false, message, request.LicenseKey, null, NoMetadata), cancellationToken);
+
+    public Task<WellaliaDeviceSessionExchangeResponse> ExchangeDeviceSessionAsync(WellaliaDeviceSessionExchangeRequest request, CancellationToken cancellationToken)
+        => PostAsync(Paths.DeviceSessionExchange, request, message => new WellaliaDeviceSessionExchangeResponse(false, message, null, null), cancellationToken);
+
+    public Task<WellaliaAppTrialSignupResponse> RequestAppTrialSignupAsync(WellaliaAppTrialSignupRequest request, CancellationToken cancellationToken)
+        => PostAsync(Paths.TrialSignup, request, message => new WellaliaAppTrialSignupResponse(false, message, null, null, false, false, null, NoMetadata), cancellationToken);
+
+    public Task<WellaliaAppAccountAuthResponse> SignInAppAccountAsync(WellaliaAppAccountSigninRequest request, CancellationToken cancellationToken)
+        => PostAsync(Paths.SignIn, request, AuthFailure, cancellationToken);
+
+    public Task<WellaliaAppAccountAuthResponse> SignUpAppAccountAsync(WellaliaAppAccountSignupRequest request, CancellationToken cancellationToken)
+        => PostAsync(Paths.SignUp, request, AuthFailure, cancellationToken);
+
+    public Task<WellaliaAppAccountAuthResponse> VerifyAppAccountEmailAsync(WellaliaAppEmailVerificationRequest request, CancellationToken cancellationToken)
+        => PostAsync(Paths.VerifyEmail, request, AuthFailure, cancellationToken);
+
+    public Task<WellaliaAppPasswordResetResponse> RequestAppPasswordResetAsync(WellaliaAppPasswordResetRequest request, CancellationToken cancellationToken)
+        => PostAsync(Paths.PasswordReset, request, PasswordResetFailure, cancellationToken);
+
+    public Task<WellaliaAppPasswordResetResponse> ConfirmAppPasswordResetAsync(WellaliaAppPasswordResetConfirmRequest request, CancellationToken cancellationToken)
+        => PostAsync(Paths.PasswordResetConfirm, request, PasswordResetFailure, cancellationToken);
+
+    /// <summary>
+    /// The request record has no language, so it travels in the query string.
+    /// </summary>
+    public Task<WellaliaAppAdminRecoveryResponse> RequestAppAdminRecoveryAsync(WellaliaAppAdminRecoveryRequest request, CancellationToken cancellationToken, string language)
+        => PostAsync(
+            Paths.AdminRecovery + "?language=" + Uri.EscapeDataString(string.IsNullOrWhiteSpace(language) ? "en" : language.Trim()),
+            request,
+            message => new WellaliaAppAdminRecoveryResponse(false, message, string.Empty, string.Empty),
+            cancellationToken);
+
+    public Task<WellaliaAppAdminRecoveryApplyResponse> ApplyAppAdminRecoveryAsync(WellaliaAppAdminRecoveryApplyRequest request, CancellationToken cancellationToken)
+        => PostAsync(Paths.AdminRecoveryApply, request, message => new WellaliaAppAdminRecoveryApplyResponse(false, message, null, string.Empty), cancellationToken);
+
+    public Task<WellaliaReleaseCheckResponse> CheckForUpdateAsync(WellaliaReleaseCheckRequest request, CancellationToken cancellationToken)
+        => PostAsync(Paths.ReleaseCheck, request, message => new WellaliaReleaseCheckResponse(false, message, null, NoMetadata), cancellationToken);
+
+    public async Task<bool> IsServerAvailableAsync(CancellationToken cancellationToken)
+    {
+        try
+        {
+            using var response = await _httpClient.GetAsync(new Uri(ActivationEndpoint, Paths.Health), cancellationToken);
+            return response.IsSuccessStatusCode;
+        }
+        catch (Exception exception) when (IsTransportFailure(exception, cancellationToken))
+        {
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// Checks the manifest (SHA-256 shape, and its signature when a key is given), streams the file
+    /// to a partial file beside the destination, and moves it into place only once its SHA-256
+    /// equals the manifest's. A relative DownloadUrl resolves against the activation endpoint.
+    /// </summary>
+    public async Task<WellaliaReleaseDownloadResult> DownloadReleaseAsync(
+        WellaliaReleaseManifest release,
+        string destinationFilePath,
+        IProgress<WellaliaReleaseDownloadProgress>? progress,
+        CancellationToken cancellationToken,
+        string? manifestPublicKeyPem)
+    {
+        if (release is null || !WellaliaReleaseManifestSigner.HasValidSha256(release.Sha256))
+            return DownloadFailure("The update manifest has no valid SHA-256.");
+        if (!string.IsNullOrWhiteSpace(manifestPublicKeyPem) && !WellaliaReleaseManifestSigner.Verify(release, manifestPublicKeyPem))
+            return DownloadFailure("The update manifest signature is invalid.");
+        if (!Uri.TryCreate(ActivationEndpoint, release.DownloadUrl, out var downloadUri))
+            return DownloadFailure("The update manifest has no valid download address.");
+
+        var fileName = Path.GetFileName(release.FileName ?? string.Empty);
+        var fullPath = Path.GetFullPath(destinationFilePath);
+        var partialPath = fullPath + ".part";
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(fullPath)!);
+            using var response = await _httpClient.GetAsync(downloadUri, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
+            if (!response.IsSuccessStatusCode)
+                return DownloadFailure(Describe(response.StatusCode));
+
+            var total = response.Content.Headers.ContentLength ?? (release.FileSize > 0 ? release.FileSize : null);
+            using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
+            long received = 0;
+            await using (var source = await response.Content.ReadAsStreamAsync(cancellationToken))
+            await using (var target = File.Create(partialPath))
+            {
+                var buffer = new byte[81920];
+                int read;
+                while ((read = await source.ReadAsync(buffer, cancellationToken)) > 0)
+                {
+                    await target.WriteAsync(buffer.AsMemory(0, read), cancellationToken);
+                    hash.AppendData(buffer, 0, read);
+                    received += read;
+                    progress?.Report(new WellaliaReleaseDownloadProgress("Download", received, total, fileName));
+                }
+            }
+
+            progress?.Report(new WellaliaReleaseDownloadProgress("Verify", received, total, fileName));
+            var sha256 = Convert.ToHexString(hash.GetHashAndReset()).ToLowerInvariant();
+            if (!string.Equals(sha256, release.Sha256.Trim(), StringComparison.OrdinalIgnoreCase))
+                return new WellaliaReleaseDownloadResult(false, "The downloaded update does not match the SHA-256 of its manifest.", null, sha256);
+
+            File.Move(partialPath, fullPath, overwrite: true);
+            return new WellaliaReleaseDownloadResult(true, "The update was downloaded and verified.", fullPath, sha256);
+        }
+        catch (Exception exception) when (IsTransportFailure(exception, cancellationToken))
+        {
+            return DownloadFailure(DescribeTransportFailure(exception));
+        }
+        finally
+        {
+            if (File.Exists(partialPath))
+                File.Delete(partialPath);
+        }
+    }
+
+    /// <summary>
+    /// A reply below 500 that parses as the response record (a success or the server's own denial)
+    /// is returned as sent. Server faults, 408 and 429, and replies that do not parse become a
+    /// failure worded for the classifier, so the offline-grace logic sees them as transient.
+    /// </summary>
+    private async Task<TResponse> PostAsync<TRequest, TResponse>(
+        string path,
+        TRequest request,
+        Func<string, TResponse> failure,
+        CancellationToken cancellationToken)
+        where TResponse : class
+    {
+        try
+        {
+            using var response = await _httpClient.PostAsJsonAsync(new Uri(ActivationEndpoint, path), request, JsonOptions, cancellationToken);
+            if ((int)response.StatusCode >= 500 || response.StatusCode is HttpStatusCode.RequestTimeout or HttpStatusCode.TooManyRequests)
+                return failure(Describe(response.StatusCode));
+
+            var body = await response.Content.ReadAsStringAsync(cancellationToken);
+            if (string.IsNullOrWhiteSpace(body))
+                return failure(response.IsSuccessStatusCode ? "The licensing server sent an empty response." : Describe(response.StatusCode));
+
+            try
+            {
+                if (JsonSerializer.Deserialize<TResponse>(body, JsonOptions) is { } value)
+                    return value;
+            }
+            catch (JsonException)
+            {
+            }
+
+            return failure(response.IsSuccessStatusCode ? "The licensing server sent an unreadable response." : Describe(response.StatusCode));
+        }
+        catch (Exception exception) when (IsTransportFailure(exception, cancellationToken))
+        {
+            return failure(DescribeTransportFailure(exception));
+        }
+    }
+
+    private static bool IsTransportFailure(Exception exception, CancellationToken cancellationToken)
+        => !cancellationToken.IsCancellationRequested
+            && exception is HttpRequestException or TaskCanceledException or TimeoutException or IOException;
+
+    /// <summary>
+    /// The exception's own text is never passed on: a socket's "Connection refused" would classify
+    /// as Refused instead of NetworkUnavailable.
+    /// </summary>
+    private static string DescribeTransportFailure(Exception exception)
+        => exception is TaskCanceledException or TimeoutException
+            ? "The licensing server request timed out."
+            : "The licensing server could not be reached.";
+
+    private static string Describe(HttpStatusCode statusCode) => statusCode switch
+    {
+        HttpStatusCode.TooManyRequests => "Too many requests were sent to the licensing server.",
+        HttpStatusCode.RequestTimeout or HttpStatusCode.GatewayTimeout => "The licensing server request timed out.",
+        >= HttpStatusCode.InternalServerError => $"The licensing server is temporarily unavailable (HTTP {(int)statusCode}).",
+        _ => $"The licensing server refused the request (HTTP {(int)statusCode})."
+    };
+
+    private static WellaliaAppAccountAuthResponse AuthFailure(string message)
+        => new(false, message, null, null, null, null, null, false, false, false, false, null, NoMetadata);
+
+    private static WellaliaAppPasswordResetResponse PasswordResetFailure(string message)
+        => new(false, message, false, false, null, NoMetadata);
+
+    private static WellaliaReleaseDownloadResult DownloadFailure(string message)
+        => new(false, message, null, null);
 }

@@ -407,7 +407,7 @@ public sealed partial class WellaliaLocalLicenseService : IWellaliaActivationSer
             ProductName: _options.Product.ProductName,
             AppVersion: _options.AppVersion,
             MachineCode: MachineCode,
-            ActivationKey: activationKey.Trim(),
+            LicenseKey: activationKey.Trim(),
             RequestedOnUtc: DateTime.UtcNow,
             Nonce: Guid.NewGuid().ToString("N"),
             Metadata: new Dictionary<string, string>
@@ -746,7 +746,7 @@ public sealed partial class WellaliaLocalLicenseService : IWellaliaActivationSer
 
         var request = new WellaliaAppAdminRecoveryRequest(
             ProductCode: _options.Product.ProductCode,
-            ActivationKey: activationKey,
+            LicenseKey: activationKey,
             MachineCode: MachineCode,
             AppUsername: appUsername.Trim(),
             ContactName: contactName.Trim(),
@@ -779,7 +779,7 @@ public sealed partial class WellaliaLocalLicenseService : IWellaliaActivationSer
 
         var request = new WellaliaAppAdminRecoveryApplyRequest(
             ProductCode: _options.Product.ProductCode,
-            ActivationKey: activationKey,
+            LicenseKey: activationKey,
             MachineCode: MachineCode,
             AppUsername: appUsername.Trim(),
             ResetCode: resetCode.Trim(),
@@ -840,8 +840,8 @@ public sealed partial class WellaliaLocalLicenseService : IWellaliaActivationSer
         var activationKey = await ReadInstalledActivationKeyAsync(cancellationToken);
         var request = new WellaliaReleaseCheckRequest(
             ProductCode: _options.Product.ProductCode,
-            ActivationKey: activationKey,
-            AppVersion: _options.AppVersion,
+            LicenseKey: activationKey,
+            CurrentVersion: _options.AppVersion,
             Channel: string.IsNullOrWhiteSpace(channel) ? "Stable" : channel.Trim(),
             MachineCode: MachineCode,
             RequestedOnUtc: DateTime.UtcNow,
@@ -1432,9 +1432,9 @@ public sealed partial class WellaliaLocalLicenseService : IWellaliaActivationSer
     private static bool IsTransientOnlineFailure(WellaliaOnlineLicenseFailureReason reason)
     {
         return reason is WellaliaOnlineLicenseFailureReason.RateLimited
-            or WellaliaOnlineLicenseFailureReason.ServerUnavailable
+            or WellaliaOnlineLicenseFailureReason.NetworkUnavailable
             or WellaliaOnlineLicenseFailureReason.Timeout
-            or WellaliaOnlineLicenseFailureReason.NetworkError;
+            or WellaliaOnlineLicenseFailureReason.InvalidResponse;
     }
 
     private async Task<bool> CanObtainRestoreOnlyDeviceSessionAsync(
@@ -1471,13 +1471,12 @@ public sealed partial class WellaliaLocalLicenseService : IWellaliaActivationSer
     {
         // These denials unbind the device. Expiry and the transient reasons keep the session so it
         // can be reused once the license is valid again.
-        return reason is WellaliaOnlineLicenseFailureReason.ServerBlocked
-            or WellaliaOnlineLicenseFailureReason.AccountBanned
+        return reason is WellaliaOnlineLicenseFailureReason.Banned
             or WellaliaOnlineLicenseFailureReason.Revoked
             or WellaliaOnlineLicenseFailureReason.NotFound
             or WellaliaOnlineLicenseFailureReason.ProductMismatch
-            or WellaliaOnlineLicenseFailureReason.MachineMismatch
-            or WellaliaOnlineLicenseFailureReason.UnsupportedStatus;
+            or WellaliaOnlineLicenseFailureReason.MachineNotActivated
+            or WellaliaOnlineLicenseFailureReason.Unknown;
     }
 
     private static void TryDeleteFile(string path)
@@ -1543,9 +1542,8 @@ public sealed partial class WellaliaLocalLicenseService : IWellaliaActivationSer
             MachineCode: data.MachineCode,
             IssuedOnUtc: DateTime.UtcNow,
             ExpiresOnUtc: data.ExpiresOnUtc,
-            MaxDevices: 1,
+            MaxUsers: 1,
             Features: Array.Empty<string>(),
-            Notes: string.Empty,
             RequireOnlineCheck: isTrial,
             OnlineCheckIntervalDays: isTrial ? TrialOnlineCheckIntervalDays : 0,
             OnlineCheckGraceDays: isTrial ? TrialOnlineCheckGraceDays : 0,
@@ -1563,7 +1561,7 @@ public sealed partial class WellaliaLocalLicenseService : IWellaliaActivationSer
 
     private static WellaliaLicenseValidationResult Failed(string message)
     {
-        return new WellaliaLicenseValidationResult(false, message);
+        return new WellaliaLicenseValidationResult(false, message, null);
     }
 
     private static Uri ResolveOnlineActivationEndpoint(Uri? configuredOption)
