@@ -477,7 +477,7 @@ public class FinanceService : IFinanceService
             Amount = amount,
             Currency = currency,
             Method = method,
-            Purpose = PaymentPurpose.GeneralPayment,
+            Purpose = PaymentPurpose.Other,
             CustomPurpose = string.Empty,
             PaidAt = paidAt,
             SubscriptionMonth = null,
@@ -563,7 +563,7 @@ public class FinanceService : IFinanceService
                 throw new InvalidOperationException("Select an active student.");
             existing.FeeStructureId = null;
             existing.Currency = payment.Currency;
-            existing.Purpose = PaymentPurpose.GeneralPayment;
+            existing.Purpose = PaymentPurpose.Other;
         }
         else
         {
@@ -1006,9 +1006,9 @@ public class FinanceService : IFinanceService
 
     private void EnsureFinanceAccess()
     {
-        // Admins and the Finance role may read and record payments; changes to fee plans require
+        // Admins and the Accountant role may read and record payments; changes to fee plans require
         // an admin.
-        if (_user.IsAdmin || _user.User?.Role == UserRole.Finance) return;
+        if (_user.IsAdmin || _user.User?.Role == UserRole.Accountant) return;
         throw new UnauthorizedAccessException("The current user cannot access finance data.");
     }
 

@@ -35,7 +35,7 @@ internal sealed record ReceiptText(
             ParentSignature: "توقيع ولي الأمر",
             SchoolSignature: "توقيع الإدارة",
             GeneratedBy: "تم الإنشاء بواسطة مدرستي"),
-        AppLanguage.Fr => new(language, FontFamily: "Inter",
+        AppLanguage.French => new(language, FontFamily: "Inter",
             Title: "Reçu de paiement", AmountPaid: "Montant payé", Student: "Élève",
             Purpose: "Type de paiement", Method: "Méthode",
             PaymentDate: "Date et heure", Reference: "Référence", Notes: "Notes",

@@ -206,7 +206,7 @@ public class HifzSessionService : IHifzSessionService
             counts.Sum(c => c.Count),
             Count(HifzSessionGrade.Excellent),
             Count(HifzSessionGrade.Good),
-            Count(HifzSessionGrade.Weak));
+            Count(HifzSessionGrade.NeedsWork));
     }
 
     private IQueryable<HifzSession> ApplyTeacherScope(IQueryable<HifzSession> query)

@@ -129,12 +129,12 @@ public class MemorizationService : IMemorizationService
         int Get(MemorizationStatus s) => counts.FirstOrDefault(c => c.Status == s)?.Count ?? 0;
         return new MemorizationSummary(
             Total: counts.Sum(c => c.Count),
-            NotStarted: Get(MemorizationStatus.NotStarted),
-            InProgress: Get(MemorizationStatus.InProgress),
+            New: Get(MemorizationStatus.New),
+            Learning: Get(MemorizationStatus.Learning),
             Memorized: Get(MemorizationStatus.Memorized),
-            Reviewed: Get(MemorizationStatus.Reviewed),
-            NeedsReview: Get(MemorizationStatus.NeedsReview),
-            Passed: Get(MemorizationStatus.Passed));
+            Reviewing: Get(MemorizationStatus.Reviewing),
+            Mastered: Get(MemorizationStatus.Mastered),
+            Forgotten: Get(MemorizationStatus.Forgotten));
     }
 
     private IQueryable<MemorizationRecord> ApplyTeacherScope(IQueryable<MemorizationRecord> query)

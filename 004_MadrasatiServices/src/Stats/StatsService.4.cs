@@ -1,4 +1,4 @@
-using Madrasati.Data.Data;
+using Madrasati.Domain.Enums;
 using Madrasati.Domain.Entities;
 using Microsoft.EntityFrameworkCore;
 

@@ -1,5 +1,6 @@
 using Madrasati.Data;
 using Madrasati.Domain.Entities;
+using Madrasati.Domain.Enums;
 using Microsoft.EntityFrameworkCore;
 
 namespace Madrasati.Services.Stats;
@@ -10,7 +11,7 @@ public partial class StatsService : IStatsService
     {
         List<DashboardInsightItem> insights = new List<DashboardInsightItem>();
         // Null classIds means every active class; otherwise only the listed ones. Marked counts
-        // today's records in [today, tomorrow) that are not Missed, so a Missed record still
+        // today's records in [today, tomorrow) that are not None, so a None (not marked) record still
         // counts as unrecorded.
         var list = await _db.Classes.Where((SchoolClass c) => c.IsActive && (classIds == null || classIds.Contains(c.Id))).Select((SchoolClass c) => new
         {
@@ -19,7 +20,7 @@ public partial class StatsService : IStatsService
             TeacherFirstName = (c.Teacher == null) ? string.Empty : c.Teacher.FirstName,
             TeacherLastName = (c.Teacher == null) ? string.Empty : c.Teacher.LastName,
             Expected = c.Enrollments.Count((ClassEnrollment e) => e.IsActive && e.Student.IsActive),
-            Marked = _db.AttendanceRecords.Count((AttendanceRecord a) => a.SchoolClassId == c.Id && a.Date >= today && a.Date < tomorrow && a.Status != AttendanceStatus.Missed)
+            Marked = _db.AttendanceRecords.Count((AttendanceRecord a) => a.SchoolClassId == c.Id && a.Date >= today && a.Date < tomorrow && a.Status != AttendanceStatus.None)
         }).ToListAsync();
         // Largest shortfall first, ties by class name; e.g. 30 expected and 22 marked gives 8
         // missing.

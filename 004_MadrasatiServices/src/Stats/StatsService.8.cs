@@ -8,9 +8,9 @@ namespace Madrasati.Services.Stats;
 
 public partial class StatsService : IStatsService
 {
-    private readonly IDbContextFactory<MadrasatiDbContext> _factory;
+    private readonly IDbContextFactory<AppDbContext> _factory;
 
-    public StatsService(IDbContextFactory<MadrasatiDbContext> factory)
+    public StatsService(IDbContextFactory<AppDbContext> factory)
     {
         _factory = factory;
     }

@@ -549,7 +549,7 @@ public class StatsService : IStatsService
         // small grouped list is loaded.
         return (await _db.AttendanceRecords
             .Where(a => a.Date >= from && a.Date < to
-                && a.Status != AttendanceStatus.NotMarked
+                && a.Status != AttendanceStatus.None
                 && (classIds == null || classIds.Contains(a.SchoolClassId)))
             .GroupBy(a => a.Status)
             .Select(g => new { Status = g.Key, Count = g.Count() })

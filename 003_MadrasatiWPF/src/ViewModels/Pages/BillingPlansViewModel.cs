@@ -166,12 +166,12 @@ public partial class BillingPlansViewModel : ViewModelBase
             // selection. The unsaved draft has Id 0, so it can only be recognised by reference,
             // not by Id.
             var selectedDraft = ReferenceEquals(SelectedFeePlan, _draftFeePlan);
-            var classes = await _classService.GetAllAsync(includeInactive: true);
+            var classes = await _classService.GetAllAsync(activeOnly: false);
             BillingClasses.Clear();
             foreach (var schoolClass in classes)
                 BillingClasses.Add(schoolClass);
 
-            _allFeePlans = await _financeService.GetFeeStructuresAsync(includeInactive: false);
+            _allFeePlans = await _financeService.GetFeeStructuresAsync(activeOnly: false);
             FeePlans.Clear();
             // The unsaved draft survives reloads and stays at the top of the list.
             if (_draftFeePlan is not null)
@@ -490,7 +490,7 @@ public partial class BillingPlansViewModel : ViewModelBase
             var result = await _financeService.DeleteFeeStructureAsync(SelectedFeePlan.Id);
             // When the delete is blocked, the selection and list are left unchanged. The finally
             // block still clears IsBusy.
-            if (result == FeeStructureDeleteResult.BlockedByLedger)
+            if (result == FeeStructureDeleteResult.HasFinancialHistory)
             {
                 SetStatus(LocalizationManager.Get("Finance_FeePlanDeleteBlocked"), false);
                 return;
@@ -522,7 +522,7 @@ public partial class BillingPlansViewModel : ViewModelBase
     /// </summary>
     private static string BillingFrequencyLabel(BillingFrequency frequency) => frequency switch
     {
-        BillingFrequency.Yearly => LocalizationManager.Get("Finance_FrequencyYearly"),
+        BillingFrequency.Annually => LocalizationManager.Get("Finance_FrequencyYearly"),
         BillingFrequency.OneTime => LocalizationManager.Get("Finance_FrequencyOneTime"),
         _ => LocalizationManager.Get("Finance_FrequencyMonthly")
     };

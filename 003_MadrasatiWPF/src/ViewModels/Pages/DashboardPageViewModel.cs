@@ -1,8 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Madrasati.Domain.Entities;
-using Madrasati.Services.Services;
-using Madrasati.WPF.Navigation;
 using Serilog;
 
 namespace Madrasati.WPF.ViewModels.Pages;

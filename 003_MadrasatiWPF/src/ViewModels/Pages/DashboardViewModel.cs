@@ -587,23 +587,23 @@ public partial class DashboardViewModel : ViewModelBase
     /// A missing user makes every one of these role checks false.
     /// </summary>
     private bool CanAccessClasses =>
-        _currentUser.User?.Role is UserRole.SchoolAdmin or UserRole.Teacher or UserRole.Accountant;
+        _currentUser.User?.Role is UserRole.Admin or UserRole.Teacher or UserRole.Accountant;
 
     private bool CanAccessAttendance =>
-        _currentUser.User?.Role is UserRole.SchoolAdmin or UserRole.Teacher;
+        _currentUser.User?.Role is UserRole.Admin or UserRole.Teacher;
 
     private bool CanAccessMemorization =>
-        _currentUser.User?.Role is UserRole.SchoolAdmin or UserRole.Teacher;
+        _currentUser.User?.Role is UserRole.Admin or UserRole.Teacher;
 
     private bool CanAccessCertificates =>
-        _currentUser.User?.Role is UserRole.SchoolAdmin or UserRole.Teacher;
+        _currentUser.User?.Role is UserRole.Admin or UserRole.Teacher;
 
     /// <summary>
     /// Settings checks the Admin role value directly, while the admin flags elsewhere use IsAdmin
     /// from the user context.
     /// </summary>
     private bool CanAccessSettings =>
-        _currentUser.User?.Role is UserRole.Admin or UserRole.SchoolAdmin;
+        _currentUser.User?.Role is UserRole.Admin;
 
     private void RebuildInsightPanels(DashboardStats stats)
     {
@@ -925,5 +925,70 @@ public partial class DashboardViewModel : ViewModelBase
         }
 
         return string.Join(" / ", amounts.Select(item => $"{item.Amount:N0} {item.Currency}"));
+    }
+}
+
+public sealed record DashboardInsightCard(
+    string Title,
+    string DetailText,
+    string ValueText,
+    PackIconKind IconKind,
+    Brush AccentBrush);
+
+public sealed record DashboardTodayMapItem(
+    string Title,
+    string DetailText,
+    string StepText,
+    PackIconKind IconKind,
+    Brush AccentBrush,
+    int PageIndex);
+
+/// <summary>
+/// The accent is carried as a brush key string rather than a Brush, unlike the other dashboard
+/// records.
+/// </summary>
+public sealed record DashboardPaymentReminderItem(
+    string StudentName,
+    string DueText,
+    string DetailText,
+    string StatusText,
+    string AccentBrushKey)
+{
+    public static DashboardPaymentReminderItem From(PaymentReminder reminder)
+    {
+        var dueText = reminder.HasPaymentHistory
+            ? reminder.DueDate.ToString("yyyy-MM-dd")
+            : string.Format(LocalizationManager.Get("Dashboard_FirstPaymentDueFormat"), reminder.DueDate.ToString("yyyy-MM-dd"));
+        var detailText = reminder.LastPaymentDate.HasValue
+            ? string.Format(LocalizationManager.Get("Dashboard_LastPaymentFormat"), reminder.LastPaymentDate.Value.ToString("yyyy-MM-dd"))
+            : LocalizationManager.Get("Finance_NoPaymentYet");
+
+        var (status, brushKey) = Status(reminder);
+        return new DashboardPaymentReminderItem(reminder.Student.FullName, dueText, detailText, status, brushKey);
+    }
+
+    private static (string Text, string BrushKey) Status(PaymentReminder reminder)
+    {
+        // Checked before the day count, so a student with no payment history always gets the
+        // first-payment warning, even when the due date has already passed.
+        if (!reminder.HasPaymentHistory)
+        {
+            return (string.Format(LocalizationManager.Get("Finance_ReminderFirstPayment"), reminder.DueDate.ToString("yyyy-MM-dd")), "WarningBrush");
+        }
+
+        if (reminder.DaysUntilDue < 0)
+        {
+            // DaysUntilDue is negative here. Math.Abs turns -3 into 3, so the text reads as days
+            // overdue.
+            return (string.Format(LocalizationManager.Get("Finance_ReminderOverdue"), Math.Abs(reminder.DaysUntilDue)), "ErrorBrush");
+        }
+
+        if (reminder.DaysUntilDue == 0)
+        {
+            return (LocalizationManager.Get("Finance_ReminderToday"), "WarningBrush");
+        }
+
+        // Only positive day counts reach this line.
+        return (string.Format(LocalizationManager.Get("Finance_ReminderUpcoming"), reminder.DaysUntilDue), "SuccessBrush");
     }
 }

@@ -1073,8 +1073,8 @@ public partial class SettingsViewModel : ViewModelBase
     {
         return LocalizationManager.Current switch
         {
-            AppLanguage.Ar => FixArabicText(ar),
-            AppLanguage.Fr => fr,
+            AppLanguage.Arabic => FixArabicText(ar),
+            AppLanguage.French => fr,
             _ => en
         };
     }

@@ -245,7 +245,7 @@ public partial class StudentProfileViewModel : ViewModelBase
             ? status switch
             {
                 MemorizationStatus.New => "جديد",
-                MemorizationStatus.InProgress => "قيد الحفظ",
+                MemorizationStatus.Learning => "قيد الحفظ",
                 MemorizationStatus.Memorized => "محفوظ",
                 MemorizationStatus.Reviewing => "مراجعة",
                 MemorizationStatus.Mastered => "متقن",
@@ -280,8 +280,8 @@ public partial class StudentProfileViewModel : ViewModelBase
         return LocalizationManager.Current == AppLanguage.Arabic
             ? payment.Purpose switch
             {
-                PaymentPurpose.Monthly => "اشتراك شهري",
-                PaymentPurpose.Yearly => "اشتراك سنوي",
+                PaymentPurpose.MonthlyTuition => "اشتراك شهري",
+                PaymentPurpose.AnnualTuition => "اشتراك سنوي",
                 PaymentPurpose.Registration => "تسجيل",
                 _ => "أخرى"
             }

@@ -108,7 +108,8 @@ public partial class LicenseManagementPage : UserControl
                 false,
                 LocalizationManager.Get("Update_DownloadCancelled"),
                 string.Empty,
-                update.Version);
+                update.Version,
+                null);
             window.ReportCompleted(cancelled);
             await Task.Delay(700);
             return cancelled;

@@ -1,0 +1,7 @@
+namespace Madrasati.Domain.Enums;
+
+public enum Gender
+{
+    Male,
+    Female
+}

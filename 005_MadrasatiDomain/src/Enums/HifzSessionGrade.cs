@@ -1,0 +1,8 @@
+namespace Madrasati.Domain.Enums;
+
+public enum HifzSessionGrade
+{
+    Excellent,
+    Good,
+    NeedsWork
+}

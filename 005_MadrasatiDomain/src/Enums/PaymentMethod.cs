@@ -1,0 +1,10 @@
+namespace Madrasati.Domain.Enums;
+
+public enum PaymentMethod
+{
+    Cash,
+    BaridiMob,
+    Ccp,
+    BankTransfer,
+    Cheque
+}
