@@ -48,9 +48,8 @@ public static partial class DataExtensions
     }
 
     /// <summary>
-    /// Creates the model's tables, with their indexes, that the file lacks: a database whose
-    /// migration history predates a table (the finance tables came later) gets it here. Tables
-    /// that exist are left as they are.
+    /// Creates the model's tables, with their indexes, that the file still lacks once its
+    /// migrations have run. Tables that exist are left as they are.
     /// </summary>
     private static async Task RepairSchemaAsync(AppDbContext db)
     {

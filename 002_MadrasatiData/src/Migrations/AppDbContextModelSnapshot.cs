@@ -20,7 +20,7 @@ namespace Madrasati.Data.Migrations
         {
 #pragma warning disable 612, 618
             // Records the EF Core tooling version that wrote the snapshot.
-            modelBuilder.HasAnnotation("ProductVersion", "8.0.10");
+            modelBuilder.HasAnnotation("ProductVersion", "10.0.15");
 
             // Application settings have only a generated key. Nothing shown here limits the table
             // to one row.
@@ -32,9 +32,25 @@ namespace Madrasati.Data.Migrations
                         .ValueGeneratedOnAdd()
                         .HasColumnType("INTEGER");
 
+                    b.Property<string>("AcademicYearLabel")
+                        .IsRequired()
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("BackupFolder")
+                        .IsRequired()
+                        .HasColumnType("TEXT");
+
                     // SQLite has no date type, so EF Core stores DateTime as TEXT. Ordering and
                     // range filters rely on that text format.
                     b.Property<DateTime>("CreatedAt")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("DefaultCity")
+                        .IsRequired()
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("DefaultCountry")
+                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     // Enums are stored as their integer values. Reordering enum members changes
@@ -50,12 +66,28 @@ namespace Madrasati.Data.Migrations
                     b.Property<string>("LogoPath")
                         .HasColumnType("TEXT");
 
+                    b.Property<string>("PrincipalName")
+                        .IsRequired()
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("SchoolAddress")
+                        .IsRequired()
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("SchoolEmail")
+                        .IsRequired()
+                        .HasColumnType("TEXT");
+
                     // Required string columns reject null but accept an empty string.
                     b.Property<string>("SchoolName")
                         .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<string>("SchoolNameAr")
+                        .IsRequired()
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("SchoolPhone")
                         .IsRequired()
                         .HasColumnType("TEXT");
 
@@ -192,6 +224,68 @@ namespace Madrasati.Data.Migrations
                         .IsUnique();
 
                     b.ToTable("ClassEnrollments");
+                });
+
+            modelBuilder.Entity("Madrasati.Domain.Entities.FeeStructure", b =>
+                {
+                    b.Property<int>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("AcademicYear")
+                        .IsRequired()
+                        .HasColumnType("TEXT");
+
+                    b.Property<decimal>("Amount")
+                        .HasColumnType("TEXT");
+
+                    b.Property<DateTime>("CreatedAt")
+                        .HasColumnType("TEXT");
+
+                    b.Property<int>("Currency")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<DateTime>("EffectiveFrom")
+                        .HasColumnType("TEXT");
+
+                    b.Property<DateTime?>("EffectiveTo")
+                        .HasColumnType("TEXT");
+
+                    b.Property<int>("Frequency")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<bool>("IsActive")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<bool>("IsClassDefault")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("Level")
+                        .IsRequired()
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("Name")
+                        .IsRequired()
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("Notes")
+                        .IsRequired()
+                        .HasColumnType("TEXT");
+
+                    b.Property<int>("Purpose")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<int?>("SchoolClassId")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<DateTime?>("UpdatedAt")
+                        .HasColumnType("TEXT");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("SchoolClassId");
+
+                    b.ToTable("FeeStructures");
                 });
 
             // A recitation session for one student, covering FromAyah to ToAyah in one surah.
@@ -339,6 +433,95 @@ namespace Madrasati.Data.Migrations
                     b.ToTable("MemorizationRecords");
                 });
 
+            modelBuilder.Entity("Madrasati.Domain.Entities.Payment", b =>
+                {
+                    b.Property<int>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER");
+
+                    b.Property<decimal>("Amount")
+                        .HasColumnType("TEXT");
+
+                    b.Property<DateTime>("CreatedAt")
+                        .HasColumnType("TEXT");
+
+                    b.Property<int>("Currency")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("CustomPurpose")
+                        .HasColumnType("TEXT");
+
+                    b.Property<int?>("FeeStructureId")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<int>("Method")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("Notes")
+                        .IsRequired()
+                        .HasColumnType("TEXT");
+
+                    b.Property<DateTime>("PaidAt")
+                        .HasColumnType("TEXT");
+
+                    b.Property<int>("Purpose")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("Reference")
+                        .IsRequired()
+                        .HasColumnType("TEXT");
+
+                    b.Property<int>("StudentId")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<int?>("SubscriptionMonth")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<int?>("SubscriptionYear")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<DateTime?>("UpdatedAt")
+                        .HasColumnType("TEXT");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("FeeStructureId");
+
+                    b.HasIndex("StudentId");
+
+                    b.ToTable("Payments");
+                });
+
+            modelBuilder.Entity("Madrasati.Domain.Entities.PaymentAllocation", b =>
+                {
+                    b.Property<int>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER");
+
+                    b.Property<decimal>("Amount")
+                        .HasColumnType("TEXT");
+
+                    b.Property<DateTime>("CreatedAt")
+                        .HasColumnType("TEXT");
+
+                    b.Property<int>("PaymentId")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<int>("StudentChargeId")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<DateTime?>("UpdatedAt")
+                        .HasColumnType("TEXT");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("PaymentId");
+
+                    b.HasIndex("StudentChargeId");
+
+                    b.ToTable("PaymentAllocations");
+                });
+
             // Mapped to the "Classes" table, not "SchoolClasses". Raw SQL must use that name.
             modelBuilder.Entity("Madrasati.Domain.Entities.SchoolClass", b =>
                 {
@@ -446,11 +629,87 @@ namespace Madrasati.Data.Migrations
 
                     b.HasKey("Id");
 
+                    b.HasIndex("CreatedAt");
+
+                    b.HasIndex("EnrollmentDate");
+
+                    b.HasIndex("IsActive");
+
                     // Composite index for name searches. It only helps queries that filter on
                     // FirstName.
                     b.HasIndex("FirstName", "LastName");
 
+                    b.HasIndex("IsActive", "LastName", "FirstName");
+
                     b.ToTable("Students");
+                });
+
+            modelBuilder.Entity("Madrasati.Domain.Entities.StudentCharge", b =>
+                {
+                    b.Property<int>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("AcademicYear")
+                        .IsRequired()
+                        .HasMaxLength(40)
+                        .HasColumnType("TEXT");
+
+                    b.Property<decimal>("Amount")
+                        .HasPrecision(12, 2)
+                        .HasColumnType("TEXT");
+
+                    b.Property<DateTime>("CreatedAt")
+                        .HasColumnType("TEXT");
+
+                    b.Property<int>("Currency")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("Description")
+                        .IsRequired()
+                        .HasMaxLength(240)
+                        .HasColumnType("TEXT");
+
+                    b.Property<DateTime>("DueDate")
+                        .HasColumnType("TEXT");
+
+                    b.Property<int?>("FeeStructureId")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<bool>("IsVoided")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("PeriodKey")
+                        .IsRequired()
+                        .HasMaxLength(80)
+                        .HasColumnType("TEXT");
+
+                    b.Property<int>("Purpose")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<int?>("SchoolClassId")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<int>("StudentId")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<DateTime?>("UpdatedAt")
+                        .HasColumnType("TEXT");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("FeeStructureId");
+
+                    b.HasIndex("SchoolClassId");
+
+                    b.HasIndex("DueDate", "IsVoided");
+
+                    b.HasIndex("StudentId", "DueDate");
+
+                    b.HasIndex("StudentId", "FeeStructureId", "PeriodKey")
+                        .IsUnique();
+
+                    b.ToTable("StudentCharges");
                 });
 
             // Reference table of the 114 surahs, keyed by the surah number itself.
@@ -1634,6 +1893,9 @@ namespace Madrasati.Data.Migrations
                     b.Property<int>("Role")
                         .HasColumnType("INTEGER");
 
+                    b.Property<int?>("TeacherId")
+                        .HasColumnType("INTEGER");
+
                     b.Property<DateTime?>("UpdatedAt")
                         .HasColumnType("TEXT");
 
@@ -1643,6 +1905,8 @@ namespace Madrasati.Data.Migrations
                         .HasColumnType("TEXT");
 
                     b.HasKey("Id");
+
+                    b.HasIndex("TeacherId");
 
                     // Username uniqueness follows SQLite's default comparison, which is
                     // case-sensitive.
@@ -1709,6 +1973,15 @@ namespace Madrasati.Data.Migrations
                     b.Navigation("Student");
                 });
 
+            modelBuilder.Entity("Madrasati.Domain.Entities.FeeStructure", b =>
+                {
+                    b.HasOne("Madrasati.Domain.Entities.SchoolClass", "SchoolClass")
+                        .WithMany()
+                        .HasForeignKey("SchoolClassId");
+
+                    b.Navigation("SchoolClass");
+                });
+
             modelBuilder.Entity("Madrasati.Domain.Entities.HifzSession", b =>
                 {
                     // Deleting a student deletes their sessions, and with them the session error
@@ -1766,10 +2039,81 @@ namespace Madrasati.Data.Migrations
                     b.Navigation("Student");
                 });
 
+            modelBuilder.Entity("Madrasati.Domain.Entities.Payment", b =>
+                {
+                    b.HasOne("Madrasati.Domain.Entities.FeeStructure", "FeeStructure")
+                        .WithMany()
+                        .HasForeignKey("FeeStructureId");
+
+                    b.HasOne("Madrasati.Domain.Entities.Student", "Student")
+                        .WithMany()
+                        .HasForeignKey("StudentId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+
+                    b.Navigation("FeeStructure");
+
+                    b.Navigation("Student");
+                });
+
+            modelBuilder.Entity("Madrasati.Domain.Entities.PaymentAllocation", b =>
+                {
+                    b.HasOne("Madrasati.Domain.Entities.Payment", "Payment")
+                        .WithMany("Allocations")
+                        .HasForeignKey("PaymentId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+
+                    b.HasOne("Madrasati.Domain.Entities.StudentCharge", "StudentCharge")
+                        .WithMany("Allocations")
+                        .HasForeignKey("StudentChargeId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+
+                    b.Navigation("Payment");
+
+                    b.Navigation("StudentCharge");
+                });
+
             modelBuilder.Entity("Madrasati.Domain.Entities.SchoolClass", b =>
                 {
                     // Optional relationship. Deleting a teacher keeps the class with TeacherId set
                     // to null.
+                    b.HasOne("Madrasati.Domain.Entities.Teacher", "Teacher")
+                        .WithMany()
+                        .HasForeignKey("TeacherId")
+                        .OnDelete(DeleteBehavior.SetNull);
+
+                    b.Navigation("Teacher");
+                });
+
+            modelBuilder.Entity("Madrasati.Domain.Entities.StudentCharge", b =>
+                {
+                    b.HasOne("Madrasati.Domain.Entities.FeeStructure", "FeeStructure")
+                        .WithMany()
+                        .HasForeignKey("FeeStructureId")
+                        .OnDelete(DeleteBehavior.Restrict);
+
+                    b.HasOne("Madrasati.Domain.Entities.SchoolClass", "SchoolClass")
+                        .WithMany()
+                        .HasForeignKey("SchoolClassId")
+                        .OnDelete(DeleteBehavior.SetNull);
+
+                    b.HasOne("Madrasati.Domain.Entities.Student", "Student")
+                        .WithMany()
+                        .HasForeignKey("StudentId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+
+                    b.Navigation("FeeStructure");
+
+                    b.Navigation("SchoolClass");
+
+                    b.Navigation("Student");
+                });
+
+            modelBuilder.Entity("Madrasati.Domain.Entities.User", b =>
+                {
                     b.HasOne("Madrasati.Domain.Entities.Teacher", "Teacher")
                         .WithMany()
                         .HasForeignKey("TeacherId")
@@ -1785,10 +2129,20 @@ namespace Madrasati.Data.Migrations
                     b.Navigation("TajweedErrors");
                 });
 
+            modelBuilder.Entity("Madrasati.Domain.Entities.Payment", b =>
+                {
+                    b.Navigation("Allocations");
+                });
+
             // Inverse collection for ClassEnrollment.SchoolClass.
             modelBuilder.Entity("Madrasati.Domain.Entities.SchoolClass", b =>
                 {
                     b.Navigation("Enrollments");
+                });
+
+            modelBuilder.Entity("Madrasati.Domain.Entities.StudentCharge", b =>
+                {
+                    b.Navigation("Allocations");
                 });
 #pragma warning restore 612, 618
         }
