@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Net.NetworkInformation;
 using System.Security.Cryptography;
@@ -309,6 +310,12 @@ public sealed class WellaliaOnlineActivationClient
         public const string AdminRecoveryApply = "admin-recovery/apply";
         public const string ReleaseCheck = "releases/check";
         public const string Health = "health";
+        public const string CloudBackupEntitlement = "cloud-backup/entitlement";
+        public const string CloudBackupPrepare = "cloud-backup/prepare";
+        public const string CloudBackupComplete = "cloud-backup/complete";
+        public const string CloudBackupList = "cloud-backup/list";
+        public const string CloudBackupDownload = "cloud-backup/download";
+        public const string CloudBackupDelete = "cloud-backup/delete";
     }
 
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
@@ -452,6 +459,93 @@ public sealed class WellaliaOnlineActivationClient
     }
 
     /// <summary>
+    /// The cloud-backup calls carry the device-session token as a bearer credential.
+    /// </summary>
+    public Task<WellaliaCloudBackupEntitlementResponse> GetCloudBackupEntitlementAsync(WellaliaCloudBackupEntitlementRequest request, string deviceSessionToken, CancellationToken cancellationToken)
+        => PostAsync(Paths.CloudBackupEntitlement, request, message => new WellaliaCloudBackupEntitlementResponse(false, message, WellaliaCloudBackupEntitlementStatuses.Unavailable, false, false, false, null, 0, 0, 0), cancellationToken, deviceSessionToken);
+
+    public Task<WellaliaCloudBackupPrepareResponse> PrepareCloudBackupAsync(WellaliaCloudBackupPrepareRequest request, string deviceSessionToken, CancellationToken cancellationToken)
+        => PostAsync(Paths.CloudBackupPrepare, request, message => new WellaliaCloudBackupPrepareResponse(false, message, string.Empty, string.Empty, string.Empty, null, 0), cancellationToken, deviceSessionToken);
+
+    public Task<WellaliaCloudBackupCompleteResponse> CompleteCloudBackupAsync(WellaliaCloudBackupCompleteRequest request, string deviceSessionToken, CancellationToken cancellationToken)
+        => PostAsync(Paths.CloudBackupComplete, request, message => new WellaliaCloudBackupCompleteResponse(false, message, null), cancellationToken, deviceSessionToken);
+
+    public Task<WellaliaCloudBackupListResponse> ListCloudBackupsAsync(WellaliaCloudBackupListRequest request, string deviceSessionToken, CancellationToken cancellationToken)
+        => PostAsync(Paths.CloudBackupList, request, message => new WellaliaCloudBackupListResponse(false, message, [], 0), cancellationToken, deviceSessionToken);
+
+    public Task<WellaliaCloudBackupDownloadResponse> RequestCloudBackupDownloadAsync(WellaliaCloudBackupDownloadRequest request, string deviceSessionToken, CancellationToken cancellationToken)
+        => PostAsync(Paths.CloudBackupDownload, request, message => new WellaliaCloudBackupDownloadResponse(false, message, string.Empty, string.Empty, string.Empty, 0, null, null), cancellationToken, deviceSessionToken);
+
+    public Task<WellaliaCloudBackupDeleteResponse> DeleteCloudBackupAsync(WellaliaCloudBackupDeleteRequest request, string deviceSessionToken, CancellationToken cancellationToken)
+        => PostAsync(Paths.CloudBackupDelete, request, message => new WellaliaCloudBackupDeleteResponse(false, message), cancellationToken, deviceSessionToken);
+
+    /// <summary>
+    /// PUTs the file to the address the prepare call gave; a relative address resolves against the
+    /// activation endpoint.
+    /// </summary>
+    public async Task<WellaliaCloudTransferResult> UploadCloudBackupAsync(
+        string uploadUrl,
+        string sourceFilePath,
+        IProgress<WellaliaCloudTransferProgress>? progress,
+        CancellationToken cancellationToken)
+    {
+        if (!Uri.TryCreate(ActivationEndpoint, uploadUrl, out var uploadUri))
+            return new WellaliaCloudTransferResult(false, "The cloud backup has no valid upload address.");
+
+        try
+        {
+            using var content = new FileUploadContent(sourceFilePath, progress);
+            using var response = await _httpClient.PutAsync(uploadUri, content, cancellationToken);
+            return response.IsSuccessStatusCode
+                ? new WellaliaCloudTransferResult(true, "The cloud backup was uploaded.", sourceFilePath)
+                : new WellaliaCloudTransferResult(false, Describe(response.StatusCode));
+        }
+        catch (Exception exception) when (IsTransportFailure(exception, cancellationToken))
+        {
+            return new WellaliaCloudTransferResult(false, DescribeTransportFailure(exception));
+        }
+    }
+
+    /// <summary>
+    /// Streams the file at the address the download call gave to the destination path.
+    /// </summary>
+    public async Task<WellaliaCloudTransferResult> DownloadCloudBackupAsync(
+        string downloadUrl,
+        string destinationFilePath,
+        IProgress<WellaliaCloudTransferProgress>? progress,
+        CancellationToken cancellationToken)
+    {
+        if (!Uri.TryCreate(ActivationEndpoint, downloadUrl, out var downloadUri))
+            return new WellaliaCloudTransferResult(false, "The cloud backup has no valid download address.");
+
+        try
+        {
+            using var response = await _httpClient.GetAsync(downloadUri, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
+            if (!response.IsSuccessStatusCode)
+                return new WellaliaCloudTransferResult(false, Describe(response.StatusCode));
+
+            var total = response.Content.Headers.ContentLength;
+            long received = 0;
+            await using var source = await response.Content.ReadAsStreamAsync(cancellationToken);
+            await using var target = File.Create(destinationFilePath);
+            var buffer = new byte[81920];
+            int read;
+            while ((read = await source.ReadAsync(buffer, cancellationToken)) > 0)
+            {
+                await target.WriteAsync(buffer.AsMemory(0, read), cancellationToken);
+                received += read;
+                progress?.Report(new WellaliaCloudTransferProgress(received, total));
+            }
+
+            return new WellaliaCloudTransferResult(true, "The cloud backup was downloaded.", destinationFilePath);
+        }
+        catch (Exception exception) when (IsTransportFailure(exception, cancellationToken))
+        {
+            return new WellaliaCloudTransferResult(false, DescribeTransportFailure(exception));
+        }
+    }
+
+    /// <summary>
     /// A reply below 500 that parses as the response record (a success or the server's own denial)
     /// is returned as sent. Server faults, 408 and 429, and replies that do not parse become a
     /// failure worded for the classifier, so the offline-grace logic sees them as transient.
@@ -460,12 +554,16 @@ public sealed class WellaliaOnlineActivationClient
         string path,
         TRequest request,
         Func<string, TResponse> failure,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken,
+        string? bearerToken = null)
         where TResponse : class
     {
         try
         {
-            using var response = await _httpClient.PostAsJsonAsync(new Uri(ActivationEndpoint, path), request, JsonOptions, cancellationToken);
+            using var message = new HttpRequestMessage(HttpMethod.Post, new Uri(ActivationEndpoint, path)) { Content = JsonContent.Create(request, options: JsonOptions) };
+            if (!string.IsNullOrWhiteSpace(bearerToken))
+                message.Headers.Authorization = new AuthenticationHeaderValue("Bearer", bearerToken);
+            using var response = await _httpClient.SendAsync(message, cancellationToken);
             if ((int)response.StatusCode >= 500 || response.StatusCode is HttpStatusCode.RequestTimeout or HttpStatusCode.TooManyRequests)
                 return failure(Describe(response.StatusCode));
 
@@ -519,4 +617,33 @@ public sealed class WellaliaOnlineActivationClient
 
     private static WellaliaReleaseDownloadResult DownloadFailure(string message)
         => new(false, message, null, null);
+
+    /// <summary>
+    /// The file as a request body of known length, reporting the bytes sent.
+    /// </summary>
+    private sealed class FileUploadContent(string path, IProgress<WellaliaCloudTransferProgress>? progress) : HttpContent
+    {
+        protected override Task SerializeToStreamAsync(Stream stream, TransportContext? context)
+            => SerializeToStreamAsync(stream, context, CancellationToken.None);
+
+        protected override async Task SerializeToStreamAsync(Stream stream, TransportContext? context, CancellationToken cancellationToken)
+        {
+            await using var source = File.OpenRead(path);
+            var buffer = new byte[81920];
+            long sent = 0;
+            int read;
+            while ((read = await source.ReadAsync(buffer, cancellationToken)) > 0)
+            {
+                await stream.WriteAsync(buffer.AsMemory(0, read), cancellationToken);
+                sent += read;
+                progress?.Report(new WellaliaCloudTransferProgress(sent, source.Length));
+            }
+        }
+
+        protected override bool TryComputeLength(out long length)
+        {
+            length = new FileInfo(path).Length;
+            return true;
+        }
+    }
 }

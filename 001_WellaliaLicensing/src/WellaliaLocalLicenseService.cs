@@ -1583,7 +1583,8 @@ public sealed partial class WellaliaLocalLicenseService : IWellaliaActivationSer
 
     private static bool IsLocalDevelopmentEndpointAllowed()
     {
-        return false;
+        var value = Environment.GetEnvironmentVariable(AllowLocalEndpointEnvironmentVariable)?.Trim();
+        return value == "1" || string.Equals(value, "true", StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>

@@ -758,7 +758,7 @@ public static partial class DataExtensions
                 // earlier, at 16:00 plus j hours.
                 db.Payments.Add(new Payment
                 {
-                    StudentId = students[i].Id, Amount = 1500 + (i % 4) * 500, Currency = CurrencyCode.SYP,
+                    StudentId = students[i].Id, Amount = 1500 + (i % 4) * 500, Currency = CurrencyCode.DZD,
                     PaidAt = today.AddMonths(-j).AddDays(-(i % 10)).AddHours(16 + j),
                     Method = (PaymentMethod)(i % 5), Purpose = j == 0 ? PaymentPurpose.MonthlyTuition : PaymentPurpose.ExamFee,
                     Reference = $"TEST-{students[i].Id:000}-{j + 1}", Notes = marker,

@@ -62,9 +62,9 @@ public class AttendanceService : IAttendanceService
             {
                 // Unchanged entries are not counted, so resaving the same list returns 0 and
                 // writes no audit line.
-                if (current.Status == entry.Status && current.Notes == entry.Notes) continue;
+                if (current.Status == entry.Status && current.Notes == (entry.Notes ?? string.Empty)) continue;
                 current.Status = entry.Status;
-                current.Notes = entry.Notes;
+                current.Notes = entry.Notes ?? string.Empty;
             }
             else
             {
@@ -79,7 +79,7 @@ public class AttendanceService : IAttendanceService
                     StudentId = entry.Student.Id,
                     Date = day,
                     Status = entry.Status,
-                    Notes = entry.Notes
+                    Notes = entry.Notes ?? string.Empty
                 });
             }
             changed++;

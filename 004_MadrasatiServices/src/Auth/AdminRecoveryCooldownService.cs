@@ -2,14 +2,6 @@ using System.Text.Json;
 
 namespace Madrasati.Services.Auth;
 
-public interface IAdminRecoveryCooldownService
-{
-    Task<AdminRecoveryCooldownStatus> GetStatusAsync();
-    Task<AdminRecoveryCooldownStatus> RecordAttemptAsync();
-    Task<AdminRecoveryCooldownStatus> ApplyServerCooldownAsync(int secondsRemaining);
-    Task ResetAsync();
-}
-
 public sealed class AdminRecoveryCooldownService : IAdminRecoveryCooldownService
 {
     private const string FileName = "admin-recovery-cooldown.json";

@@ -1,15 +1,15 @@
-using Madrasati.Domain.Models;
-
 namespace Madrasati.Services.Backup;
 
 public interface IBackupService
 {
-    Task<string> CreateAsync(string destinationFolder, Action<string, double?>? onProgress, CancellationToken cancellationToken = default);
-
+    Task<BackupResult> CreateBackupAsync(string? folder = null);
+    Task<BackupResult> RestoreBackupAsync(string backupPath);
+    Task<IReadOnlyList<BackupFileInfo>> GetBackupsAsync(string? folder = null);
     /// <summary>
-    /// Callbacks may be null; the double is nullable, so a stage may arrive without a value.
+    /// keepDaily defaults to seven; folder may be null as in the other backup calls.
     /// </summary>
-    Task<RestoreResult> RestoreAsync(string zipPath, TimeSpan pushProgramTimeout, Action<string, double?>? onProgress, Func<Task>? reload, CancellationToken cancellationToken = default);
+    Task CleanupOldBackupsAsync(string? folder = null, int keepDaily = 7);
+    string GetDefaultBackupFolder();
 }
 
 public sealed record BackupFileInfo(string Path, string FileName, DateTime CreatedAt, long SizeBytes);

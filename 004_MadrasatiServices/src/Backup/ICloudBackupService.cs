@@ -2,34 +2,41 @@ namespace Madrasati.Services.Backup;
 
 public interface ICloudBackupService
 {
-    Task<CloudBackupListResult> ListAsync(CancellationToken cancellationToken = default);
-
-    Task<CloudBackupOperationResult> UploadAsync(
-        IProgress<CloudBackupProgress>? progress,
-        CancellationToken cancellationToken = default);
-
+    Task<CloudBackupEntitlement> GetEntitlementAsync(CancellationToken cancellationToken = default);
     /// <summary>
-    /// Progress and reload default to null here, while UploadAsync requires its progress argument
-    /// to be passed, even as null.
+    /// Create and restore take optional progress reporting and can be cancelled.
     /// </summary>
+    Task<CloudBackupOperationResult> CreateAsync(
+        IProgress<CloudBackupProgress>? progress = null,
+        CancellationToken cancellationToken = default);
+    Task<CloudBackupListResult> ListAsync(CancellationToken cancellationToken = default);
     Task<CloudBackupOperationResult> RestoreAsync(
         string backupId,
-        TimeSpan pushProgramTimeout,
         IProgress<CloudBackupProgress>? progress = null,
-        Func<Task>? reload = null,
         CancellationToken cancellationToken = default);
-
-    Task<CloudBackupOperationResult> DeleteAsync(
-        string backupId,
-        CancellationToken cancellationToken = default);
-
-    Task<CloudBackupOperationResult> SetProtectedAsync(
-        string backupId,
-        bool isProtected,
-        CancellationToken cancellationToken = default);
+    Task<CloudBackupOperationResult> DeleteAsync(string backupId, CancellationToken cancellationToken = default);
 
     Task<int> PruneAsync(int retentionCount, CancellationToken cancellationToken = default);
+    /// <summary>
+    /// A null result is possible here, unlike the other cloud operations.
+    /// </summary>
+    Task<CloudBackupOperationResult?> CreateAutomaticBackupIfDueAsync(CancellationToken cancellationToken = default);
 }
+
+/// <summary>
+/// The licence server's answer on cloud backup, field for field.
+/// </summary>
+public sealed record CloudBackupEntitlement(
+    bool IsResolved,
+    string Message,
+    string Status,
+    bool IsEnabled,
+    bool CanCreate,
+    bool CanRestore,
+    DateTime? ExpiresOnUtc,
+    long StorageQuotaBytes,
+    long StorageUsedBytes,
+    int RetentionLimit);
 
 public sealed record CloudBackupListResult(
     bool IsAvailable,

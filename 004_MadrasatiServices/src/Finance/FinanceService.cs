@@ -442,8 +442,8 @@ public class FinanceService : IFinanceService
             // Periodicity belongs to FeeStructure.
             SubscriptionMonth = null,
             SubscriptionYear = null,
-            Reference = reference.Trim(),
-            Notes = notes.Trim()
+            Reference = reference?.Trim() ?? string.Empty,
+            Notes = notes?.Trim() ?? string.Empty
         };
         _db.Payments.Add(payment);
 
@@ -482,8 +482,8 @@ public class FinanceService : IFinanceService
             PaidAt = paidAt,
             SubscriptionMonth = null,
             SubscriptionYear = null,
-            Reference = reference.Trim(),
-            Notes = notes.Trim()
+            Reference = reference?.Trim() ?? string.Empty,
+            Notes = notes?.Trim() ?? string.Empty
         };
         _db.Payments.Add(payment);
 
@@ -1006,9 +1006,9 @@ public class FinanceService : IFinanceService
 
     private void EnsureFinanceAccess()
     {
-        // Admins and the Accountant role may read and record payments; changes to fee plans require
+        // Admins and the Receptionist role may read and record payments; changes to fee plans require
         // an admin.
-        if (_user.IsAdmin || _user.User?.Role == UserRole.Accountant) return;
+        if (_user.IsAdmin || _user.User?.Role == UserRole.Receptionist) return;
         throw new UnauthorizedAccessException("The current user cannot access finance data.");
     }
 

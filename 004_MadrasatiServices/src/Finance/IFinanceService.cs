@@ -4,6 +4,17 @@ using Madrasati.Domain.Enums;
 namespace Madrasati.Services.Finance;
 
 /// <summary>
+/// Deletion outcome; HasFinancialHistory is kept distinct from NotFound so callers can tell them
+/// apart.
+/// </summary>
+public enum FeeStructureDeleteResult
+{
+    Deleted,
+    NotFound,
+    HasFinancialHistory
+}
+
+/// <summary>
 /// Billing and payment management contract. All operations are performed under
 /// the current authenticated user's context; finance roles and administrators only.
 /// </summary>
@@ -39,6 +50,7 @@ public interface IFinanceService
     /// <summary>
     /// Records collected money against one of the student's fee plans.
     /// Allocation to charges is derived in due-date order.
+    /// Takes a fee structure id and no currency, unlike RecordUnallocatedPaymentAsync.
     /// </summary>
     Task<Payment> RecordPaymentAsync(
         int studentId,
@@ -51,6 +63,7 @@ public interface IFinanceService
 
     /// <summary>
     /// Records a declared collection for the student's account without selecting a fee plan.
+    /// Has no fee structure id, so the currency is passed explicitly.
     /// </summary>
     Task<Payment> RecordUnallocatedPaymentAsync(
         int studentId,
@@ -65,6 +78,7 @@ public interface IFinanceService
     /// <summary>
     /// Both bounds are whole days, so the whole to day is included; results are newest first and
     /// capped at take.
+    /// take defaults to 200 here, against 20 for GetRecentPaymentsAsync.
     /// </summary>
     Task<IReadOnlyList<Payment>> GetPaymentsAsync(string? studentSearch, DateTime? from, DateTime? to, int take = 200);
 
@@ -95,6 +109,7 @@ public interface IFinanceService
 
     /// <summary>
     /// Creates or updates the class-specific default fee. A null amount deactivates it.
+    /// The amount is nullable, while currency and billing frequency are always supplied.
     /// </summary>
     Task<FeeStructure?> SaveClassDefaultFeeAsync(
         int classId,

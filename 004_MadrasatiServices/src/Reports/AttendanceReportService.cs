@@ -5,6 +5,7 @@ using Madrasati.Domain.Licensing;
 using Madrasati.Services.Documents;
 using Madrasati.Services.Security;
 using Microsoft.EntityFrameworkCore;
+using QuestPDF.Drawing;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
@@ -124,7 +125,7 @@ public class AttendanceReportService : IAttendanceReportService
         int Count(AttendanceStatus status) => counts.FirstOrDefault(c => c.Status == status)?.Count ?? 0;
         // Only absences, excuses and lateness are loaded as rows. Present is only counted, so the
         // totals cover more rows than the detail list.
-        var records = await q.Where(a => a.Status is AttendanceStatus.Absent or AttendanceStatus.Excused or AttendanceStatus.Late)
+        var records = await q.Where(a => a.Status == AttendanceStatus.Absent || a.Status == AttendanceStatus.Excused || a.Status == AttendanceStatus.Late)
             .OrderByDescending(a => a.Date).ThenBy(a => a.SchoolClass.Name).ThenBy(a => a.Student.LastName).ThenBy(a => a.Student.FirstName).ToListAsync();
         return new AttendanceReportData(settings, schoolClass, from, to, Count(AttendanceStatus.Present), Count(AttendanceStatus.Absent), Count(AttendanceStatus.Late), Count(AttendanceStatus.Excused), records);
     }

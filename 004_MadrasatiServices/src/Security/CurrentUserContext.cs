@@ -11,6 +11,7 @@ public class CurrentUserContext : ICurrentUserContext
     /// </summary>
     public bool IsSuperAdmin => User?.Role == UserRole.SuperAdmin;
     public bool IsAdmin => IsSuperAdmin || User?.Role == UserRole.Admin;
+    public bool IsTeacher => User?.Role == UserRole.Teacher;
     /// <summary>
     /// Stays null for every non-teacher role, even if the user record holds a teacher id.
     /// </summary>

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Madrasati.Data;
+using Madrasati.Domain.Entities;
 using Madrasati.Domain.Enums;
 using Madrasati.Services.Attendance;
 using Madrasati.Services.Security;
@@ -25,497 +26,391 @@ public class StatsService : IStatsService
 
     public async Task<DashboardStats> GetDashboardAsync()
     {
-        // All day boundaries are UTC calendar days; records stored in local time near midnight can
-        // fall on the neighbouring day.
-        var today = DateTime.UtcNow.Date;
+        var today = DateTime.Today;
+        // The exclusive upper bound catches records stamped at any time during today, not just
+        // midnight.
         var tomorrow = today.AddDays(1);
-        // DayOfWeek counts from Sunday as 0, so the week runs Sunday to Saturday. For example,
-        // Wednesday 2 gives 2 - 3 = Sunday the previous day offset; on a Sunday weekStart is today
-        // itself.
-        var weekStart = today.AddDays(-(int)today.DayOfWeek);
+        // With the exclusive upper bound tomorrow, this gives seven days including today: if today
+        // is the 10th, the range is the 4th through the 10th.
+        var weekStart = today.AddDays(-6);
+        // The month range is half-open: on 15 March it runs from 1 March up to, but not including,
+        // 1 April.
         var monthStart = new DateTime(today.Year, today.Month, 1);
         var nextMonth = monthStart.AddMonths(1);
-        var sevenDayWindow = today.AddDays(-6);
-        // Finance figures are computed only for these roles; every finance query below returns
-        // zero or an empty list otherwise rather than hiding values later.
-        var canViewFinance = _user.IsSuperAdmin
-            || _user.Role.Equals(Permissions.Roles.Director, StringComparison.OrdinalIgnoreCase)
-            || _user.Role.Equals(Permissions.Roles.Accountant, StringComparison.OrdinalIgnoreCase);
+        // This is true only for admins. The teacher branch always passes false instead of this
+        // value.
+        var isTeacherView = _user.IsAdmin || _user.User?.Role == UserRole.Admin;
 
-        var teacherId = _user.TeacherId;
-        IReadOnlyList<int> classIdList = Array.Empty<int>();
-        if (teacherId.HasValue)
+        // Any user with a TeacherId takes this scoped branch, even an admin, so their figures
+        // cover only their own active classes and pupils.
+        if (_user.TeacherId is int teacherId)
         {
-            classIdList = await _db.TeacherClasses.AsNoTracking()
-                .Where(a => a.TeacherId == teacherId && a.IsActive)
-                .Select(a => a.SchoolClassId)
+            // If the teacher has no active classes, this list is empty and every Contains filter
+            // below matches nothing, so all counts are zero.
+            var teacherClassIds = await _db.Classes
+                .Where(c => c.IsActive && c.TeacherId == teacherId)
+                .Select(c => c.Id)
                 .ToListAsync();
-        }
 
-        // Null means "no scoping" and every later filter skips its class check; an empty list
-        // means a teacher with no active classes, so those filters match nothing. Keep this
-        // distinction: turning an empty list into null would show a class-less teacher the whole
-        // school.
-        var scopedClassIds = teacherId.HasValue ? classIdList : null;
-        // Stays null for unscoped users. For a teacher it holds the distinct students actively
-        // enrolled in their classes, possibly empty, and is reused as the student filter and as
-        // TotalStudents.
-        IReadOnlyList<int>? studentIdList = null;
-        if (scopedClassIds != null)
-        {
-            studentIdList = await _db.Enrollments.AsNoTracking()
-                .Where(e => scopedClassIds.Contains(e.SchoolClassId) && e.IsActive)
+            // Distinct is needed because a pupil enrolled in two of the teacher's classes would
+            // otherwise be counted twice.
+            var teacherStudentIds = await _db.ClassEnrollments
+                .Where(e => e.IsActive && teacherClassIds.Contains(e.SchoolClassId))
                 .Select(e => e.StudentId)
                 .Distinct()
                 .ToListAsync();
+
+            // Pupils are filtered again on IsActive, so an inactive pupil with an active
+            // enrollment is left out.
+            var teacherStudentsCount = await _db.Students
+                .CountAsync(s => s.IsActive && teacherStudentIds.Contains(s.Id));
+
+            var presentToday = await _attendance.GetPresentTodayCountAsync();
+
+            // This counts enrollment rows, not pupils, so it can exceed teacherStudentsCount.
+            var enrollmentsCount = await _db.ClassEnrollments
+                .CountAsync(e => e.IsActive && teacherClassIds.Contains(e.SchoolClassId));
+
+            // Records with status None are left out of the count.
+            var attendanceQueue = await _db.AttendanceRecords
+                .CountAsync(a => a.Date >= today && a.Date < tomorrow
+                                 && a.Status != AttendanceStatus.None
+                                 && teacherClassIds.Contains(a.SchoolClassId));
+
+            var hifzQueue = await _db.HifzSessions
+                .CountAsync(h => h.SessionDate >= weekStart && h.SessionDate < tomorrow
+                                 && teacherStudentIds.Contains(h.StudentId));
+
+            var paymentsQueue = await _db.Payments
+                .CountAsync(p => p.PaidAt >= monthStart && p.PaidAt < nextMonth
+                                 && teacherStudentIds.Contains(p.StudentId));
+
+            var attendanceTrend = await BuildAttendanceTrendAsync(weekStart, tomorrow, teacherClassIds);
+            var hifzTrend = await BuildHifzTrendAsync(weekStart, tomorrow, teacherStudentIds);
+            var attendanceBreakdown = await BuildAttendanceBreakdownAsync(today, tomorrow, teacherClassIds);
+            var genderBreakdown = await GetStudentsByGenderAsync(teacherStudentIds);
+            var topClasses = await BuildTopClassesAsync(teacherClassIds);
+            var workQueue = await BuildInsightsAsync(teacherClassIds, today, tomorrow, teacherStudentIds, false);
+            // Attention items look back 30 days, while recent activity looks back 14.
+            var attentionItems = await GetAdvancedInsightItemsAsync(today.AddDays(-30), tomorrow, teacherClassIds, teacherStudentIds, false);
+            var recentActivity = await LoadTodayActivityAsync(today.AddDays(-14), teacherStudentIds, teacherClassIds, false);
+
+            // The teacher count is fixed at 1, meaning the viewer themselves.
+            return new DashboardStats(
+                teacherStudentsCount,
+                1,
+                teacherClassIds.Count,
+                presentToday,
+                enrollmentsCount,
+                attendanceQueue,
+                hifzQueue,
+                paymentsQueue,
+                attendanceTrend,
+                hifzTrend,
+                attendanceBreakdown,
+                genderBreakdown,
+                topClasses,
+                workQueue,
+                attentionItems,
+                recentActivity);
         }
 
-        // These rates come from the attendance service and receive no class scope, so for a
-        // teacher they need not match the scoped counts beside them.
-        var todayAttendancePct = await _attendance.GetClassAttendanceRateAsync(today);
-        var weekAttendancePct = await _attendance.GetClassAttendanceRateAsync(weekStart);
+        var studentsCount = await _db.Students.CountAsync(s => s.IsActive);
+        var teachersCount = await _db.Teachers.CountAsync(t => t.IsActive);
+        var classesCount = await _db.Classes.CountAsync(c => c.IsActive);
+        var adminPresentToday = await _attendance.GetPresentTodayCountAsync();
 
-        // This sum is not gated by canViewFinance, unlike the paid total. Casting to decimal?
-        // makes an empty set return null, which becomes 0 instead of throwing.
-        var feesDueThisMonth = await _db.Enrollments.AsNoTracking()
-            .Where(e => e.IsActive
-                && (scopedClassIds == null || scopedClassIds.Contains(e.SchoolClassId))
-                && (studentIdList == null || studentIdList.Contains(e.StudentId)))
-            .SumAsync(e => (decimal?)e.MonthlyFee) ?? 0;
+        var adminEnrollments = await _db.ClassEnrollments.CountAsync(e => e.IsActive);
+        var adminAttendanceQueue = await _db.AttendanceRecords
+            .CountAsync(a => a.Date >= today && a.Date < tomorrow && a.Status != AttendanceStatus.None);
+        var adminHifzQueue = await _db.HifzSessions.CountAsync(h => h.SessionDate >= weekStart && h.SessionDate < tomorrow);
+        var adminPaymentsQueue = await _db.Payments.CountAsync(p => p.PaidAt >= monthStart && p.PaidAt < nextMonth);
 
-        var paid = canViewFinance
-            ? await _db.Payments.AsNoTracking()
-                .Where(p => !p.IsDeleted
-                    && p.PaidAt >= monthStart
-                    && p.PaidAt < nextMonth
-                    && (scopedClassIds == null || (p.Enrollment != null && scopedClassIds.Contains(p.Enrollment.SchoolClassId))))
-                .SumAsync(p => (decimal?)p.Amount) ?? 0
-            : 0;
+        // Passing null means no class or pupil filter, so these figures are school-wide.
+        var adminAttendanceTrend = await BuildAttendanceTrendAsync(weekStart, tomorrow, null);
+        var adminHifzTrend = await BuildHifzTrendAsync(weekStart, tomorrow, null);
+        var adminAttendanceBreakdown = await BuildAttendanceBreakdownAsync(today, tomorrow, null);
+        var adminGenderBreakdown = await GetStudentsByGenderAsync(null);
+        var adminTopClasses = await BuildTopClassesAsync(null);
+        var adminWorkQueue = await BuildInsightsAsync(null, today, tomorrow, null, isTeacherView);
+        var adminAttentionItems = await GetAdvancedInsightItemsAsync(today.AddDays(-30), tomorrow, null, null, isTeacherView);
+        var adminRecentActivity = await LoadTodayActivityAsync(today.AddDays(-14), null, null, isTeacherView);
 
-        // Counts sessions from weekStart on with no upper bound, so future-dated sessions are
-        // included.
-        var hifzWeek = await _db.HifzSessions.AsNoTracking()
-            .Where(h => h.SessionDate >= weekStart
-                && (teacherId == null || h.TeacherId == teacherId)
-                && (studentIdList == null || studentIdList.Contains(h.StudentId)))
-            .CountAsync();
-
-        // An invoice counts as overdue when its period end, or its due date when there is no
-        // period end, is strictly before today. The work queue uses "<= today", so an invoice due
-        // today appears there but is not counted here.
-        var outstandingCount = canViewFinance
-            ? await _db.Invoices.AsNoTracking()
-                .Where(i => !i.IsDeleted
-                    && !i.IsWaived
-                    && i.Status != InvoiceStatus.Paid
-                    && i.Status != InvoiceStatus.Cancelled
-                    && i.BalanceDue > 0
-                    && (i.PeriodUntil ?? i.DueDate) < today
-                    && (scopedClassIds == null || (i.Enrollment != null && scopedClassIds.Contains(i.Enrollment.SchoolClassId))))
-                .CountAsync()
-            : 0;
-
-        // A student counts once when they have two or more Absent records dated within the seven
-        // days ending today. Grouping also on the names keeps the key the same as in the work
-        // queue query, and Distinct guards against one student id carrying two name pairs.
-        var repeatAbsenceCount = await _db.AttendanceRecords.AsNoTracking()
-            .Where(a => a.Date >= sevenDayWindow
-                && a.Date < tomorrow
-                && a.Status == AttendanceStatus.Absent
-                && (scopedClassIds == null || scopedClassIds.Contains(a.SchoolClassId))
-                && (studentIdList == null || studentIdList.Contains(a.StudentId)))
-            .GroupBy(a => new { a.StudentId, a.Student!.FirstName, a.Student.LastName })
-            .Where(g => g.Count() >= 2)
-            .Select(g => g.Key.StudentId)
-            .Distinct()
-            .CountAsync();
-
-        // Groups are built only from sessions inside the window, so a group always holds at least
-        // one row and "Count() == 0" never matches; this value is always zero as written.
-        var lowHifzCount = await _db.HifzSessions.AsNoTracking()
-            .Where(h => h.SessionDate >= sevenDayWindow
-                && h.SessionDate < today.AddDays(1)
-                && (teacherId == null || h.TeacherId == teacherId)
-                && (studentIdList == null || studentIdList.Contains(h.StudentId)))
-            .GroupBy(h => h.StudentId)
-            .Where(g => g.Count() == 0)
-            .CountAsync();
-
-        var workQueue = await BuildWorkQueueAsync(today, tomorrow, scopedClassIds, studentIdList, canViewFinance);
-        var attentionItems = await BuildAttentionItemsAsync(today.AddDays(-6), today.AddDays(1), scopedClassIds, studentIdList, canViewFinance);
-        var recentActivity = await BuildRecentActivityAsync(today.AddDays(-6), scopedClassIds, studentIdList, canViewFinance);
-        var attendanceTrend = await BuildAttendanceTrendAsync(weekStart, weekStart.AddDays(7), scopedClassIds);
-        var hifzTrend = await BuildHifzTrendAsync(weekStart, weekStart.AddDays(7), studentIdList);
-        var attendanceBreakdown = await BuildAttendanceBreakdownAsync(monthStart, nextMonth, scopedClassIds);
-        var genderBreakdown = await BuildGenderBreakdownAsync(studentIdList);
-        var topClasses = await BuildTopClassesAsync(scopedClassIds);
-
-        // Schools and teachers are always counted school-wide, even for a scoped teacher; students
-        // and classes use the scoped lists when they exist.
-        return new DashboardStats
-        {
-            TotalSchools = await _db.Schools.CountAsync(s => !s.IsDeleted),
-            TotalStudents = studentIdList?.Count
-                ?? await _db.Students.CountAsync(s => !s.IsDeleted),
-            TotalTeachers = await _db.Teachers.CountAsync(t => !t.IsDeleted),
-            TotalClasses = scopedClassIds?.Count
-                ?? await _db.SchoolClasses.CountAsync(c => !c.IsDeleted),
-            TodayAttendancePercent = todayAttendancePct,
-            WeekAttendancePercent = weekAttendancePct,
-            FeesDueThisMonth = feesDueThisMonth,
-            FeesPaidThisMonth = paid,
-            HifzSessionsThisWeek = hifzWeek,
-            OutstandingInvoicesCount = outstandingCount,
-            RepeatAbsenceStudentsCount = repeatAbsenceCount,
-            LowHifzStudentsCount = lowHifzCount,
-            CanViewFinance = canViewFinance,
-            WorkQueue = workQueue,
-            AttentionItems = attentionItems,
-            RecentActivity = recentActivity,
-            AttendanceTrend = attendanceTrend,
-            HifzTrend = hifzTrend,
-            AttendanceBreakdown = attendanceBreakdown,
-            GenderBreakdown = genderBreakdown,
-            TopClasses = topClasses
-        };
+        return new DashboardStats(
+            studentsCount,
+            teachersCount,
+            classesCount,
+            adminPresentToday,
+            adminEnrollments,
+            adminAttendanceQueue,
+            adminHifzQueue,
+            adminPaymentsQueue,
+            adminAttendanceTrend,
+            adminHifzTrend,
+            adminAttendanceBreakdown,
+            adminGenderBreakdown,
+            adminTopClasses,
+            adminWorkQueue,
+            adminAttentionItems,
+            adminRecentActivity);
     }
 
     /// <summary>
-    /// Gathers up to 20 to-do items per category in a fixed order: overdue fees, missing parent
-    /// phones, students in classes without a class teacher, repeated absences, then no recent hifz.
-    /// The final Take(20) keeps only the first 20, so a full earlier category hides all later ones.
+    /// Returns at most seven dashboard alerts. The range includes from and excludes to. A null
+    /// classIds or studentIds means no filter on that dimension.
     /// </summary>
-    private async Task<IReadOnlyList<DashboardInsightItem>> BuildWorkQueueAsync(
-        DateTime today,
-        DateTime tomorrow,
-        IReadOnlyCollection<int>? classIds = null,
-        IReadOnlyCollection<int>? studentIds = null,
-        bool canViewFinance = false)
+    public async Task<IReadOnlyList<DashboardInsightItem>> GetAdvancedInsightItemsAsync(
+        DateTime from,
+        DateTime to,
+        IReadOnlyCollection<int>? classIds,
+        IReadOnlyCollection<int>? studentIds,
+        bool canViewFinance)
     {
-        var queue = new List<DashboardInsightItem>();
+        var insights = new List<DashboardInsightItem>();
 
-        var dueInvoices = canViewFinance
-            ? await _db.Invoices.AsNoTracking()
-                .Where(i => !i.IsDeleted
-                    && !i.IsWaived
-                    && i.Status != InvoiceStatus.Paid
-                    && i.Status != InvoiceStatus.Cancelled
-                    && i.BalanceDue > 0
-                    && (i.PeriodUntil ?? i.DueDate) <= today
-                    && (classIds == null || (i.Enrollment != null && classIds.Contains(i.Enrollment.SchoolClassId)))
-                    && (studentIds == null || i.StudentId == null || studentIds.Contains(i.StudentId.Value)))
-                .OrderBy(i => i.DueDate)
-                .Take(20)
-                .ToListAsync()
-            : new List<Madrasati.Domain.Entities.Invoice>();
-
-        queue.AddRange(dueInvoices.Select(i => new DashboardInsightItem(
-            "OverdueFees",
-            i.BillToName,
-            (i.PeriodUntil ?? i.DueDate).ToString("yyyy-MM-dd"),
-            $"{i.BalanceDue:N0} {i.Currency}",
-            i.PeriodUntil ?? i.DueDate)));
-
-        var missingParentPhones = await _db.Enrollments.AsNoTracking()
-            .Where(e => e.IsActive
-                && string.IsNullOrWhiteSpace(e.Student!.ParentPhone)
-                && (classIds == null || classIds.Contains(e.SchoolClassId))
-                && (studentIds == null || studentIds.Contains(e.StudentId)))
-            .Select(e => new { e.Student!.FirstName, e.Student.LastName, e.Student.ParentPhone })
-            .Distinct()
-            .Take(20)
-            .ToListAsync();
-
-        queue.AddRange(missingParentPhones.Select(s => new DashboardInsightItem(
-            "MissingParentPhone",
-            FormatName(s.FirstName, s.LastName),
-            s.ParentPhone,
-            "!")));
-
-        var unassigned = await _db.Enrollments.AsNoTracking()
-            .Where(e => e.IsActive
-                && e.SchoolClass!.ClassTeacherId == null
-                && (classIds == null || classIds.Contains(e.SchoolClassId))
-                && (studentIds == null || studentIds.Contains(e.StudentId)))
-            .Select(e => new { e.Student!.FirstName, e.Student.LastName, e.Student.ParentPhone })
-            .Distinct()
-            .Take(20)
-            .ToListAsync();
-
-        queue.AddRange(unassigned.Select(s => new DashboardInsightItem(
-            "UnassignedStudent",
-            FormatName(s.FirstName, s.LastName),
-            s.ParentPhone,
-            "!")));
-
-        var repeatedAbsence = await _db.AttendanceRecords.AsNoTracking()
-            .Where(a => a.Date >= today.AddDays(-6)
-                && a.Date < tomorrow
-                && a.Status == AttendanceStatus.Absent
-                && (classIds == null || classIds.Contains(a.SchoolClassId))
-                && (studentIds == null || studentIds.Contains(a.StudentId)))
-            .GroupBy(a => new { a.StudentId, a.Student!.FirstName, a.Student.LastName })
-            .Where(g => g.Count() >= 2)
-            .OrderByDescending(g => g.Count())
-            .Take(20)
+        // Present and Excused never count as absences. Ties on count go to the student absent most
+        // recently. At most four rows come back.
+        var repeatedAbsenceRows = await _db.AttendanceRecords
+            .Where(a => a.Date >= from && a.Date < to &&
+                       (int)a.Status != (int)AttendanceStatus.Present &&
+                       (int)a.Status != (int)AttendanceStatus.Excused &&
+                       (classIds == null || classIds.Contains(a.SchoolClassId)))
+            .GroupBy(a => new { a.StudentId, FirstName = a.Student.FirstName, LastName = a.Student.LastName })
             .Select(g => new
             {
-                g.Key.StudentId,
-                g.Key.FirstName,
-                g.Key.LastName,
+                FirstName = g.Key.FirstName,
+                LastName = g.Key.LastName,
                 Count = g.Count(),
                 LastDate = g.Max(a => a.Date)
             })
+            .OrderByDescending(row => row.Count)
+            .ThenByDescending(row => row.LastDate)
+            .Take(4)
             .ToListAsync();
 
-        queue.AddRange(repeatedAbsence.Select(a => new DashboardInsightItem(
+        // LastDate is sent both as text and as a date. The count is sent as a string.
+        insights.AddRange(repeatedAbsenceRows.Select(row => new DashboardInsightItem(
             "RepeatedAbsence",
-            FormatName(a.FirstName, a.LastName),
-            a.LastDate.ToString("yyyy-MM-dd"),
-            a.Count.ToString(),
-            a.LastDate)));
+            FormatName(row.FirstName, row.LastName),
+            row.LastDate.ToString("yyyy-MM-dd"),
+            row.Count.ToString(),
+            row.LastDate
+        )));
 
-        var noHifz = await _db.Enrollments.AsNoTracking()
-            .Where(e => e.IsActive
-                && e.Student!.IsHifzStudent
-                && (classIds == null || classIds.Contains(e.SchoolClassId))
-                && (studentIds == null || studentIds.Contains(e.StudentId)))
-            .Where(e => _db.HifzSessions.Count(h => h.StudentId == e.StudentId && h.SessionDate >= today.AddDays(-6)) == 0)
-            .Select(e => new { e.Student!.FirstName, e.Student.LastName, e.Student.ParentPhone })
-            .Distinct()
-            .Take(20)
+        // Takes the first three active students by last name, then first name, whose ParentPhone
+        // equals the empty string.
+        var missingParentPhone = await _db.Students
+            .Where(s => s.IsActive &&
+                       (studentIds == null || studentIds.Contains(s.Id)) &&
+                       s.ParentPhone == string.Empty)
+            .OrderBy(s => s.LastName)
+            .ThenBy(s => s.FirstName)
+            .Take(3)
+            .Select(s => new
+            {
+                FirstName = s.FirstName,
+                LastName = s.LastName,
+                ParentName = s.ParentName
+            })
             .ToListAsync();
 
-        queue.AddRange(noHifz.Select(s => new DashboardInsightItem(
-            "NoRecentHifz",
-            FormatName(s.FirstName, s.LastName),
-            s.ParentPhone,
-            "!")));
+        insights.AddRange(missingParentPhone.Select(student => new DashboardInsightItem(
+            "MissingParentPhone",
+            FormatName(student.FirstName, student.LastName),
+            student.ParentName,
+            "!",
+            null
+        )));
 
-        return queue
-            .Take(20)
+        // This runs only when studentIds is null, so a caller limited to a student list never gets
+        // payment alerts, even with finance rights.
+        if (canViewFinance && studentIds == null)
+        {
+            var noPaymentHistory = await _db.Students
+                .Where(s => s.IsActive &&
+                           !_db.Payments.Any(p => p.StudentId == s.Id))
+                .OrderBy(s => s.EnrollmentDate)
+                .Take(3)
+                .Select(s => new
+                {
+                    FirstName = s.FirstName,
+                    LastName = s.LastName,
+                    EnrollmentDate = s.EnrollmentDate
+                })
+                .ToListAsync();
+
+            insights.AddRange(noPaymentHistory.Select(student => new DashboardInsightItem(
+                "NoPaymentHistory",
+                FormatName(student.FirstName, student.LastName),
+                student.EnrollmentDate.ToString("yyyy-MM-dd"),
+                "0",
+                student.EnrollmentDate
+            )));
+        }
+
+        // Up to 4 + 3 + 3 = 10 items can be built. Cutting to 7 keeps the list order, so payment
+        // alerts are dropped first.
+        return insights
+            .Take(7)
+            .ToList();
+    }
+
+    // ─────────────────────────────────────────────────────────────────────
+    //  Breakdown
+    // ─────────────────────────────────────────────────────────────────────
+    public async Task<IReadOnlyList<DashboardBreakdownItem>> GetStudentsByGenderAsync(
+        IReadOnlyCollection<int>? studentIds = null)
+    {
+        // Only active students are counted; a null studentIds counts all of them, while an empty
+        // collection matches nobody and yields an empty list. Genders with no students produce no
+        // row.
+        var rows = await _db.Students
+            .Where(s => s.IsActive && (studentIds == null || studentIds.Contains(s.Id)))
+            .GroupBy(s => s.Gender)
+            .Select(g => new { Gender = g.Key, Count = g.Count() })
+            .ToListAsync();
+
+        // Sorting runs in memory after the query, ordering by the enum value rather than its
+        // label.
+        return rows
+            .OrderBy(row => row.Gender)
+            .Select(row => new DashboardBreakdownItem(row.Gender.ToString(), row.Count))
             .ToList();
     }
 
     /// <summary>
-    /// Like the work queue but capped at 8 per category and 8 overall, in this order: repeated
-    /// absences, missing phones, no payment history, overdue fees, no recent hifz.
+    /// Feed since from: null studentIds or classIds means no limit; students and sessions filter by
+    /// studentIds, absences by classIds.
     /// </summary>
-    private async Task<IReadOnlyList<DashboardInsightItem>> BuildAttentionItemsAsync(
+    private async Task<IReadOnlyList<DashboardInsightItem>> LoadTodayActivityAsync(
         DateTime from,
-        DateTime to,
-        IReadOnlyCollection<int>? classIds = null,
-        IReadOnlyCollection<int>? studentIds = null,
-        bool canViewFinance = false)
+        IReadOnlyCollection<int>? studentIds,
+        IReadOnlyCollection<int>? classIds,
+        bool canViewFinance)
     {
         var items = new List<DashboardInsightItem>();
 
-        var repeatedAbsences = await _db.AttendanceRecords.AsNoTracking()
-            .Where(a => a.Date >= from
-                && a.Date < to
-                && a.Status == AttendanceStatus.Absent
-                && (classIds == null || classIds.Contains(a.SchoolClassId))
-                && (studentIds == null || studentIds.Contains(a.StudentId)))
-            .GroupBy(a => new { a.StudentId, a.Student!.FirstName, a.Student.LastName })
-            .Where(g => g.Count() >= 2)
-            .Select(g => new
-            {
-                g.Key.FirstName,
-                g.Key.LastName,
-                Count = g.Count(),
-                LastDate = g.Max(a => a.Date)
-            })
-            .OrderByDescending(a => a.Count)
-            .Take(8)
-            .ToListAsync();
-
-        items.AddRange(repeatedAbsences.Select(a => new DashboardInsightItem(
-            "RepeatedAbsence",
-            FormatName(a.FirstName, a.LastName),
-            a.LastDate.ToString("yyyy-MM-dd"),
-            a.Count.ToString(),
-            a.LastDate)));
-
-        var missingParentPhones = await _db.Enrollments.AsNoTracking()
-            .Where(e => e.IsActive
-                && string.IsNullOrWhiteSpace(e.Student!.ParentPhone)
-                && (classIds == null || classIds.Contains(e.SchoolClassId))
-                && (studentIds == null || studentIds.Contains(e.StudentId)))
-            .Select(e => new
-            {
-                e.Student!.FirstName,
-                e.Student.LastName,
-                e.Student.ParentName
-            })
-            .Distinct()
-            .Take(8)
-            .ToListAsync();
-
-        items.AddRange(missingParentPhones.Select(s => new DashboardInsightItem(
-            "MissingParentPhone",
-            FormatName(s.FirstName, s.LastName),
-            s.ParentName,
-            "!")));
-
-        var noPayments = await _db.Enrollments.AsNoTracking()
-            .Where(e => e.IsActive
-                && !_db.Payments.Any(p => !p.IsDeleted && p.Student != null && p.Student.Id == e.StudentId)
-                && (classIds == null || classIds.Contains(e.SchoolClassId))
-                && (studentIds == null || studentIds.Contains(e.StudentId)))
-            .Select(e => new
-            {
-                e.Student!.FirstName,
-                e.Student.LastName,
-                e.EnrollmentDate
-            })
-            .Distinct()
-            .Take(8)
-            .ToListAsync();
-
-        items.AddRange(noPayments.Select(s => new DashboardInsightItem(
-            "NoPaymentHistory",
-            FormatName(s.FirstName, s.LastName),
-            s.EnrollmentDate.ToString("yyyy-MM-dd"),
-            "0",
-            s.EnrollmentDate)));
-
-        var overdueInvoices = canViewFinance
-            ? await _db.Invoices.AsNoTracking()
-                .Where(i => !i.IsDeleted
-                    && !i.IsWaived
-                    && i.Status != InvoiceStatus.Paid
-                    && i.Status != InvoiceStatus.Cancelled
-                    && i.BalanceDue > 0
-                    && (i.PeriodUntil ?? i.DueDate) <= DateTime.UtcNow.Date
-                    && (classIds == null || (i.Enrollment != null && classIds.Contains(i.Enrollment.SchoolClassId)))
-                    && (studentIds == null || i.StudentId == null || studentIds.Contains(i.StudentId.Value)))
-                .OrderBy(i => i.DueDate)
-                .Take(8)
-                .ToListAsync()
-            : new List<Madrasati.Domain.Entities.Invoice>();
-
-        items.AddRange(overdueInvoices.Select(i =>
-        {
-            DateTime? dueDate = i.PeriodUntil ?? i.DueDate;
-            return new DashboardInsightItem(
-                "OverdueFees",
-                i.BillToName,
-                dueDate.Value.ToString("yyyy-MM-dd"),
-                $"{i.BalanceDue:N0} {i.Currency}",
-                dueDate.Value);
-        }));
-
-        var noHifzStudents = await _db.Enrollments.AsNoTracking()
-            .Where(e => e.IsActive
-                && e.Student!.IsHifzStudent
-                && (classIds == null || classIds.Contains(e.SchoolClassId))
-                && (studentIds == null || studentIds.Contains(e.StudentId)))
-            .Where(e => _db.HifzSessions.Count(h => h.StudentId == e.StudentId && h.SessionDate >= from) == 0)
-            .Select(e => new { e.Student!.FirstName, e.Student.LastName, e.EnrollmentDate })
-            .Distinct()
-            .Take(8)
-            .ToListAsync();
-
-        items.AddRange(noHifzStudents.Select(s => new DashboardInsightItem(
-            "NoRecentHifz",
-            FormatName(s.FirstName, s.LastName),
-            s.EnrollmentDate.ToString("yyyy-MM-dd"),
-            s.EnrollmentDate.ToString("yyyy-MM-dd"),
-            s.EnrollmentDate)));
-
-        return items
-            .Take(8)
-            .ToList();
-    }
-
-    /// <summary>
-    /// Takes up to 5 new students, 5 payments and 5 hifz sessions plus one entry per class and day
-    /// of attendance, then returns the 10 newest by timestamp.
-    /// </summary>
-    private async Task<IReadOnlyList<DashboardInsightItem>> BuildRecentActivityAsync(
-        DateTime from,
-        IReadOnlyCollection<int>? classIds = null,
-        IReadOnlyCollection<int>? studentIds = null,
-        bool canViewFinance = false)
-    {
-        var activity = new List<DashboardInsightItem>();
-
-        var newStudents = await _db.Students.AsNoTracking()
-            .Where(s => !s.IsDeleted
-                && s.CreatedAt >= from
-                && (studentIds == null || studentIds.Contains(s.Id)))
+        var recentStudents = await _db.Students
+            .Where(s => s.IsActive && s.CreatedAt >= from && (studentIds == null || studentIds.Contains(s.Id)))
             .OrderByDescending(s => s.CreatedAt)
-            .Take(5)
+            .Take(4)
             .Select(s => new { s.FirstName, s.LastName, s.CreatedAt })
             .ToListAsync();
 
-        activity.AddRange(newStudents.Select(s => new DashboardInsightItem(
+        items.AddRange(recentStudents.Select(student => new DashboardInsightItem(
             "RecentStudent",
-            FormatName(s.FirstName, s.LastName),
-            s.CreatedAt.ToLocalTime().ToString("yyyy-MM-dd HH:mm"),
+            FormatName(student.FirstName, student.LastName),
+            student.CreatedAt.ToLocalTime().ToString("yyyy-MM-dd HH:mm"),
             "+",
-            s.CreatedAt)));
+            student.CreatedAt)));
 
-        var payments = canViewFinance
-            ? await _db.Payments.AsNoTracking()
+        // Payments are skipped whenever the feed is limited to certain students, even for users
+        // who may view finances.
+        if (canViewFinance && studentIds == null)
+        {
+            var recentPayments = await _db.Payments
                 .Include(p => p.Student)
-                .Where(p => !p.IsDeleted
-                    && p.PaidAt >= from
-                    && (classIds == null || (p.Enrollment != null && classIds.Contains(p.Enrollment.SchoolClassId)))
-                    && (studentIds == null || (p.Student != null && studentIds.Contains(p.Student.Id))))
+                .Where(p => p.PaidAt >= from && p.Student!.IsActive)
                 .OrderByDescending(p => p.PaidAt)
-                .Take(5)
-                .ToListAsync()
-            : new List<Madrasati.Domain.Entities.Payment>();
+                .Take(4)
+                .ToListAsync();
 
-        activity.AddRange(payments.Select(p => new DashboardInsightItem(
-            "RecentPayment",
-            p.Student?.FullName ?? string.Empty,
-            p.PaidAt.ToLocalTime().ToString("yyyy-MM-dd HH:mm"),
-            $"{p.Amount:N0} {p.Currency}",
-            p.PaidAt)));
+            items.AddRange(recentPayments.Select(payment => new DashboardInsightItem(
+                "RecentPayment",
+                payment.Student?.FullName ?? string.Empty,
+                payment.PaidAt.ToLocalTime().ToString("yyyy-MM-dd HH:mm"),
+                $"{payment.Amount:N0} {payment.Currency}",
+                payment.PaidAt)));
+        }
 
-        var hifzSessions = await _db.HifzSessions.AsNoTracking()
+        var recentSessions = await _db.HifzSessions
             .Include(h => h.Student)
-            .Where(h => h.SessionDate >= from
-                && (studentIds == null || studentIds.Contains(h.StudentId)))
+            .Where(h => h.SessionDate >= from && (studentIds == null || studentIds.Contains(h.StudentId)))
             .OrderByDescending(h => h.SessionDate)
-            .Take(5)
+            .ThenByDescending(h => h.CreatedAt)
+            .Take(4)
             .ToListAsync();
 
-        activity.AddRange(hifzSessions.Select(h => new DashboardInsightItem(
+        // Session dates are formatted as stored, without the local-time conversion applied to
+        // student and payment times.
+        items.AddRange(recentSessions.Select(session => new DashboardInsightItem(
             "RecentHifz",
-            h.Student?.FullName ?? string.Empty,
-            $"{h.SurahName} {h.FromAyah}-{h.ToAyah}",
-            h.SessionDate.ToString("yyyy-MM-dd"),
-            h.SessionDate,
-            h.SurahNumber,
-            h.FromAyah,
-            h.ToAyah,
-            h.SurahName)));
+            session.Student?.FullName ?? string.Empty,
+            $"{session.SurahName} {session.FromAyah}-{session.ToAyah}",
+            session.SessionDate.ToString("yyyy-MM-dd"),
+            session.SessionDate,
+            session.SurahNumber,
+            session.FromAyah,
+            session.ToAyah,
+            session.SurahName)));
 
-        // This loads every matching attendance row into memory before grouping, so the cost grows
-        // with the number of records in the window.
-        var attendanceRecords = await _db.AttendanceRecords.AsNoTracking()
+        // Forty raw absence rows are fetched before grouping, so counts per class and day reflect
+        // only those newest rows, not every absence since from.
+        var recentAttendance = await _db.AttendanceRecords
             .Include(a => a.SchoolClass)
-            .Where(a => a.Date >= from
-                && (classIds == null || classIds.Contains(a.SchoolClassId))
-                && (studentIds == null || studentIds.Contains(a.StudentId)))
+            .Where(a => a.Date >= from && a.Status != AttendanceStatus.Present && (classIds == null || classIds.Contains(a.SchoolClassId)))
+            .OrderByDescending(a => a.UpdatedAt ?? a.CreatedAt)
+            .Take(40)
             .ToListAsync();
 
-        activity.AddRange(attendanceRecords
+        // Absences collapse to one entry per class and calendar day, shown with their count and
+        // stamped with the latest update or creation time in the group.
+        items.AddRange(recentAttendance
             .GroupBy(a => new { a.SchoolClassId, ClassName = a.SchoolClass?.Name ?? string.Empty, Day = a.Date.Date })
             .Select(group => new DashboardInsightItem(
                 "RecentAttendance",
                 group.Key.ClassName,
                 group.Key.Day.ToString("yyyy-MM-dd"),
                 group.Count().ToString(),
-                group.Max(item => item.UpdatedAt ?? item.CreatedAt))));
+                group.Max(item => item.UpdatedAt ?? item.CreatedAt)))
+            .OrderByDescending(item => item.Timestamp)
+            .Take(4));
 
-        return activity
-            .OrderByDescending(item => item.Timestamp ?? DateTime.MinValue)
-            .Take(10)
-            .ToList();
+        // Each source adds at most four entries, so seven leaves room for several kinds at once;
+        // entries without a timestamp fall back to DateTime.MinValue and sort last.
+        return items.OrderByDescending(item => item.Timestamp ?? DateTime.MinValue).Take(7).ToList();
+    }
+
+    private async Task<IReadOnlyList<DashboardInsightItem>> BuildInsightsAsync(IReadOnlyCollection<int>? classIds, DateTime today, DateTime tomorrow, IReadOnlyCollection<int>? studentIds, bool canViewFinance)
+    {
+        List<DashboardInsightItem> insights = new List<DashboardInsightItem>();
+        // Null classIds means every active class; otherwise only the listed ones. Marked counts
+        // today's records in [today, tomorrow) that are not None, so a None (not marked) record still
+        // counts as unrecorded.
+        var list = await _db.Classes.Where((SchoolClass c) => c.IsActive && (classIds == null || classIds.Contains(c.Id))).Select((SchoolClass c) => new
+        {
+            Id = c.Id,
+            Name = c.Name,
+            TeacherFirstName = (c.Teacher == null) ? string.Empty : c.Teacher.FirstName,
+            TeacherLastName = (c.Teacher == null) ? string.Empty : c.Teacher.LastName,
+            Expected = c.Enrollments.Count((ClassEnrollment e) => e.IsActive && e.Student.IsActive),
+            Marked = _db.AttendanceRecords.Count((AttendanceRecord a) => a.SchoolClassId == c.Id && a.Date >= today && a.Date < tomorrow && a.Status != AttendanceStatus.None)
+        }).ToListAsync();
+        // Largest shortfall first, ties by class name; e.g. 30 expected and 22 marked gives 8
+        // missing.
+        foreach (var item in list.Where(row => row.Expected > row.Marked)
+            .OrderByDescending(row => row.Expected - row.Marked)
+            .ThenBy(row => row.Name)
+            .Take(4))
+        {
+            insights.Add(new DashboardInsightItem("MissingAttendance", item.Name, StatsService.FormatName(item.TeacherFirstName, item.TeacherLastName), (item.Expected - item.Marked).ToString(), today));
+        }
+        // Unassigned students are listed only when the view is not limited to specific students.
+        if (studentIds == null)
+        {
+            insights.AddRange(from student in await _db.Students.Where((Student s) => s.IsActive && !_db.ClassEnrollments.Any((ClassEnrollment e) => e.StudentId == s.Id && e.IsActive)).OrderBy((Student s) => s.LastName).ThenBy((Student s) => s.FirstName).Take(3)
+                    .Select((Student s) => new
+                    {
+                        s.FirstName,
+                        s.LastName,
+                        s.ParentPhone
+                    })
+                    .ToListAsync()
+                select new DashboardInsightItem("UnassignedStudent", StatsService.FormatName(student.FirstName, student.LastName), student.ParentPhone, "!"));
+        }
+        // The cap applies after both lists: at most 4 attendance items plus 3 unassigned students,
+        // so with 4 attendance alerts the limit of 5 keeps only one student, while 6 keeps two.
+        return insights.Take(canViewFinance ? 6 : 5).ToList();
     }
 
     private async Task<IReadOnlyList<DashboardTrendPoint>> BuildAttendanceTrendAsync(DateTime from, DateTime to, IReadOnlyCollection<int>? classIds = null)
@@ -559,24 +454,12 @@ public class StatsService : IStatsService
             .ToList();
     }
 
-    private async Task<IReadOnlyList<DashboardBreakdownItem>> BuildGenderBreakdownAsync(IReadOnlyCollection<int>? studentIds = null)
-    {
-        return (await _db.Students.AsNoTracking()
-            .Where(s => !s.IsDeleted && (studentIds == null || studentIds.Contains(s.Id)))
-            .GroupBy(s => s.Gender)
-            .Select(g => new { Gender = g.Key, Count = g.Count() })
-            .ToListAsync())
-            .OrderBy(row => row.Gender)
-            .Select(row => new DashboardBreakdownItem(row.Gender.ToString(), row.Count))
-            .ToList();
-    }
-
     private async Task<IReadOnlyList<DashboardBreakdownItem>> BuildTopClassesAsync(IReadOnlyCollection<int>? classIds = null)
     {
         // Classes with no active enrollment are excluded, so at most 6 classes, each with at least
         // one active student, ordered by active enrollment count.
-        return (await _db.SchoolClasses.AsNoTracking()
-            .Where(c => !c.IsDeleted
+        return (await _db.Classes.AsNoTracking()
+            .Where(c => c.IsActive
                 && (classIds == null || classIds.Contains(c.Id))
                 && c.Enrollments.Any(e => e.IsActive))
             .Select(c => new
