@@ -19,6 +19,11 @@ public static class LocalizationManager
     public static XmlLanguage CurrentXmlLanguage => XmlLanguage.GetLanguage(
         LanguageInfo[Current].Culture);
 
+    /// <summary>
+    /// The two-letter code that the licence server's account calls take: "ar", "fr" or "en".
+    /// </summary>
+    public static string CurrentLanguageCode => LanguageInfo[Current].Culture[..2];
+
     private static readonly Dictionary<AppLanguage, string> ResourcePaths = new()
     {
         [AppLanguage.Arabic] = "pack://application:,,,/Localization/Strings.ar.xaml",

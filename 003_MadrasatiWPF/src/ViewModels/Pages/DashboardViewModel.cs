@@ -195,9 +195,9 @@ public partial class DashboardViewModel : ViewModelBase
         _finance = finance;
         _currentUser = currentUser;
         _backupService = backupService;
-        // Finance data is shown to admins and to the Accountant role. Both flags are fixed here at
+        // Finance data is shown to admins and to the Receptionist role. Both flags are fixed here at
         // construction and are not re-read on refresh.
-        CanViewExpectedPayments = _currentUser.IsAdmin || _currentUser.User?.Role == UserRole.Accountant;
+        CanViewExpectedPayments = _currentUser.IsAdmin || _currentUser.User?.Role == UserRole.Receptionist;
         CanViewAdminHealth = _currentUser.IsAdmin;
     }
 
@@ -586,23 +586,23 @@ public partial class DashboardViewModel : ViewModelBase
     /// <summary>
     /// A missing user makes every one of these role checks false.
     /// </summary>
-    private bool CanAccessClasses =>
-        _currentUser.User?.Role is UserRole.Admin or UserRole.Teacher or UserRole.Accountant;
+    public bool CanAccessClasses =>
+        _currentUser.User?.Role is UserRole.Admin or UserRole.Teacher or UserRole.Receptionist;
 
-    private bool CanAccessAttendance =>
+    public bool CanAccessAttendance =>
         _currentUser.User?.Role is UserRole.Admin or UserRole.Teacher;
 
-    private bool CanAccessMemorization =>
+    public bool CanAccessMemorization =>
         _currentUser.User?.Role is UserRole.Admin or UserRole.Teacher;
 
-    private bool CanAccessCertificates =>
+    public bool CanAccessCertificates =>
         _currentUser.User?.Role is UserRole.Admin or UserRole.Teacher;
 
     /// <summary>
     /// Settings checks the Admin role value directly, while the admin flags elsewhere use IsAdmin
     /// from the user context.
     /// </summary>
-    private bool CanAccessSettings =>
+    public bool CanAccessSettings =>
         _currentUser.User?.Role is UserRole.Admin;
 
     private void RebuildInsightPanels(DashboardStats stats)

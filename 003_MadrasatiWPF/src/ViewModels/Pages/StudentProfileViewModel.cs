@@ -4,10 +4,12 @@ using Madrasati.Data;
 using Madrasati.Domain.Entities;
 using Madrasati.Domain.Enums;
 using Madrasati.Domain.Quran;
+using Madrasati.Services.Classes;
 using Madrasati.Services.Security;
 using Madrasati.Services.Students;
 using Madrasati.WPF.Helpers;
 using Microsoft.EntityFrameworkCore;
+using Serilog;
 using System.Collections.ObjectModel;
 
 namespace Madrasati.WPF.ViewModels.Pages;
@@ -17,15 +19,17 @@ public partial class StudentProfileViewModel : ViewModelBase
     private readonly AppDbContext _db;
     private readonly IStudentService _studentService;
     private readonly ICurrentUserContext _currentUser;
+    private readonly IClassService _classService;
 
-    public StudentProfileViewModel(AppDbContext db, IStudentService studentService, ICurrentUserContext currentUser)
+    public StudentProfileViewModel(AppDbContext db, IStudentService studentService, ICurrentUserContext currentUser, IClassService classService)
     {
         _db = db;
         _studentService = studentService;
         _currentUser = currentUser;
+        _classService = classService;
         // Evaluated once at construction. A later role change is not reflected until the view
         // model is recreated.
-        CanViewPayments = _currentUser.IsAdmin || _currentUser.User?.Role == UserRole.Accountant;
+        CanViewPayments = _currentUser.IsAdmin || _currentUser.User?.Role == UserRole.Receptionist;
         // The initial load starts without being awaited. The constructor returns before the
         // student list is filled.
         LoadAsync();
@@ -57,6 +61,54 @@ public partial class StudentProfileViewModel : ViewModelBase
     public string Notes => Blank(SelectedStudent?.Notes);
     public bool HasStudent => SelectedStudent is not null;
 
+    /// <summary>
+    /// Set by the page to show the student editor; without it, adding and editing do nothing.
+    /// </summary>
+    public Func<StudentEditViewModel, Task<bool>>? EditDialogHost { get; set; }
+
+    [RelayCommand]
+    private Task AddStudentAsync() => ShowStudentEditorAsync(new StudentEditViewModel());
+
+    [RelayCommand]
+    private Task EditStudentAsync() =>
+        SelectedStudent is null ? Task.CompletedTask : ShowStudentEditorAsync(StudentEditViewModel.FromEntity(SelectedStudent));
+
+    /// <summary>
+    /// Class enrolments are changed in the editor as they are made; the student's own fields are
+    /// saved when the editor is confirmed, and the saved student is then selected.
+    /// </summary>
+    private async Task ShowStudentEditorAsync(StudentEditViewModel editor)
+    {
+        if (EditDialogHost is null)
+            return;
+
+        await editor.LoadEnrolledClassesAsync(_studentService, _classService);
+        if (!await EditDialogHost(editor))
+            return;
+
+        try
+        {
+            var student = editor.ToEntity();
+            if (editor.IsNew)
+                student = await _studentService.AddAsync(student);
+            else if (!await _studentService.UpdateAsync(student))
+            {
+                SetStatus(LocalizationManager.Get("Student_SaveFailed"), false);
+                return;
+            }
+
+            await LoadAsync();
+            SelectedStudent = Students.FirstOrDefault(s => s.Id == student.Id) ?? SelectedStudent;
+            SetStatus(LocalizationManager.Get("Common_Saved"), true);
+        }
+        catch (Exception ex)
+        {
+            Log.Error(ex, "Failed to save student");
+            // Service rule messages, such as the read-only licence, are shown as they are.
+            SetStatus(ex is InvalidOperationException ? ex.Message : LocalizationManager.Get("Student_SaveFailed"), false);
+        }
+    }
+
     [RelayCommand]
     private async Task LoadAsync()
     {
@@ -68,6 +120,8 @@ public partial class StudentProfileViewModel : ViewModelBase
             Students.Clear();
             foreach (var student in students)
                 Students.Add(student);
+            // A list bound to the selection clears it along with the items.
+            var selectedBefore = SelectedStudent;
 
             // Keep the previously selected student if they are still in the new results. Otherwise
             // fall back to the first match, or to null when the search returns nothing.
@@ -75,10 +129,10 @@ public partial class StudentProfileViewModel : ViewModelBase
                 ? Students.FirstOrDefault(s => s.Id == selectedId) ?? Students.FirstOrDefault()
                 : Students.FirstOrDefault();
 
-            // Reload the profile here only when the same student stays selected. A changed
-            // selection already reloads it through OnSelectedStudentChanged, so this check stops
-            // the profile loading twice.
-            if (SelectedStudent is not null && selectedId == SelectedStudent.Id)
+            // Reload the profile here only when the same student object stays selected. A changed
+            // selection, even to a fresh copy of the same student, already reloads it through
+            // OnSelectedStudentChanged, so this check stops the profile loading twice at once.
+            if (SelectedStudent is not null && ReferenceEquals(SelectedStudent, selectedBefore))
                 await LoadProfileAsync();
         }
         finally

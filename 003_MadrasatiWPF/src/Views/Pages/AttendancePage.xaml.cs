@@ -1,4 +1,6 @@
+using System.Windows;
 using System.Windows.Controls;
+using Madrasati.WPF.ViewModels.Pages;
 
 namespace Madrasati.WPF.Views.Pages;
 
@@ -6,7 +8,15 @@ public partial class AttendancePage : UserControl
 {
     public AttendancePage()
     {
-        // Only builds the XAML-declared content; this page has no code-behind logic.
         InitializeComponent();
+        DataContextChanged += OnDataContextChanged;
+    }
+
+    private void OnDataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
+    {
+        if (e.NewValue is AttendanceViewModel viewModel)
+        {
+            viewModel.ShowReportHost = report => new AttendanceReportPreviewWindow(report) { Owner = Window.GetWindow(this) }.Show();
+        }
     }
 }
