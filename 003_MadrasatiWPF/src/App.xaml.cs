@@ -118,6 +118,7 @@ public partial class App : Application
             MainWindow = new MainWindow(_services);
             ShutdownMode = ShutdownMode.OnMainWindowClose;
             MainWindow.Show();
+            await RunBackgroundJobsAsync(_services);
         }
         catch (Exception ex)
         {
@@ -125,6 +126,23 @@ public partial class App : Application
             splash.Close();
             MessageBox.Show(ex.Message, "Madrasati", MessageBoxButton.OK, MessageBoxImage.Error);
             Shutdown();
+        }
+    }
+
+    /// <summary>
+    /// The jobs the backup services leave to the program: the cloud backup when one is due, and
+    /// the local backups past the retention removed. A failure is logged and the program goes on.
+    /// </summary>
+    private static async Task RunBackgroundJobsAsync(IServiceProvider services)
+    {
+        try
+        {
+            await services.GetRequiredService<ICloudBackupService>().CreateAutomaticBackupIfDueAsync();
+            await services.GetRequiredService<IBackupService>().CleanupOldBackupsAsync();
+        }
+        catch (Exception ex)
+        {
+            Log.Warning(ex, "A background backup job failed");
         }
     }
 
