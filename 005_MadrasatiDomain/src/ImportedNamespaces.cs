@@ -16,12 +16,12 @@ namespace Madrasati.Domain.Roles
     internal static class NamespaceMarker;
 }
 
-namespace Madrasati.Domain.Reports
+namespace Madrasati.Domain.Licensing.Entities
 {
     internal static class NamespaceMarker;
 }
 
-namespace Madrasati.Domain.Licensing.Entities
+namespace Madrasati.Domain.Models
 {
     internal static class NamespaceMarker;
 }
