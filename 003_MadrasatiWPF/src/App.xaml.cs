@@ -50,6 +50,10 @@ public partial class App : Application
                 LocalizationManager.ApplyToWindow((Window)sender);
                 LicenseWriteGuard.Attach((Window)sender);
             }));
+        // The main window's pages are made when shown, after the window has loaded, so each page
+        // gets the guard as it loads.
+        EventManager.RegisterClassHandler(typeof(UserControl), FrameworkElement.LoadedEvent,
+            new RoutedEventHandler((sender, _) => LicenseWriteGuard.Apply((UserControl)sender, TryGetLicenseAccessState()?.IsReadOnly == true)));
 
         var splashText = new TextBlock { Margin = new Thickness(40, 30, 40, 30), FontSize = 16, Text = "Madrasati" };
         var splash = new Window

@@ -11,22 +11,21 @@ namespace Madrasati.Services.Tests;
 
 /// <summary>
 /// The licensing jobs through the container, against the licence-server stand-in started in this
-/// process. Settings point the program at it and keep the licence state in a temporary folder. No
-/// key or licence is made, so every check stays in force. The library serves a local address on
-/// port 5088 only, so every test that starts the stand-in belongs to this one collection.
+/// process. Settings point the program at it; the licence state lives in a data folder of this
+/// test's own (no other test runs meanwhile). No key or licence is made, so every check stays in
+/// force. The library serves a local address on port 5088 only.
 /// </summary>
-[Collection(StandInCollection)]
+[Collection(AppDataAloneCollection.Name)]
 public sealed class LicensingTests : IAsyncLifetime
 {
-    public const string StandInCollection = "Licence server stand-in on port 5088";
-
     private static readonly string[] Settings =
     [
-        "WELLALIA_LICENSE_ACTIVATION_URL", "WELLALIA_ALLOW_LOCAL_SERVER", LicenseService.LicenseFolderSetting,
+        "WELLALIA_LICENSE_ACTIVATION_URL", "WELLALIA_ALLOW_LOCAL_SERVER",
         LicenseService.CustomerPortalUrlSetting, LicenseService.SupportEmailSetting, LicenseService.SupportPhoneSetting,
         LicenseService.SupportWhatsAppSetting, LicenseService.SupportWhatsAppUrlSetting, LicenseService.SupportWebsiteSetting,
     ];
 
+    private readonly string? _sharedDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
     private readonly DirectoryInfo _folder = Directory.CreateTempSubdirectory("madrasati-licensing-");
     private WebApplication _server = null!;
     private ServiceProvider _services = null!;
@@ -35,7 +34,7 @@ public sealed class LicensingTests : IAsyncLifetime
     {
         Environment.SetEnvironmentVariable("WELLALIA_LICENSE_ACTIVATION_URL", LicenseServerStandIn.DefaultUrl + "/api/licensing/activate");
         Environment.SetEnvironmentVariable("WELLALIA_ALLOW_LOCAL_SERVER", "1");
-        Environment.SetEnvironmentVariable(LicenseService.LicenseFolderSetting, _folder.FullName);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _folder.FullName);
         _server = await LicenseServerStandIn.StartAsync(LicenseServerStandIn.DefaultUrl);
         _services = new ServiceCollection()
             .AddDataLayer(Path.Combine(_folder.FullName, "madrasati.db"))
@@ -49,6 +48,7 @@ public sealed class LicensingTests : IAsyncLifetime
         await _server.DisposeAsync();
         foreach (var setting in Settings)
             Environment.SetEnvironmentVariable(setting, null);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _sharedDataHome);
         _folder.Delete(recursive: true);
     }
 
@@ -108,7 +108,7 @@ public sealed class LicensingTests : IAsyncLifetime
         Assert.Equal("Product public signing key is missing.", serial.Message);
         Assert.False(malformed.IsValid);
         Assert.False(File.Exists(Licensing.LicensePath));
-        Assert.Empty(_folder.GetFiles("serial-*"));
+        Assert.Empty(Directory.GetFiles(Path.GetDirectoryName(Licensing.LicensePath)!, "serial-*"));
     }
 
     [Fact]
@@ -175,7 +175,7 @@ public sealed class LicensingTests : IAsyncLifetime
     {
         await InstallUnacceptedKeyAsync();
         var stateFiles = new[] { "license-online-check.bin", "license-server-block.bin", "license-clock-guard.bin" }
-            .Select(name => Path.Combine(_folder.FullName, name)).ToArray();
+            .Select(name => Path.Combine(Path.GetDirectoryName(Licensing.LicensePath)!, name)).ToArray();
         foreach (var path in stateFiles)
             await File.WriteAllBytesAsync(path, [1]);
         Assert.False((await Licensing.ValidateCurrentLicenseAsync()).IsValid);

@@ -130,7 +130,7 @@ public static class LicenseWriteGuard
     /// which does nothing for elements never blocked. Radio buttons are always treated as write
     /// actions.
     /// </summary>
-    private static void Apply(DependencyObject root, bool isReadOnly)
+    internal static void Apply(DependencyObject root, bool isReadOnly)
     {
         foreach (var element in EnumerateTree(root))
         {

@@ -3,7 +3,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using Madrasati.Data;
 using Madrasati.Services.Auth;
 using Madrasati.Services.Licensing;
-using Madrasati.Services.Security;
 using Madrasati.WPF.Helpers;
 using Microsoft.EntityFrameworkCore;
 using Serilog;
@@ -16,7 +15,6 @@ public partial class LoginViewModel : ViewModelBase
     private readonly ILicenseService _licenseService;
     private readonly IAdminRecoveryCooldownService _recoveryCooldown;
     private readonly AppDbContext _db;
-    private readonly ICurrentUserContext _currentUser;
 
     [ObservableProperty]
     private string _username = string.Empty;
@@ -25,14 +23,12 @@ public partial class LoginViewModel : ViewModelBase
         IAuthService authService,
         ILicenseService licenseService,
         IAdminRecoveryCooldownService recoveryCooldown,
-        AppDbContext db,
-        ICurrentUserContext currentUser)
+        AppDbContext db)
     {
         _authService = authService;
         _licenseService = licenseService;
         _recoveryCooldown = recoveryCooldown;
         _db = db;
-        _currentUser = currentUser;
     }
 
     public ObservableCollection<LoginUserOption> Users { get; } = new();
@@ -77,7 +73,6 @@ public partial class LoginViewModel : ViewModelBase
                 return false;
             }
 
-            _currentUser.User = user;
             await LoginPreferences.SaveLastUsernameAsync(user.Username);
             return true;
         }

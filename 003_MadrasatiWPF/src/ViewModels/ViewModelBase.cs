@@ -13,12 +13,8 @@ public abstract partial class ViewModelBase : ObservableObject
     [ObservableProperty]
     private string _statusMessage = string.Empty;
 
-    [ObservableProperty]
-    private bool _isStatusSuccess;
-
     protected void SetStatus(string message, bool isSuccess)
     {
         StatusMessage = message;
-        IsStatusSuccess = isSuccess;
     }
 }

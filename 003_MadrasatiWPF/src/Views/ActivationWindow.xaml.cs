@@ -36,8 +36,6 @@ public partial class ActivationWindow : Window
             IntroText.Text = LocalizationManager.Get("License_SecureReconnectDetail");
             LicenseTab.Visibility = Visibility.Collapsed;
         }
-
-        LocalizationManager.ApplyToWindow(this);
     }
 
     private static string LanguageCode => LocalizationManager.CurrentLanguageCode;

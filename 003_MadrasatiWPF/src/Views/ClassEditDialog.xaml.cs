@@ -1,5 +1,4 @@
 using System.Windows;
-using Madrasati.WPF.Helpers;
 using Madrasati.WPF.ViewModels.Pages;
 
 namespace Madrasati.WPF.Views;
@@ -13,7 +12,6 @@ public partial class ClassEditDialog : Window
         _vm = vm;
         DataContext = vm;
         InitializeComponent();
-        LocalizationManager.ApplyToWindow(this);
     }
 
     private void Save_Click(object sender, RoutedEventArgs e)

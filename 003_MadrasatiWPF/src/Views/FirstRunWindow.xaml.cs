@@ -21,7 +21,6 @@ public partial class FirstRunWindow : Window
         _settingsService = settingsService;
         _authService = authService;
         InitializeComponent();
-        LocalizationManager.ApplyToWindow(this);
     }
 
     private async void Finish_Click(object sender, RoutedEventArgs e)

@@ -1,5 +1,4 @@
 using System.Windows;
-using Madrasati.WPF.Helpers;
 using Madrasati.WPF.ViewModels;
 
 namespace Madrasati.WPF.Views;
@@ -16,7 +15,6 @@ public partial class LoginWindow : Window
         _vm = vm;
         DataContext = vm;
         InitializeComponent();
-        LocalizationManager.ApplyToWindow(this);
         Loaded += async (_, _) =>
         {
             await vm.LoadUsersAsync();

@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Madrasati.Services.Security;
-using Madrasati.WPF.Helpers;
 using Madrasati.WPF.PortalV2;
 using Madrasati.WPF.ViewModels.Pages;
 using Madrasati.WPF.Views.Pages;
@@ -23,7 +22,6 @@ public partial class MainWindow : Window
     {
         _services = services;
         InitializeComponent();
-        LocalizationManager.ApplyToWindow(this);
         UserText.Text = services.GetRequiredService<ICurrentUserContext>().User?.DisplayName;
         _dashboard = services.GetRequiredService<DashboardViewModel>();
 

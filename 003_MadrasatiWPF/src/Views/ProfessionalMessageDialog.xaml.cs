@@ -15,7 +15,6 @@ public partial class ProfessionalMessageDialog : Window
         Title = caption;
         MessageText.Text = message;
         ConfirmButton.Content = confirmText;
-        LocalizationManager.ApplyToWindow(this);
     }
 
     public static Task<bool> ConfirmAsync(Window? owner, string caption, string message, string confirmText)

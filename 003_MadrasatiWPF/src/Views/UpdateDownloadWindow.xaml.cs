@@ -1,6 +1,5 @@
 using System.Windows;
 using Madrasati.Services.Licensing;
-using Madrasati.WPF.Helpers;
 
 namespace Madrasati.WPF.Views;
 
@@ -12,7 +11,6 @@ public partial class UpdateDownloadWindow : Window
     public UpdateDownloadWindow()
     {
         InitializeComponent();
-        LocalizationManager.ApplyToWindow(this);
     }
 
     public event EventHandler? CancelRequested;

@@ -16,13 +16,11 @@ public sealed class BackupService : IBackupService
     private const string FilePrefix = "madrasati-backup-";
     private static readonly string[] RequiredTables = ["AppSettings", "Users", "Students"];
     private readonly ISettingsService _settingsService;
-    private readonly ICurrentUserContext _currentUser;
     private readonly ILicenseAccessState _licenseAccessState;
 
-    public BackupService(ISettingsService settingsService, ICurrentUserContext currentUser, ILicenseAccessState licenseAccessState)
+    public BackupService(ISettingsService settingsService, ILicenseAccessState licenseAccessState)
     {
         _settingsService = settingsService;
-        _currentUser = currentUser;
         _licenseAccessState = licenseAccessState;
     }
 
@@ -52,7 +50,6 @@ public sealed class BackupService : IBackupService
     /// </summary>
     public async Task<BackupResult> RestoreBackupAsync(string backupPath)
     {
-        ServiceOperationGuard.RequireAdministrator(_currentUser, "restore backups");
         ServiceOperationGuard.RequireLicensedWrite(_licenseAccessState);
         if (!File.Exists(backupPath))
             return new BackupResult(false, backupPath, "Backup file was not found.");

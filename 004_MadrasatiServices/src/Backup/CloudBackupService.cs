@@ -2,7 +2,6 @@ using System.Buffers.Binary;
 using System.Security.Cryptography;
 using Madrasati.Data;
 using Madrasati.Services.Licensing;
-using Madrasati.Services.Security;
 using Serilog;
 using Wellalia.Licensing;
 
@@ -22,13 +21,11 @@ public sealed class CloudBackupService : ICloudBackupService
     private static readonly TimeSpan AutomaticBackupInterval = TimeSpan.FromDays(1);
     private readonly ILicenseService _licenseService;
     private readonly CloudBackupPackage _package;
-    private readonly ICurrentUserContext _currentUser;
 
-    public CloudBackupService(ILicenseService licenseService, CloudBackupPackage package, ICurrentUserContext currentUser)
+    public CloudBackupService(ILicenseService licenseService, CloudBackupPackage package)
     {
         _licenseService = licenseService;
         _package = package;
-        _currentUser = currentUser;
     }
 
     public async Task<CloudBackupEntitlement> GetEntitlementAsync(CancellationToken cancellationToken = default)
@@ -149,7 +146,6 @@ public sealed class CloudBackupService : ICloudBackupService
         IProgress<CloudBackupProgress>? progress = null,
         CancellationToken cancellationToken = default)
     {
-        ServiceOperationGuard.RequireAdministrator(_currentUser, "restore cloud backups");
         var access = await GetAccessAsync(false, cancellationToken);
         if (access.Failure is { } failure)
             return Failed(failure);
@@ -201,7 +197,6 @@ public sealed class CloudBackupService : ICloudBackupService
 
     public async Task<CloudBackupOperationResult> DeleteAsync(string backupId, CancellationToken cancellationToken = default)
     {
-        ServiceOperationGuard.RequireAdministrator(_currentUser, "delete cloud backups");
         var access = await GetAccessAsync(false, cancellationToken);
         if (access.Failure is { } failure)
             return Failed(failure);

@@ -22,11 +22,6 @@ public sealed class LicenseService : ILicenseService
     public const string SupportWhatsAppSetting = "WELLALIA_SUPPORT_WHATSAPP";
     public const string SupportWhatsAppUrlSetting = "WELLALIA_SUPPORT_WHATSAPP_URL";
     public const string SupportWebsiteSetting = "WELLALIA_SUPPORT_WEBSITE";
-    /// <summary>
-    /// The folder of the licence and its state files; by default "Madrasati" in the local
-    /// application data, beside the databases.
-    /// </summary>
-    public const string LicenseFolderSetting = "WELLALIA_LICENSE_FOLDER";
 
     private static readonly WellaliaProductProfile Product = new("MADRASATI", "Madrasati", "MDRS");
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
@@ -39,7 +34,7 @@ public sealed class LicenseService : ILicenseService
         _accessState = accessState;
         var options = new WellaliaLocalLicenseOptions(
             Product,
-            Setting(LicenseFolderSetting) is { Length: > 0 } folder ? folder : "Madrasati",
+            "Madrasati",
             "license.json",
             Setting(ShortKeySecretSetting),
             AppVersion: typeof(LicenseService).Assembly.GetName().Version?.ToString(3) ?? "1.0.0",

@@ -38,7 +38,6 @@ public partial class AttendanceReportPreviewViewModel : ViewModelBase
     public string PeriodText => $"{From:yyyy-MM-dd} - {To:yyyy-MM-dd}";
     public ObservableCollection<AttendanceRecord> Records { get; } = new();
 
-    [RelayCommand]
     private async Task LoadAsync()
     {
         IsBusy = true;

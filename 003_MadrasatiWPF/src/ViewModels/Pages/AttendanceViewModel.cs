@@ -45,7 +45,6 @@ public partial class AttendanceViewModel : ViewModelBase
 
     partial void OnDateChanged(DateTime value) => _ = LoadEntriesAsync();
 
-    [RelayCommand]
     private async Task LoadAsync()
     {
         try

@@ -18,8 +18,6 @@ public partial class AuditLogViewModel : ViewModelBase
 
     public ObservableCollection<AuditLogEntryViewModel> Entries { get; } = new();
 
-    public bool HasNoEntries => Entries.Count == 0 && !IsBusy;
-
     [ObservableProperty] private string _userFilter = string.Empty;
     [ObservableProperty] private string _actionFilter = string.Empty;
     [ObservableProperty] private DateTime? _fromDate;
@@ -44,7 +42,6 @@ public partial class AuditLogViewModel : ViewModelBase
         finally
         {
             IsBusy = false;
-            OnPropertyChanged(nameof(HasNoEntries));
         }
     }
 

@@ -35,7 +35,6 @@ public partial class CertificatesViewModel : ViewModelBase
     public ObservableCollection<Student> Students { get; } = new();
     public IReadOnlyList<CertificateKind> KindValues { get; } = Enum.GetValues<CertificateKind>();
 
-    [RelayCommand]
     private async Task LoadAsync()
     {
         var students = await _studentService.GetAllAsync();

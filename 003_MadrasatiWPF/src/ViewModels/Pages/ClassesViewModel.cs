@@ -28,10 +28,7 @@ public partial class ClassesViewModel : ViewModelBase
 
     public bool CanManageClasses => _currentUser.IsAdmin;
 
-    public bool HasSelectedClass => SelectedClass is not null;
-
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HasSelectedClass))]
     [NotifyCanExecuteChangedFor(nameof(EditCommand), nameof(DeleteCommand))]
     private SchoolClass? _selectedClass;
 
@@ -52,7 +49,6 @@ public partial class ClassesViewModel : ViewModelBase
 
     partial void OnShowInactiveChanged(bool value) => _ = LoadAsync();
 
-    [RelayCommand]
     private async Task LoadAsync()
     {
         IsBusy = true;

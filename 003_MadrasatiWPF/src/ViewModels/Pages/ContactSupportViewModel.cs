@@ -33,9 +33,7 @@ public partial class ContactSupportViewModel : ViewModelBase
 
     public string SupportEmailLink => "mailto:" + SupportEmail;
     public string MachineCode => _licenseService.MachineCode;
-    public string ProductCode => _licenseService.ProductCode;
 
-    [RelayCommand]
     private async Task LoadAsync()
     {
         IsBusy = true;

@@ -40,7 +40,6 @@ public partial class HifzSessionsViewModel : ViewModelBase
 
     partial void OnSearchTextChanged(string value) => _ = LoadAsync();
 
-    [RelayCommand]
     private async Task LoadAsync()
     {
         IsBusy = true;
