@@ -22,9 +22,6 @@ public sealed class Document
     /// </summary>
     public void GeneratePdf(string filePath)
     {
-        if (Settings.License is null)
-            throw new InvalidOperationException("Set QuestPDF.Settings.License before generating a document.");
-
         var document = new DocumentContainer();
         _compose(document);
         var total = 0;

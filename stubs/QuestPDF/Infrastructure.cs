@@ -9,14 +9,13 @@ namespace QuestPDF
 {
     public static class Settings
     {
-        /// <summary>Must be set before a document is generated.</summary>
         public static LicenseType? License { get; set; }
     }
 }
 
 namespace QuestPDF.Infrastructure
 {
-    public enum LicenseType { Community, Professional, Enterprise }
+    public enum LicenseType { Community }
 
     /// <summary>A slot that takes exactly one element.</summary>
     public interface IContainer { }

@@ -4,6 +4,7 @@ using Madrasati.Data;
 using Madrasati.Domain.Enums;
 using Madrasati.Services.Backup;
 using Madrasati.Services.Licensing;
+using Madrasati.Services.Settings;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
@@ -112,6 +113,24 @@ public sealed class BackupTests : IAsyncLifetime
 
         Assert.Equal(paths.Take(3).Order(), (await backups.GetBackupsAsync()).Select(b => b.Path).Order());
         Assert.StartsWith(backups.GetDefaultBackupFolder(), paths[0]);
+    }
+
+    [Fact]
+    public async Task Backups_are_listed_from_the_backup_folder_saved_after_the_service_first_read_the_settings()
+    {
+        await using var host = await ServiceHost.StartAsync(ActiveDatabase);
+        host.SignIn(UserRole.Admin);
+        var backups = host.Get<IBackupService>();
+        var folder = Path.Combine(_dataHome.FullName, "chosen");
+        Assert.Empty(await backups.GetBackupsAsync());
+
+        var settingsService = host.Get<ISettingsService>();
+        var settings = await settingsService.GetAsync();
+        settings.BackupFolder = folder;
+        await settingsService.SaveAsync(settings);
+        var made = await backups.CreateBackupAsync(folder);
+
+        Assert.Equal([made.Path], (await backups.GetBackupsAsync()).Select(b => b.Path));
     }
 
     [Fact]

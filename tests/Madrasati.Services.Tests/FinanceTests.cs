@@ -193,4 +193,21 @@ public sealed class FinanceTests
         Assert.Equal((omar.Id, paidAt.Date, 1500m, CurrencyCode.DZD, true), (reminder.Student.Id, reminder.LastPaymentDate, reminder.LastPaymentAmount, reminder.Currency, reminder.HasPaymentHistory));
         Assert.True(reminder.IsOverdue);
     }
+
+    [Fact]
+    public async Task A_fee_falling_due_within_the_week_is_reminded_before_its_due_date()
+    {
+        await using var host = await ServiceHost.StartAsync();
+        host.SignIn(UserRole.Admin);
+        var finance = host.Get<IFinanceService>();
+        var omar = await host.AddStudentAsync("Omar");
+        var fatiha = await host.AddClassAsync("Al-Fatiha", null, omar);
+        var db = host.Get<AppDbContext>();
+        (await db.ClassEnrollments.SingleAsync()).EnrollmentDate = DateTime.Today.AddDays(3).ToUniversalTime();
+        await db.SaveChangesAsync();
+        await finance.SaveFeeStructureAsync(Plan(fatiha.Id, BillingFrequency.Monthly, 1000m, "Monthly"));
+
+        var reminder = Assert.Single(await finance.GetPaymentRemindersAsync());
+        Assert.Equal((omar.Id, DateTime.Today.AddDays(3), 3, false), (reminder.Student.Id, reminder.DueDate, reminder.DaysUntilDue, reminder.IsOverdue));
+    }
 }

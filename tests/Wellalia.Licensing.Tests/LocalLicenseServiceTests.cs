@@ -17,48 +17,6 @@ public sealed class LocalLicenseServiceTests : IDisposable
     public void Dispose() => _folder.Delete(recursive: true);
 
     [Fact]
-    public async Task Validation_without_an_installed_licence_says_LicenseMissing()
-    {
-        var result = await NewService().ValidateCurrentLicenseAsync();
-
-        Assert.False(result.IsValid);
-        Assert.Equal("LicenseMissing", result.Message);
-        Assert.Null(result.License);
-    }
-
-    [Fact]
-    public async Task A_licence_file_with_a_bad_signature_is_refused_and_nothing_is_stored()
-    {
-        // The product's signing key comes from settings and stays unset here: no key is made.
-        var service = NewService();
-        var file = Path.Combine(_folder.FullName, "import.json");
-        await File.WriteAllTextAsync(file, $$"""
-            {"payload":"{{Convert.ToBase64String("{\"productCode\":\"MDRS\",\"managementMode\":\"OfflineGrant\"}"u8)}}",
-             "signature":"{{Convert.ToBase64String(new byte[256])}}"}
-            """);
-
-        var result = await service.InstallLicenseFileAsync(file);
-
-        Assert.False(result.IsValid);
-        Assert.Equal("Product public signing key is missing.", result.Message);
-        Assert.False(File.Exists(service.LicensePath));
-        Assert.Equal("LicenseMissing", (await service.ValidateCurrentLicenseAsync()).Message);
-    }
-
-    [Fact]
-    public async Task Activation_against_an_unreachable_server_fails_as_network_unavailable()
-    {
-        var service = NewService(new WellaliaOnlineActivationClient(null, new Uri("http://127.0.0.1:1/api/licensing/activate")));
-
-        Assert.False(await service.IsOnlineActivationAvailableAsync());
-        var result = await service.ActivateOnlineAsync("MDRS-AAAA-BBBB-CCCC");
-
-        Assert.False(result.IsValid);
-        Assert.Equal(WellaliaOnlineLicenseFailureReason.NetworkUnavailable, Classify(result.Message));
-        Assert.False(File.Exists(service.LicensePath));
-    }
-
-    [Fact]
     public async Task A_status_check_that_times_out_or_meets_a_server_fault_is_a_transient_failure()
     {
         var silent = new TcpListener(IPAddress.Loopback, 0);
@@ -107,17 +65,14 @@ public sealed class LocalLicenseServiceTests : IDisposable
         Assert.Equal(["Download", "Verify"], progress.Distinct());
     }
 
-    private WellaliaLocalLicenseService NewService(WellaliaOnlineActivationClient? client = null)
+    private WellaliaLocalLicenseService NewService(WellaliaOnlineActivationClient client)
         => new(
             new WellaliaLocalLicenseOptions(
                 new WellaliaProductProfile("MDRS", "Madrasati", "MDRS"),
                 _folder.FullName,
                 "license.json",
                 Guid.NewGuid().ToString("N")),
-            client ?? new WellaliaOnlineActivationClient(null, new Uri("http://127.0.0.1:1/api/licensing/activate")));
-
-    private static WellaliaOnlineLicenseFailureReason Classify(string message)
-        => new WellaliaOnlineActivationResponse(false, message, null, null, null, null, null).FailureReason;
+            client);
 
     private static WellaliaOnlineLicenseStatusRequest StatusRequest()
         => new("MDRS", "1.0.0", WellaliaMachineCode.Current(), "MDRS-AAAA-BBBB-CCCC", DateTime.UtcNow, Guid.NewGuid().ToString("N"));

@@ -587,10 +587,11 @@ public class FinanceService : IFinanceService
     public async Task<IReadOnlyList<PaymentReminder>> GetPaymentRemindersAsync()
     {
         EnsureFinanceAccess();
-        await SynchronizeBillingLedgerAsync();
         var today = DateTime.Today;
-        // Reminders look one week ahead; charges already past due are always included.
+        // Reminders look one week ahead; charges already past due are always included. The
+        // ledger is synchronised through that horizon, so the coming week's charges exist.
         var horizon = today.AddDays(7);
+        await SynchronizeBillingLedgerAsync(horizon);
 
         var charges = await _db.StudentCharges.AsNoTracking()
             .Include(c => c.Student)
@@ -1027,3 +1028,42 @@ public class FinanceService : IFinanceService
             action, _user.User?.Username ?? "system", _user.User?.Role.ToString() ?? "Unknown",
             subjectId, studentId);
 }
+
+#pragma warning disable SA1649
+
+/// <summary>
+/// Positional record, so instances compare by value, and every amount in it is in the single
+/// Currency given.
+/// </summary>
+public sealed record StudentFinanceSummary(
+    Student Student,
+    decimal ExpectedAmount,
+    decimal PaidAmount,
+    decimal Balance,
+    decimal CreditAmount,
+    string FeeLevel,
+    CurrencyCode Currency);
+
+/// <summary>
+/// Bundles the Payment entity with its text fields, each held as a string.
+/// </summary>
+public sealed record PaymentRecord(
+    Payment Payment,
+    string StudentName,
+    string PurposeText,
+    string MethodText,
+    string PaidAtText);
+
+public sealed record StudentPaymentPlanBalance(
+    int FeeStructureId,
+    string PlanName,
+    string ClassName,
+    BillingFrequency Frequency,
+    PaymentPurpose Purpose,
+    CurrencyCode Currency,
+    decimal StandardAmount,
+    decimal OutstandingAmount,
+    decimal CreditAmount,
+    bool IsActive,
+    bool IsClassDefault);
+#pragma warning restore SA1649

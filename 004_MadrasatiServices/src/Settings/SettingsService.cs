@@ -21,7 +21,12 @@ public class SettingsService : ISettingsService
     {
         var settings = await _db.AppSettings.OrderBy(s => s.Id).FirstOrDefaultAsync();
         if (settings is not null)
+        {
+            // A row this context already tracks keeps its old values in a query; another
+            // instance may have saved since, so the stored values are read again.
+            await _db.Entry(settings).ReloadAsync();
             return settings;
+        }
 
         settings = new AppSettings();
         _db.AppSettings.Add(settings);
