@@ -272,6 +272,8 @@ public partial class DashboardViewModel : ViewModelBase
             // Busy is cleared even when a service call throws. The exception still reaches the
             // command.
             IsBusy = false;
+            // HasNoRecentActivity is computed on read, so the page is told it may have changed.
+            OnPropertyChanged(nameof(HasNoRecentActivity));
         }
     }
 
