@@ -30,6 +30,7 @@ public partial class HifzSessionsViewModel : ViewModelBase
     }
 
     public ObservableCollection<HifzSession> Sessions { get; } = new();
+    public ObservableCollection<TajweedErrorStatViewModel> TajweedErrorStats { get; } = new();
 
     /// <summary>
     /// Set by the page. Without a host, add and edit do nothing; without a confirm host, delete goes
@@ -49,6 +50,11 @@ public partial class HifzSessionsViewModel : ViewModelBase
             Sessions.Clear();
             foreach (var session in sessions)
                 Sessions.Add(session);
+
+            var stats = await _hifzSessionService.GetTajweedErrorStatsAsync();
+            TajweedErrorStats.Clear();
+            foreach (var stat in stats)
+                TajweedErrorStats.Add(new TajweedErrorStatViewModel(stat));
         }
         catch (Exception ex)
         {
