@@ -1,4 +1,6 @@
 using System.Collections.ObjectModel;
+using System.Diagnostics;
+using System.IO;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Madrasati.Domain.Entities;
@@ -6,6 +8,7 @@ using Madrasati.Domain.Enums;
 using Madrasati.Services.Classes;
 using Madrasati.Services.Finance;
 using Madrasati.Services.Security;
+using Madrasati.Services.Students;
 using Madrasati.WPF.Helpers;
 using Serilog;
 
@@ -16,6 +19,8 @@ public partial class BillingPlansViewModel : ViewModelBase
     private readonly IFinanceService _financeService;
     private readonly IClassService _classService;
     private readonly ICurrentUserContext _currentUser;
+    private readonly IStudentService _studentService;
+    private readonly IPaymentReceiptService _receiptService;
 
     /// <summary>
     /// The last loaded plans, before the inactive filter and without the draft.
@@ -31,25 +36,43 @@ public partial class BillingPlansViewModel : ViewModelBase
     public BillingPlansViewModel(
         IFinanceService financeService,
         IClassService classService,
-        ICurrentUserContext currentUser)
+        ICurrentUserContext currentUser,
+        IStudentService studentService,
+        IPaymentReceiptService receiptService)
     {
         _financeService = financeService;
         _classService = classService;
         _currentUser = currentUser;
+        _studentService = studentService;
+        _receiptService = receiptService;
         Currencies = Enum.GetValues<CurrencyCode>().ToList();
         BillingFrequencies = Enum.GetValues<BillingFrequency>()
             .Select(value => new BillingFrequencyOption(value, BillingFrequencyLabel(value)))
             .ToList();
+        PaymentMethods = Enum.GetValues<PaymentMethod>()
+            .Select(value => new KeyValuePair<PaymentMethod, string>(value, PaymentMethodLabel(value)))
+            .ToList();
         // Gives the editor a frequency before any plan is loaded.
         SelectedBillingFrequencyOption = BillingFrequencies.First();
-        // Loading starts without awaiting. Failures are logged and shown inside LoadAsync.
-        _ = LoadAsync();
+        // Loading starts without awaiting. Failures are logged and shown inside LoadAsync and
+        // LoadPaymentsAsync; the payments load after the plans, as both use the finance service.
+        _ = LoadAllAsync();
+    }
+
+    private async Task LoadAllAsync()
+    {
+        await LoadAsync();
+        await LoadPaymentsAsync();
     }
 
     public ObservableCollection<FeeStructure> FeePlans { get; } = new();
     public ObservableCollection<SchoolClass> BillingClasses { get; } = new();
     public IReadOnlyList<CurrencyCode> Currencies { get; }
     public IReadOnlyList<BillingFrequencyOption> BillingFrequencies { get; }
+    public ObservableCollection<PaymentRecordGroup> PaymentGroups { get; } = new();
+    public ObservableCollection<Student> PaymentStudents { get; } = new();
+    public ObservableCollection<StudentPaymentPlanBalance> PaymentPlans { get; } = new();
+    public IReadOnlyList<KeyValuePair<PaymentMethod, string>> PaymentMethods { get; }
 
     public bool CanManageFeePlans => _currentUser.IsAdmin;
 
@@ -153,6 +176,19 @@ public partial class BillingPlansViewModel : ViewModelBase
 
     [ObservableProperty]
     private bool _showInactiveFeePlans;
+
+    [ObservableProperty] private Student? _paymentStudent;
+    [ObservableProperty] private StudentPaymentPlanBalance? _selectedPaymentPlan;
+    /// <summary>
+    /// Set when the payment goes to the student's account without a plan, in PaymentCurrency.
+    /// </summary>
+    [ObservableProperty] private bool _isUnallocatedPayment;
+    [ObservableProperty] private decimal _paymentAmount;
+    [ObservableProperty] private CurrencyCode _paymentCurrency;
+    [ObservableProperty] private PaymentMethod _selectedPaymentMethod;
+    [ObservableProperty] private DateTime _paymentDate = DateTime.Today;
+    [ObservableProperty] private string _paymentReference = string.Empty;
+    [ObservableProperty] private string _paymentNotes = string.Empty;
     public Func<string, Task<bool>>? ConfirmDialogHost { get; set; }
 
     [RelayCommand]
@@ -516,6 +552,151 @@ public partial class BillingPlansViewModel : ViewModelBase
             DeleteFeePlanCommand.NotifyCanExecuteChanged();
         }
     }
+
+    private async Task LoadPaymentsAsync()
+    {
+        try
+        {
+            if (PaymentStudents.Count == 0)
+            {
+                foreach (var student in await _studentService.GetAllAsync())
+                    PaymentStudents.Add(student);
+            }
+
+            // Newest first from the service, so the months come newest first too.
+            var payments = await _financeService.GetPaymentsAsync(null, null, null);
+            PaymentGroups.Clear();
+            foreach (var month in payments.GroupBy(p => new DateTime(p.PaidAt.Year, p.PaidAt.Month, 1)))
+                PaymentGroups.Add(new PaymentRecordGroup(month.Key.ToString("MMMM yyyy"), month.Select(ToPaymentRecord)));
+        }
+        catch (Exception ex)
+        {
+            Log.Error(ex, "Failed to load payments");
+            SetStatus(LocalizationManager.Get("Finance_PaymentsLoadFailed"), false);
+        }
+    }
+
+    partial void OnPaymentStudentChanged(Student? value) => _ = LoadPaymentPlansAsync();
+
+    private async Task LoadPaymentPlansAsync()
+    {
+        PaymentPlans.Clear();
+        SelectedPaymentPlan = null;
+        if (PaymentStudent is null)
+            return;
+
+        try
+        {
+            foreach (var plan in await _financeService.GetStudentPaymentPlansAsync(PaymentStudent.Id))
+                PaymentPlans.Add(plan);
+            SelectedPaymentPlan = PaymentPlans.FirstOrDefault();
+        }
+        catch (Exception ex)
+        {
+            Log.Error(ex, "Failed to load the student's payment plans");
+            SetStatus(LocalizationManager.Get("Finance_PaymentsLoadFailed"), false);
+        }
+    }
+
+    /// <summary>
+    /// A plan's payment is in the plan's currency, which the disabled currency box then shows.
+    /// </summary>
+    partial void OnSelectedPaymentPlanChanged(StudentPaymentPlanBalance? value)
+    {
+        if (value is not null && !IsUnallocatedPayment)
+            PaymentCurrency = value.Currency;
+    }
+
+    partial void OnIsUnallocatedPaymentChanged(bool value) => OnSelectedPaymentPlanChanged(SelectedPaymentPlan);
+
+    [RelayCommand]
+    private async Task SavePaymentAsync()
+    {
+        if (PaymentStudent is null || PaymentAmount <= 0 || (!IsUnallocatedPayment && SelectedPaymentPlan is null))
+        {
+            SetStatus(LocalizationManager.Get("Finance_PaymentRequired"), false);
+            return;
+        }
+
+        try
+        {
+            // The chosen day, at the time of recording.
+            var paidAt = PaymentDate.Date + DateTime.Now.TimeOfDay;
+            if (IsUnallocatedPayment)
+                await _financeService.RecordUnallocatedPaymentAsync(PaymentStudent.Id, PaymentAmount, PaymentCurrency,
+                    SelectedPaymentMethod, paidAt, PaymentReference, PaymentNotes);
+            else
+                await _financeService.RecordPaymentAsync(PaymentStudent.Id, SelectedPaymentPlan!.FeeStructureId, PaymentAmount,
+                    SelectedPaymentMethod, paidAt, PaymentReference, PaymentNotes);
+
+            PaymentAmount = 0m;
+            PaymentReference = string.Empty;
+            PaymentNotes = string.Empty;
+            SetStatus(LocalizationManager.Get("Common_Saved"), true);
+        }
+        catch (Exception ex)
+        {
+            Log.Error(ex, "Failed to record payment");
+            SetStatus(ex is InvalidOperationException ? ex.Message : LocalizationManager.Get("Finance_PaymentSaveFailed"), false);
+        }
+
+        await LoadPaymentsAsync();
+        await LoadPaymentPlansAsync();
+    }
+
+    /// <summary>
+    /// Writes the payment's receipt in Documents/Madrasati/Receipts and opens it.
+    /// </summary>
+    [RelayCommand]
+    private async Task CreateReceiptAsync(PaymentRecord? record)
+    {
+        if (record is null)
+            return;
+
+        try
+        {
+            var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Madrasati", "Receipts");
+            Directory.CreateDirectory(folder);
+            var path = Path.Combine(folder, $"receipt-{record.Payment.Id}.pdf");
+            await _receiptService.GeneratePdfAsync(record.Payment.Id, path);
+            SetStatus(string.Format(LocalizationManager.Get("Report_Exported"), path), true);
+            Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
+        }
+        catch (Exception ex)
+        {
+            Log.Error(ex, "Failed to write the payment receipt");
+            SetStatus(LocalizationManager.Get("Report_ExportFailed") + " " + ex.Message, false);
+        }
+    }
+
+    private static PaymentRecord ToPaymentRecord(Payment payment) => new(
+        payment,
+        payment.Student?.FullName ?? string.Empty,
+        PaymentPurposeLabel(payment),
+        PaymentMethodLabel(payment.Method),
+        payment.PaidAt.ToString("yyyy-MM-dd HH:mm"));
+
+    /// <summary>
+    /// A free-text purpose replaces the label of Other.
+    /// </summary>
+    private static string PaymentPurposeLabel(Payment payment) => payment.Purpose switch
+    {
+        PaymentPurpose.Other when !string.IsNullOrWhiteSpace(payment.CustomPurpose) => payment.CustomPurpose!,
+        PaymentPurpose.MonthlyTuition => LocalizationManager.Get("Finance_PurposeMonthlyTuition"),
+        PaymentPurpose.AnnualTuition => LocalizationManager.Get("Finance_PurposeAnnualTuition"),
+        PaymentPurpose.Registration => LocalizationManager.Get("Finance_PurposeRegistration"),
+        PaymentPurpose.ExamFee => LocalizationManager.Get("Finance_PurposeExamFee"),
+        _ => LocalizationManager.Get("Finance_PurposeOther")
+    };
+
+    private static string PaymentMethodLabel(PaymentMethod method) => method switch
+    {
+        PaymentMethod.BaridiMob => LocalizationManager.Get("Finance_MethodBaridiMob"),
+        PaymentMethod.Ccp => LocalizationManager.Get("Finance_MethodCcp"),
+        PaymentMethod.BankTransfer => LocalizationManager.Get("Finance_MethodBankTransfer"),
+        PaymentMethod.Cheque => LocalizationManager.Get("Finance_MethodCheque"),
+        _ => LocalizationManager.Get("Finance_MethodCash")
+    };
 
     /// <summary>
     /// Any value not matched explicitly, Monthly included, is labelled monthly.
