@@ -406,11 +406,19 @@ public sealed class WellaliaOnlineActivationClient
         string? manifestPublicKeyPem)
     {
         if (release is null || !WellaliaReleaseManifestSigner.HasValidSha256(release.Sha256))
+        {
             return DownloadFailure("The update manifest has no valid SHA-256.");
+        }
+
         if (!string.IsNullOrWhiteSpace(manifestPublicKeyPem) && !WellaliaReleaseManifestSigner.Verify(release, manifestPublicKeyPem))
+        {
             return DownloadFailure("The update manifest signature is invalid.");
+        }
+
         if (!Uri.TryCreate(ActivationEndpoint, release.DownloadUrl, out var downloadUri))
+        {
             return DownloadFailure("The update manifest has no valid download address.");
+        }
 
         var fileName = Path.GetFileName(release.FileName ?? string.Empty);
         var fullPath = Path.GetFullPath(destinationFilePath);
@@ -420,7 +428,9 @@ public sealed class WellaliaOnlineActivationClient
             Directory.CreateDirectory(Path.GetDirectoryName(fullPath)!);
             using var response = await _httpClient.GetAsync(downloadUri, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
             if (!response.IsSuccessStatusCode)
+            {
                 return DownloadFailure(Describe(response.StatusCode));
+            }
 
             var total = response.Content.Headers.ContentLength ?? (release.FileSize > 0 ? release.FileSize : null);
             using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
@@ -442,7 +452,9 @@ public sealed class WellaliaOnlineActivationClient
             progress?.Report(new WellaliaReleaseDownloadProgress("Verify", received, total, fileName));
             var sha256 = Convert.ToHexString(hash.GetHashAndReset()).ToLowerInvariant();
             if (!string.Equals(sha256, release.Sha256.Trim(), StringComparison.OrdinalIgnoreCase))
+            {
                 return new WellaliaReleaseDownloadResult(false, "The downloaded update does not match the SHA-256 of its manifest.", null, sha256);
+            }
 
             File.Move(partialPath, fullPath, overwrite: true);
             return new WellaliaReleaseDownloadResult(true, "The update was downloaded and verified.", fullPath, sha256);
@@ -454,7 +466,9 @@ public sealed class WellaliaOnlineActivationClient
         finally
         {
             if (File.Exists(partialPath))
+            {
                 File.Delete(partialPath);
+            }
         }
     }
 
@@ -490,7 +504,9 @@ public sealed class WellaliaOnlineActivationClient
         CancellationToken cancellationToken)
     {
         if (!Uri.TryCreate(ActivationEndpoint, uploadUrl, out var uploadUri))
+        {
             return new WellaliaCloudTransferResult(false, "The cloud backup has no valid upload address.");
+        }
 
         try
         {
@@ -516,13 +532,17 @@ public sealed class WellaliaOnlineActivationClient
         CancellationToken cancellationToken)
     {
         if (!Uri.TryCreate(ActivationEndpoint, downloadUrl, out var downloadUri))
+        {
             return new WellaliaCloudTransferResult(false, "The cloud backup has no valid download address.");
+        }
 
         try
         {
             using var response = await _httpClient.GetAsync(downloadUri, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
             if (!response.IsSuccessStatusCode)
+            {
                 return new WellaliaCloudTransferResult(false, Describe(response.StatusCode));
+            }
 
             var total = response.Content.Headers.ContentLength;
             long received = 0;
@@ -562,19 +582,28 @@ public sealed class WellaliaOnlineActivationClient
         {
             using var message = new HttpRequestMessage(HttpMethod.Post, new Uri(ActivationEndpoint, path)) { Content = JsonContent.Create(request, options: JsonOptions) };
             if (!string.IsNullOrWhiteSpace(bearerToken))
+            {
                 message.Headers.Authorization = new AuthenticationHeaderValue("Bearer", bearerToken);
+            }
+
             using var response = await _httpClient.SendAsync(message, cancellationToken);
             if ((int)response.StatusCode >= 500 || response.StatusCode is HttpStatusCode.RequestTimeout or HttpStatusCode.TooManyRequests)
+            {
                 return failure(Describe(response.StatusCode));
+            }
 
             var body = await response.Content.ReadAsStringAsync(cancellationToken);
             if (string.IsNullOrWhiteSpace(body))
+            {
                 return failure(response.IsSuccessStatusCode ? "The licensing server sent an empty response." : Describe(response.StatusCode));
+            }
 
             try
             {
                 if (JsonSerializer.Deserialize<TResponse>(body, JsonOptions) is { } value)
+                {
                     return value;
+                }
             }
             catch (JsonException)
             {
