@@ -309,6 +309,7 @@ public sealed class WellaliaOnlineActivationClient
         public const string AdminRecovery = "admin-recovery";
         public const string AdminRecoveryApply = "admin-recovery/apply";
         public const string ReleaseCheck = "releases/check";
+        public const string ReleaseEvent = "releases/event";
         public const string Health = "health";
         public const string CloudBackupEntitlement = "cloud-backup/entitlement";
         public const string CloudBackupPrepare = "cloud-backup/prepare";
@@ -379,6 +380,9 @@ public sealed class WellaliaOnlineActivationClient
 
     public Task<WellaliaReleaseCheckResponse> CheckForUpdateAsync(WellaliaReleaseCheckRequest request, CancellationToken cancellationToken)
         => PostAsync(Paths.ReleaseCheck, request, message => new WellaliaReleaseCheckResponse(false, message, null, NoMetadata), cancellationToken);
+
+    public Task<WellaliaReleaseEventResponse> ReportReleaseEventAsync(WellaliaReleaseEventRequest request, CancellationToken cancellationToken)
+        => PostAsync(Paths.ReleaseEvent, request, message => new WellaliaReleaseEventResponse(false, message), cancellationToken);
 
     public async Task<bool> IsServerAvailableAsync(CancellationToken cancellationToken)
     {

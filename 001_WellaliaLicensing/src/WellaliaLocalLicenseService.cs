@@ -851,6 +851,36 @@ public sealed partial class WellaliaLocalLicenseService : IWellaliaActivationSer
         return await _onlineClient.CheckForUpdateAsync(request, cancellationToken);
     }
 
+    public async Task<WellaliaReleaseEventResponse> ReportUpdateEventAsync(
+        string eventKind,
+        string? targetVersion,
+        string? channel,
+        string? releaseId,
+        long bytes = 0,
+        string? message = null,
+        CancellationToken cancellationToken = default)
+    {
+        // Like the update check, the event carries whatever key is installed, which may be empty.
+        var activationKey = await ReadInstalledActivationKeyAsync(cancellationToken);
+        var request = new WellaliaReleaseEventRequest(
+            ProductCode: _options.Product.ProductCode,
+            LicenseKey: activationKey,
+            MachineCode: MachineCode,
+            EventKind: eventKind,
+            CurrentVersion: _options.AppVersion,
+            TargetVersion: targetVersion,
+            Channel: channel,
+            ReleaseId: releaseId,
+            AppVersion: _options.AppVersion,
+            Bytes: bytes,
+            Message: message,
+            CreatedOnUtc: DateTime.UtcNow,
+            Nonce: Guid.NewGuid().ToString("N"),
+            Metadata: new Dictionary<string, string> { ["source"] = "desktop-license-center" });
+
+        return await _onlineClient.ReportReleaseEventAsync(request, cancellationToken);
+    }
+
     public Task<WellaliaReleaseDownloadResult> DownloadUpdateAsync(
         WellaliaReleaseManifest release,
         string destinationFilePath,

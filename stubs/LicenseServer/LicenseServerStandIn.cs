@@ -59,6 +59,8 @@ public static class LicenseServerStandIn
             => new WellaliaAppAdminRecoveryApplyResponse(false, RefusalMessage("administrator recovery code"), null, "Refused"));
         api.MapPost("releases/check", (WellaliaReleaseCheckRequest request)
             => new WellaliaReleaseCheckResponse(false, "No update is available.", null, new Dictionary<string, string>()));
+        api.MapPost("releases/event", (WellaliaReleaseEventRequest request)
+            => new WellaliaReleaseEventResponse(false, RefusalMessage("update event")));
         CloudStorage.Map(api.MapGroup("cloud-backup"));
         return app;
     }

@@ -5,6 +5,7 @@ using Madrasati.Services.Auth;
 using Madrasati.Services.Licensing;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
+using Serilog;
 using Wellalia.Licensing;
 
 namespace Madrasati.Services.Tests;
@@ -168,6 +169,23 @@ public sealed class LicensingTests : IAsyncLifetime
         Assert.False(update.UpdateAvailable);
         Assert.Equal("No update is available.", update.Message);
         Assert.Null(update.Version);
+    }
+
+    [Fact]
+    public async Task An_update_event_reaches_the_server_and_its_refusal_is_logged_not_thrown()
+    {
+        var log = Path.Combine(_folder.FullName, "update-event.log");
+        Log.Logger = new LoggerConfiguration().WriteTo.File(log).CreateLogger();
+        try
+        {
+            await Licensing.ReportUpdateEventAsync(await Licensing.CheckForUpdateAsync(), "UpdateDownloadFailed", "The download failed.");
+        }
+        finally
+        {
+            await Log.CloseAndFlushAsync();
+        }
+
+        Assert.Contains(LicenseServerStandIn.RefusalMessage("update event"), await File.ReadAllTextAsync(log));
     }
 
     [Fact]

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Madrasati.Domain.Licensing;
+using Serilog;
 using Wellalia.Licensing;
 
 namespace Madrasati.Services.Licensing;
@@ -200,10 +201,14 @@ public sealed class LicenseService : ILicenseService
     }
 
     /// <summary>
-    /// The library has no call for update events yet, so none is sent.
+    /// Update events are telemetry: one the server does not accept is logged, not thrown.
     /// </summary>
-    public Task ReportUpdateEventAsync(SoftwareUpdateCheckResult update, string eventKind, string message = "", long bytes = 0, CancellationToken cancellationToken = default)
-        => Task.CompletedTask;
+    public async Task ReportUpdateEventAsync(SoftwareUpdateCheckResult update, string eventKind, string message = "", long bytes = 0, CancellationToken cancellationToken = default)
+    {
+        var response = await _licensing.ReportUpdateEventAsync(eventKind, update.Version, update.Channel, update.ReleaseId, bytes, message, cancellationToken);
+        if (!response.IsAccepted)
+            Log.Warning("The update event {EventKind} was not accepted: {Message}", eventKind, response.Message);
+    }
 
     /// <summary>
     /// The library sends no contact e-mail; the contact name and reason go as given.

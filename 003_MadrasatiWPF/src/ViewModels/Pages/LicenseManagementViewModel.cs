@@ -137,6 +137,11 @@ public partial class LicenseManagementViewModel : ViewModelBase
             UpdateStatus = AvailableUpdate.UpdateAvailable
                 ? string.Format(LocalizationManager.Get("Update_Available"), AvailableUpdate.Version)
                 : string.IsNullOrWhiteSpace(AvailableUpdate.Message) ? LocalizationManager.Get("Update_UpToDate") : AvailableUpdate.Message;
+            if (AvailableUpdate.UpdateAvailable)
+            {
+                Audit("UpdateAvailable", $"Version={AvailableUpdate.Version} Channel={AvailableUpdate.Channel} Mandatory={AvailableUpdate.IsMandatory}");
+                await _licenseService.ReportUpdateEventAsync(AvailableUpdate, "UpdateAvailable");
+            }
         }
         catch (Exception ex)
         {
@@ -160,9 +165,16 @@ public partial class LicenseManagementViewModel : ViewModelBase
 
         var result = await DownloadUpdateHost(update);
         UpdateStatus = result.Message;
-        if (result.IsDownloaded && !string.IsNullOrWhiteSpace(result.FilePath) && File.Exists(result.FilePath))
+        if (!result.IsDownloaded)
+        {
+            Audit("UpdateDownloadFailed", $"Version={update.Version} Message={result.Message}");
+            await _licenseService.ReportUpdateEventAsync(update, "UpdateDownloadFailed", result.Message);
+        }
+        else if (!string.IsNullOrWhiteSpace(result.FilePath) && File.Exists(result.FilePath))
         {
             Process.Start(new ProcessStartInfo(result.FilePath) { UseShellExecute = true });
+            Audit("UpdatePackageLaunched", $"Version={update.Version} Path={result.FilePath}");
+            await _licenseService.ReportUpdateEventAsync(update, "UpdatePackageLaunched", bytes: new FileInfo(result.FilePath).Length);
         }
     }
 
