@@ -170,7 +170,8 @@ public class PaymentReceiptService : IPaymentReceiptService
         _fontsRegistered = true;
     }
 
-    private static string PurposeText(Domain.Entities.Payment payment, AppLanguage language)
+    /// <summary>The purpose as the receipt prints it; the finance page lists it the same way.</summary>
+    public static string PurposeText(Domain.Entities.Payment payment, AppLanguage language)
     {
         // Precedence runs from class default fee, to named fee structure, to custom text for
         // Other, to unallocated credit, to the plain purpose label.
@@ -242,7 +243,7 @@ public class PaymentReceiptService : IPaymentReceiptService
         };
     }
 
-    private static string MethodText(PaymentMethod method, AppLanguage language) => language switch
+    public static string MethodText(PaymentMethod method, AppLanguage language) => language switch
     {
         AppLanguage.Arabic => method switch
         {

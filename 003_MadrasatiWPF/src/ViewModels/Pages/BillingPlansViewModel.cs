@@ -50,7 +50,7 @@ public partial class BillingPlansViewModel : ViewModelBase
             .Select(value => new BillingFrequencyOption(value, BillingFrequencyLabel(value)))
             .ToList();
         PaymentMethods = Enum.GetValues<PaymentMethod>()
-            .Select(value => new KeyValuePair<PaymentMethod, string>(value, PaymentMethodLabel(value)))
+            .Select(value => new KeyValuePair<PaymentMethod, string>(value, PaymentReceiptService.MethodText(value, LocalizationManager.Current)))
             .ToList();
         // Gives the editor a frequency before any plan is loaded.
         SelectedBillingFrequencyOption = BillingFrequencies.First();
@@ -672,31 +672,9 @@ public partial class BillingPlansViewModel : ViewModelBase
     private static PaymentRecord ToPaymentRecord(Payment payment) => new(
         payment,
         payment.Student?.FullName ?? string.Empty,
-        PaymentPurposeLabel(payment),
-        PaymentMethodLabel(payment.Method),
+        PaymentReceiptService.PurposeText(payment, LocalizationManager.Current),
+        PaymentReceiptService.MethodText(payment.Method, LocalizationManager.Current),
         payment.PaidAt.ToString("yyyy-MM-dd HH:mm"));
-
-    /// <summary>
-    /// A free-text purpose replaces the label of Other.
-    /// </summary>
-    private static string PaymentPurposeLabel(Payment payment) => payment.Purpose switch
-    {
-        PaymentPurpose.Other when !string.IsNullOrWhiteSpace(payment.CustomPurpose) => payment.CustomPurpose!,
-        PaymentPurpose.MonthlyTuition => LocalizationManager.Get("Finance_PurposeMonthlyTuition"),
-        PaymentPurpose.AnnualTuition => LocalizationManager.Get("Finance_PurposeAnnualTuition"),
-        PaymentPurpose.Registration => LocalizationManager.Get("Finance_PurposeRegistration"),
-        PaymentPurpose.ExamFee => LocalizationManager.Get("Finance_PurposeExamFee"),
-        _ => LocalizationManager.Get("Finance_PurposeOther")
-    };
-
-    private static string PaymentMethodLabel(PaymentMethod method) => method switch
-    {
-        PaymentMethod.BaridiMob => LocalizationManager.Get("Finance_MethodBaridiMob"),
-        PaymentMethod.Ccp => LocalizationManager.Get("Finance_MethodCcp"),
-        PaymentMethod.BankTransfer => LocalizationManager.Get("Finance_MethodBankTransfer"),
-        PaymentMethod.Cheque => LocalizationManager.Get("Finance_MethodCheque"),
-        _ => LocalizationManager.Get("Finance_MethodCash")
-    };
 
     /// <summary>
     /// Any value not matched explicitly, Monthly included, is labelled monthly.
