@@ -397,6 +397,9 @@ public partial class BillingPlansViewModel : ViewModelBase
         if (SelectedBillingClass is null || SelectedBillingFrequencyOption is null)
             return;
 
+        // Only the draft itself, once saved, leaves the list; a draft kept aside while another plan
+        // is edited stays.
+        var savingDraft = ReferenceEquals(SelectedFeePlan, _draftFeePlan);
         IsBusy = true;
         try
         {
@@ -421,11 +424,14 @@ public partial class BillingPlansViewModel : ViewModelBase
             };
 
             var saved = await _financeService.SaveFeeStructureAsync(feePlan);
-            // Cleared before the reload so the saved plan is not listed twice, once as the draft
-            // and once as loaded.
-            _draftFeePlan = null;
-            _draftBillingFrequencyOption = null;
-            OnPropertyChanged(nameof(DraftFrequencyLabel));
+            // A saved draft is cleared before the reload so the plan is not listed twice, once as
+            // the draft and once as loaded.
+            if (savingDraft)
+            {
+                _draftFeePlan = null;
+                _draftBillingFrequencyOption = null;
+                OnPropertyChanged(nameof(DraftFrequencyLabel));
+            }
             // Selecting the saved plan lets the reload keep it selected by its new Id.
             SelectedFeePlan = saved;
             SetStatus(LocalizationManager.Get("Finance_FeeSaved"), true);

@@ -44,7 +44,7 @@ public partial class SettingsViewModel : ViewModelBase
         _academicYearService = academicYearService;
         _licenseService = licenseService;
         // The task is not awaited, so the constructor returns before the settings, lists and
-        // license state are filled.
+        // license state are filled; LoadAsync shows its own failures.
         LoadAsync();
     }
 
@@ -126,23 +126,33 @@ public partial class SettingsViewModel : ViewModelBase
     [RelayCommand]
     private async Task LoadAsync()
     {
-        var settings = await _settingsService.GetAsync();
-        SelectedLanguage = settings.Language;
-        SelectedQiraAh = settings.DefaultQiraAh;
-        // BackupFolder must be set before LoadBackupsAsync, which lists that folder.
-        BackupFolder = string.IsNullOrWhiteSpace(settings.BackupFolder) ? _backupService.GetDefaultBackupFolder() : settings.BackupFolder;
-        // Suggestions must be filled first, because NewAcademicYear defaults to the first one.
-        LoadAcademicYearSuggestions();
-        NewAcademicYear = AcademicYearSuggestions.FirstOrDefault() ?? AcademicYearDatabaseManager.GetDefaultAcademicYearLabel(null);
-        // Called explicitly because the change handler does not run when NewAcademicYear keeps the
-        // same value.
-        UpdateAcademicYearSuggestion();
-        LoadAcademicYears();
-        await LoadBackupsAsync();
-        await RefreshLicenseAsync();
-        // The cloud load runs last. It calls the license and cloud services and switches the view
-        // into its busy state.
-        await LoadCloudBackupsAsync();
+        try
+        {
+            var settings = await _settingsService.GetAsync();
+            SelectedLanguage = settings.Language;
+            SelectedQiraAh = settings.DefaultQiraAh;
+            // BackupFolder must be set before LoadBackupsAsync, which lists that folder.
+            BackupFolder = string.IsNullOrWhiteSpace(settings.BackupFolder) ? _backupService.GetDefaultBackupFolder() : settings.BackupFolder;
+            // Suggestions must be filled first, because NewAcademicYear defaults to the first one.
+            LoadAcademicYearSuggestions();
+            NewAcademicYear = AcademicYearSuggestions.FirstOrDefault() ?? AcademicYearDatabaseManager.GetDefaultAcademicYearLabel(null);
+            // Called explicitly because the change handler does not run when NewAcademicYear keeps the
+            // same value.
+            UpdateAcademicYearSuggestion();
+            LoadAcademicYears();
+            await LoadBackupsAsync();
+            await RefreshLicenseAsync();
+            // The cloud load runs last. It calls the license and cloud services and switches the view
+            // into its busy state.
+            await LoadCloudBackupsAsync();
+        }
+        catch (Exception ex)
+        {
+            // The page is filled up to the failing step; the failure is shown, not lost in the
+            // constructor's unawaited task.
+            Log.Error(ex, "Failed to load settings");
+            SetStatus(LocalizationManager.Get("Settings_LoadFailed"), false);
+        }
     }
 
     [RelayCommand]
@@ -350,6 +360,8 @@ public partial class SettingsViewModel : ViewModelBase
     [RelayCommand]
     private async Task SaveBackupFolderAsync()
     {
+        // The busy state it found is put back, so a backup that saves the folder first stays busy.
+        var wasBusy = IsBusy;
         IsBusy = true;
         try
         {
@@ -362,7 +374,7 @@ public partial class SettingsViewModel : ViewModelBase
         }
         finally
         {
-            IsBusy = false;
+            IsBusy = wasBusy;
         }
     }
 

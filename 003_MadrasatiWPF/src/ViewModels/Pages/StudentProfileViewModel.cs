@@ -20,6 +20,15 @@ public partial class StudentProfileViewModel : ViewModelBase
     private readonly IStudentService _studentService;
     private readonly ICurrentUserContext _currentUser;
     private readonly IClassService _classService;
+    /// <summary>
+    /// One query at a time on each context: the student service's for the search, _db for the
+    /// profile. A load waits for the one before it and then replaces its rows.
+    /// </summary>
+    private readonly SemaphoreSlim _loadGate = new(1, 1);
+    /// <summary>
+    /// Counts the searches, so the results of an older search text that come back late are dropped.
+    /// </summary>
+    private int _searchVersion;
 
     public StudentProfileViewModel(AppDbContext db, IStudentService studentService, ICurrentUserContext currentUser, IClassService classService)
     {
@@ -49,11 +58,11 @@ public partial class StudentProfileViewModel : ViewModelBase
     public string StudentName => SelectedStudent?.FullName ?? LocalizationManager.Get("Common_NoData");
     public string GenderText => SelectedStudent is null ? "-" : FormatGender(SelectedStudent.Gender);
     /// <summary>
-    /// Whole years come from days divided by the average Gregorian year length, truncated. For
-    /// example, 3652 days / 365.2425 is about 9.999, which shows as 9. Math.Max turns a birth date
-    /// in the future into 0.
+    /// Whole years by the calendar, so the age goes up on the birthday itself: born on 13 December
+    /// 2016, the student is 10 from 13 December 2026. Math.Max turns a birth date in the future
+    /// into 0.
     /// </summary>
-    public string AgeText => SelectedStudent is null ? "-" : Math.Max(0, (int)((DateTime.Today - SelectedStudent.DateOfBirth.Date).TotalDays / 365.2425)).ToString();
+    public string AgeText => SelectedStudent is null ? "-" : Math.Max(0, WholeYears(SelectedStudent.DateOfBirth.Date, DateTime.Today)).ToString();
     public string EnrollmentText => SelectedStudent?.EnrollmentDate.ToLocalTime().ToString("yyyy-MM-dd") ?? "-";
     public string StatusText => SelectedStudent is null ? "-" : FormatActive(SelectedStudent.IsActive);
     public string ParentName => Blank(SelectedStudent?.ParentName);
@@ -112,10 +121,25 @@ public partial class StudentProfileViewModel : ViewModelBase
     [RelayCommand]
     private async Task LoadAsync()
     {
+        var version = ++_searchVersion;
         IsBusy = true;
         try
         {
-            var students = await _studentService.GetAllAsync(SearchText, true);
+            IReadOnlyList<Student> students;
+            await _loadGate.WaitAsync();
+            try
+            {
+                students = await _studentService.GetAllAsync(SearchText, true);
+            }
+            finally
+            {
+                _loadGate.Release();
+            }
+
+            // A newer search has started, and its results replace these.
+            if (version != _searchVersion)
+                return;
+
             var selectedId = SelectedStudent?.Id;
             Students.Clear();
             foreach (var student in students)
@@ -143,106 +167,114 @@ public partial class StudentProfileViewModel : ViewModelBase
 
     private async Task LoadProfileAsync()
     {
-        // Clear every list before the null check, so that losing the selection leaves the page
-        // empty rather than showing the previous student.
-        Classes.Clear();
-        MemorizationSummary.Clear();
-        RecentSessions.Clear();
-        AttendanceIssues.Clear();
-        PaymentRows.Clear();
-
-        if (SelectedStudent is null)
-            return;
-
-        var studentId = SelectedStudent.Id;
-
-        var classes = await _db.ClassEnrollments
-            .AsNoTracking()
-            .Include(e => e.SchoolClass)
-            .ThenInclude(c => c.Teacher)
-            .Where(e => e.StudentId == studentId && e.IsActive && e.SchoolClass != null)
-            .Where(e => _currentUser.TeacherId == null || e.SchoolClass!.TeacherId == _currentUser.TeacherId)
-            .OrderBy(e => e.SchoolClass!.Name)
-            .Select(e => new
-            {
-                Name = e.SchoolClass!.Name,
-                Level = e.SchoolClass.Level,
-                Teacher = e.SchoolClass.Teacher == null ? null : e.SchoolClass.Teacher.FullName
-            })
-            .ToListAsync();
-
-        foreach (var item in classes)
-            Classes.Add(new ProfileInfoRow(item.Name, $"{item.Level} - {Blank(item.Teacher)}"));
-        AddEmptyRowIfNeeded(Classes);
-
-        var records = await _db.MemorizationRecords
-            .AsNoTracking()
-            .Where(r => r.StudentId == studentId)
-            .GroupBy(r => r.Status)
-            .Select(g => new { Status = g.Key, Count = g.Count() })
-            .ToListAsync();
-
-        // Sort by the enum's numeric order after grouping, so the summary follows the status
-        // sequence. The grouped query itself does not guarantee any order.
-        foreach (var item in records.OrderBy(x => x.Status))
-            MemorizationSummary.Add(new ProfileInfoRow(FormatStatus(item.Status), item.Count.ToString()));
-        AddEmptyRowIfNeeded(MemorizationSummary);
-
-        var sessions = await _db.HifzSessions
-            .AsNoTracking()
-            .Include(s => s.Teacher)
-            .Where(s => s.StudentId == studentId)
-            .Where(s => _currentUser.TeacherId == null || s.TeacherId == _currentUser.TeacherId)
-            .OrderByDescending(s => s.SessionDate)
-            .Take(10)
-            .ToListAsync();
-
-        foreach (var item in sessions)
-            RecentSessions.Add(new ProfileInfoRow(item.SessionDate.ToString("yyyy-MM-dd"),
-                $"{SurahNameCatalog.FormatRange(item.SurahNumber, item.FromAyah, item.ToAyah, LocalizationManager.Current, item.SurahName)} - {FormatGrade(item.Grade)} - {Blank(item.Teacher?.FullName)}"));
-        AddEmptyRowIfNeeded(RecentSessions);
-
-        var attendanceIssues = await _db.AttendanceRecords
-            .AsNoTracking()
-            .Include(a => a.SchoolClass)
-            .Where(a => a.StudentId == studentId)
-            .Where(a => a.Status == AttendanceStatus.Absent || a.Status == AttendanceStatus.Excused)
-            .Where(a => _currentUser.TeacherId == null || a.SchoolClass!.TeacherId == _currentUser.TeacherId)
-            .OrderByDescending(a => a.Date)
-            .Take(10)
-            .ToListAsync();
-
-        foreach (var item in attendanceIssues)
-            AttendanceIssues.Add(new ProfileInfoRow(item.Date.ToString("yyyy-MM-dd"), $"{FormatAttendance(item.Status)} - {Blank(item.SchoolClass?.Name)}"));
-        AddEmptyRowIfNeeded(AttendanceIssues);
-
-        // Users without payment rights never query payments. The section shows only the no-data
-        // row.
-        if (!CanViewPayments)
+        await _loadGate.WaitAsync();
+        try
         {
-            AddEmptyRowIfNeeded(PaymentRows);
-            return;
+            // Clear every list before the null check, so that losing the selection leaves the page
+            // empty rather than showing the previous student.
+            Classes.Clear();
+            MemorizationSummary.Clear();
+            RecentSessions.Clear();
+            AttendanceIssues.Clear();
+            PaymentRows.Clear();
+
+            if (SelectedStudent is null)
+                return;
+
+            var studentId = SelectedStudent.Id;
+
+            var classes = await _db.ClassEnrollments
+                .AsNoTracking()
+                .Include(e => e.SchoolClass)
+                .ThenInclude(c => c.Teacher)
+                .Where(e => e.StudentId == studentId && e.IsActive && e.SchoolClass != null)
+                .Where(e => _currentUser.TeacherId == null || e.SchoolClass!.TeacherId == _currentUser.TeacherId)
+                .OrderBy(e => e.SchoolClass!.Name)
+                .Select(e => new
+                {
+                    Name = e.SchoolClass!.Name,
+                    Level = e.SchoolClass.Level,
+                    Teacher = e.SchoolClass.Teacher == null ? null : e.SchoolClass.Teacher.FullName
+                })
+                .ToListAsync();
+
+            foreach (var item in classes)
+                Classes.Add(new ProfileInfoRow(item.Name, $"{item.Level} - {Blank(item.Teacher)}"));
+            AddEmptyRowIfNeeded(Classes);
+
+            var records = await _db.MemorizationRecords
+                .AsNoTracking()
+                .Where(r => r.StudentId == studentId)
+                .GroupBy(r => r.Status)
+                .Select(g => new { Status = g.Key, Count = g.Count() })
+                .ToListAsync();
+
+            // Sort by the enum's numeric order after grouping, so the summary follows the status
+            // sequence. The grouped query itself does not guarantee any order.
+            foreach (var item in records.OrderBy(x => x.Status))
+                MemorizationSummary.Add(new ProfileInfoRow(FormatStatus(item.Status), item.Count.ToString()));
+            AddEmptyRowIfNeeded(MemorizationSummary);
+
+            var sessions = await _db.HifzSessions
+                .AsNoTracking()
+                .Include(s => s.Teacher)
+                .Where(s => s.StudentId == studentId)
+                .Where(s => _currentUser.TeacherId == null || s.TeacherId == _currentUser.TeacherId)
+                .OrderByDescending(s => s.SessionDate)
+                .Take(10)
+                .ToListAsync();
+
+            foreach (var item in sessions)
+                RecentSessions.Add(new ProfileInfoRow(item.SessionDate.ToString("yyyy-MM-dd"),
+                    $"{SurahNameCatalog.FormatRange(item.SurahNumber, item.FromAyah, item.ToAyah, LocalizationManager.Current, item.SurahName)} - {FormatGrade(item.Grade)} - {Blank(item.Teacher?.FullName)}"));
+            AddEmptyRowIfNeeded(RecentSessions);
+
+            var attendanceIssues = await _db.AttendanceRecords
+                .AsNoTracking()
+                .Include(a => a.SchoolClass)
+                .Where(a => a.StudentId == studentId)
+                .Where(a => a.Status == AttendanceStatus.Absent || a.Status == AttendanceStatus.Excused)
+                .Where(a => _currentUser.TeacherId == null || a.SchoolClass!.TeacherId == _currentUser.TeacherId)
+                .OrderByDescending(a => a.Date)
+                .Take(10)
+                .ToListAsync();
+
+            foreach (var item in attendanceIssues)
+                AttendanceIssues.Add(new ProfileInfoRow(item.Date.ToString("yyyy-MM-dd"), $"{FormatAttendance(item.Status)} - {Blank(item.SchoolClass?.Name)}"));
+            AddEmptyRowIfNeeded(AttendanceIssues);
+
+            // Users without payment rights never query payments. The section shows only the no-data
+            // row.
+            if (!CanViewPayments)
+            {
+                AddEmptyRowIfNeeded(PaymentRows);
+                return;
+            }
+
+            // Newest first, so FirstOrDefault below returns the latest payment.
+            var payments = await _db.Payments
+                .AsNoTracking()
+                .Where(p => p.StudentId == studentId)
+                .OrderByDescending(p => p.PaidAt)
+                .Take(8)
+                .ToListAsync();
+
+            var lastPayment = payments.FirstOrDefault();
+            // The next due date is one calendar month after the local date of the latest payment. With
+            // no payments it is one month after enrollment. AddMonths clamps to the end of the month,
+            // so 31 January becomes the last day of February.
+            var nextPaymentDate = lastPayment is null
+                ? SelectedStudent.EnrollmentDate.ToLocalTime().Date.AddMonths(1)
+                : lastPayment.PaidAt.ToLocalTime().Date.AddMonths(1);
+
+            PaymentRows.Add(new ProfileInfoRow(LocalizationManager.Get("Finance_NextPayment"), nextPaymentDate.ToString("yyyy-MM-dd")));
+            foreach (var item in payments)
+                PaymentRows.Add(new ProfileInfoRow(item.PaidAt.ToLocalTime().ToString("yyyy-MM-dd HH:mm"), $"{item.Amount:0.##} {item.Currency} - {FormatPaymentPurpose(item)}"));
         }
-
-        // Newest first, so FirstOrDefault below returns the latest payment.
-        var payments = await _db.Payments
-            .AsNoTracking()
-            .Where(p => p.StudentId == studentId)
-            .OrderByDescending(p => p.PaidAt)
-            .Take(8)
-            .ToListAsync();
-
-        var lastPayment = payments.FirstOrDefault();
-        // The next due date is one calendar month after the local date of the latest payment. With
-        // no payments it is one month after enrollment. AddMonths clamps to the end of the month,
-        // so 31 January becomes the last day of February.
-        var nextPaymentDate = lastPayment is null
-            ? SelectedStudent.EnrollmentDate.ToLocalTime().Date.AddMonths(1)
-            : lastPayment.PaidAt.ToLocalTime().Date.AddMonths(1);
-
-        PaymentRows.Add(new ProfileInfoRow(LocalizationManager.Get("Finance_NextPayment"), nextPaymentDate.ToString("yyyy-MM-dd")));
-        foreach (var item in payments)
-            PaymentRows.Add(new ProfileInfoRow(item.PaidAt.ToLocalTime().ToString("yyyy-MM-dd HH:mm"), $"{item.Amount:0.##} {item.Currency} - {FormatPaymentPurpose(item)}"));
+        finally
+        {
+            _loadGate.Release();
+        }
     }
 
     /// <summary>
@@ -262,8 +294,15 @@ public partial class StudentProfileViewModel : ViewModelBase
         OnPropertyChanged(nameof(ParentPhone));
         OnPropertyChanged(nameof(Notes));
         OnPropertyChanged(nameof(HasStudent));
-        // Fire-and-forget. The property setter cannot await the profile load.
+        // Fire-and-forget. The property setter cannot await the profile load, which waits for any
+        // load still running on _db.
         _ = LoadProfileAsync();
+    }
+
+    private static int WholeYears(DateTime from, DateTime to)
+    {
+        var years = to.Year - from.Year;
+        return from.AddYears(years) > to ? years - 1 : years;
     }
 
     /// <summary>
