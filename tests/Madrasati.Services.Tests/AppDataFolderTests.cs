@@ -6,6 +6,7 @@ using Madrasati.Services.Audit;
 using Madrasati.Services.Auth;
 using Madrasati.Services.Settings;
 using Madrasati.Services.Students;
+using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Serilog;
 
@@ -49,6 +50,16 @@ public sealed class AppDataFolderTests
         Assert.False(years.SwitchYear("1999").Success);
         Assert.True(years.SwitchYear("Current").Success);
         Assert.Equal(Path.Combine(AppData, "madrasati.db"), AcademicYearDatabaseManager.GetActiveDatabasePath(AppData));
+    }
+
+    [Fact]
+    public async Task A_year_whose_copy_fails_leaves_no_database_behind()
+    {
+        // The running year's database has no tables, so the copy fails once the new year is made.
+        await using var host = await ServiceHost.StartAsync(migrate: false);
+        host.SignIn(UserRole.Admin);
+        await Assert.ThrowsAsync<SqliteException>(() => host.Get<IAcademicYearService>().CreateYearAsync("2040"));
+        Assert.Null(AcademicYearDatabaseManager.GetExistingDatabasePath(AppData, "2040"));
     }
 
     [Fact]

@@ -44,6 +44,7 @@ public sealed class FinanceTests
         Assert.Equal(("Monthly", "1", PaymentPurpose.MonthlyTuition), (monthly.Name, monthly.Level, monthly.Purpose));
         await Assert.ThrowsAsync<InvalidOperationException>(() => finance.SaveFeeStructureAsync(Plan(schoolClass.Id, BillingFrequency.Monthly, 2000m, "Again")));
         var exam = await finance.SaveFeeStructureAsync(Plan(schoolClass.Id, BillingFrequency.OneTime, 300m, "Exam"));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => finance.SaveFeeStructureAsync(Plan(schoolClass.Id, BillingFrequency.OneTime, 400m, "Exam again")));
 
         Assert.True(await finance.DeactivateFeeStructureAsync(monthly.Id));
         Assert.Equal([exam.Id], (await finance.GetFeeStructuresAsync()).Select(f => f.Id));

@@ -35,16 +35,18 @@ internal sealed class ServiceHost : IAsyncDisposable
         => Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("madrasati-appdata-").FullName);
 
     /// <summary>
-    /// A null path puts the database in a folder of its own, removed on dispose.
+    /// A null path puts the database in a folder of its own, removed on dispose; without migrate
+    /// the database has no tables.
     /// </summary>
-    public static async Task<ServiceHost> StartAsync(string? dbPath = null)
+    public static async Task<ServiceHost> StartAsync(string? dbPath = null, bool migrate = true)
     {
         var folder = dbPath is null ? Directory.CreateTempSubdirectory("madrasati-services-").FullName : string.Empty;
         var services = new ServiceCollection()
             .AddDataLayer(dbPath ?? Path.Combine(folder, "madrasati.db"))
             .AddServices()
             .BuildServiceProvider();
-        await services.MigrateDatabaseAsync();
+        if (migrate)
+            await services.MigrateDatabaseAsync();
         return new ServiceHost(services, folder);
     }
 

@@ -3,6 +3,7 @@ using Madrasati.Domain.Entities;
 using Madrasati.Domain.Licensing;
 using Madrasati.Domain.Roles;
 using Madrasati.Services.Security;
+using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -103,6 +104,15 @@ public sealed class AcademicYearService : IAcademicYearService
                 if (targetDb != null)
                     await targetDb.DisposeAsync();
             }
+        }
+        catch
+        {
+            // A year that fails once its file is made is removed, so a retry can create it and
+            // the list never offers a year with no settings or users.
+            await services.DisposeAsync();
+            SqliteConnection.ClearAllPools();
+            File.Delete(databasePath);
+            throw;
         }
         finally
         {

@@ -47,13 +47,14 @@ public class FinanceService : IFinanceService
         EnsureFinanceAdministration();
         ValidateFeeStructure(feeStructure);
         // The rule kept here is one active plan per class, frequency and purpose; the row being
-        // edited is excluded by its id.
+        // edited is excluded by its id. The purpose is the one the frequency gives, as saved below.
+        var purpose = PurposeFor(feeStructure.Frequency);
         if (await _db.FeeStructures.AnyAsync(f =>
                 f.Id != feeStructure.Id &&
                 f.IsActive &&
                 f.SchoolClassId == feeStructure.SchoolClassId &&
                 f.Frequency == feeStructure.Frequency &&
-                f.Purpose == feeStructure.Purpose))
+                f.Purpose == purpose))
             throw new InvalidOperationException("An active fee plan already exists for this class and billing cycle.");
 
         var schoolClass = await _db.Classes.FirstOrDefaultAsync(c => c.Id == feeStructure.SchoolClassId);
@@ -70,7 +71,7 @@ public class FinanceService : IFinanceService
         feeStructure.EffectiveFrom = feeStructure.EffectiveFrom.Date;
         feeStructure.EffectiveTo = feeStructure.EffectiveTo?.Date;
         // Purpose is derived from frequency and never taken from the caller.
-        feeStructure.Purpose = PurposeFor(feeStructure.Frequency);
+        feeStructure.Purpose = purpose;
 
         FeeStructure saved;
         if (feeStructure.Id == 0)

@@ -164,8 +164,8 @@ public class PaymentReceiptService : IPaymentReceiptService
         var fontsDir = Path.Combine(AppContext.BaseDirectory, "Assets", "Fonts");
         var cairo = Path.Combine(fontsDir, "Cairo-Variable.ttf");
         var inter = Path.Combine(fontsDir, "Inter-Variable.ttf");
-        if (File.Exists(cairo)) FontManager.RegisterFont(File.OpenRead(cairo));
-        if (File.Exists(inter)) FontManager.RegisterFont(File.OpenRead(inter));
+        if (File.Exists(cairo)) using (var font = File.OpenRead(cairo)) FontManager.RegisterFont(font);
+        if (File.Exists(inter)) using (var font = File.OpenRead(inter)) FontManager.RegisterFont(font);
         // Set even when a font file is missing, so a missing font is never retried until restart.
         _fontsRegistered = true;
     }

@@ -265,9 +265,9 @@ public class AttendanceReportService : IAttendanceReportService
         string arabicFont = Path.Combine(fontDirectory, "Cairo-Variable.ttf");
         string latinFont = Path.Combine(fontDirectory, "Inter-Variable.ttf");
         if (File.Exists(arabicFont))
-            FontManager.RegisterFont(File.OpenRead(arabicFont));
+            using (var font = File.OpenRead(arabicFont)) FontManager.RegisterFont(font);
         if (File.Exists(latinFont))
-            FontManager.RegisterFont(File.OpenRead(latinFont));
+            using (var font = File.OpenRead(latinFont)) FontManager.RegisterFont(font);
         _fontsRegistered = true;
     }
 

@@ -270,8 +270,8 @@ public class CertificateService : ICertificateService
         var cairoPath = Path.Combine(fontsFolder, "Cairo-Variable.ttf");
         var interPath = Path.Combine(fontsFolder, "Inter-Variable.ttf");
 
-        if (File.Exists(cairoPath)) FontManager.RegisterFont(File.OpenRead(cairoPath));
-        if (File.Exists(interPath)) FontManager.RegisterFont(File.OpenRead(interPath));
+        if (File.Exists(cairoPath)) using (var font = File.OpenRead(cairoPath)) FontManager.RegisterFont(font);
+        if (File.Exists(interPath)) using (var font = File.OpenRead(interPath)) FontManager.RegisterFont(font);
         _fontsRegistered = true;
     }
 

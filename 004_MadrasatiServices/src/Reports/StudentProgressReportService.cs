@@ -518,12 +518,14 @@ public class StudentProgressReportService : IStudentProgressReportService
 
         if (File.Exists(cairo))
         {
-            FontManager.RegisterFont(File.OpenRead(cairo));
+            using var font = File.OpenRead(cairo);
+            FontManager.RegisterFont(font);
         }
 
         if (File.Exists(inter))
         {
-            FontManager.RegisterFont(File.OpenRead(inter));
+            using var font = File.OpenRead(inter);
+            FontManager.RegisterFont(font);
         }
 
         _fontsRegistered = true;
