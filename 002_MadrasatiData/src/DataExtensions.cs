@@ -961,8 +961,11 @@ public static partial class DataExtensions
     /// </summary>
     public static async Task EnsureStrictTablesIfSupportedAsync(this AppDbContext db)
     {
+        // A context opens its connection only around its own queries; opened here, it stays open
+        // for the pragma below until the context is disposed.
+        await db.Database.OpenConnectionAsync();
         var conn = db.Database.GetDbConnection();
-        var cmd = conn.CreateCommand();
+        using var cmd = conn.CreateCommand();
         cmd.CommandText = "SELECT sqlite_version();";
         var v = (string)(await cmd.ExecuteScalarAsync())!;
 
@@ -976,7 +979,7 @@ public static partial class DataExtensions
         // On older engines the method returns without changing anything.
         if (!hasStrict) return;
 
-        var strictCmd = conn.CreateCommand();
+        using var strictCmd = conn.CreateCommand();
         strictCmd.CommandText = "PRAGMA strict_tables=ON;";
         strictCmd.ExecuteNonQuery();
     }

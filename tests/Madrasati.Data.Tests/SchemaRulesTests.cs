@@ -25,6 +25,13 @@ public sealed class SchemaRulesTests : IDisposable
     private Task<List<string>> NamesAsync(AppDbContext db, string sql) => db.Database.SqlQueryRaw<string>(sql).ToListAsync();
 
     [Fact]
+    public async Task Strict_tables_are_asked_for_on_a_fresh_context_whose_connection_is_closed()
+    {
+        using var db = NewContext();
+        await db.EnsureStrictTablesIfSupportedAsync();
+    }
+
+    [Fact]
     public async Task A_database_from_before_the_finance_tables_is_migrated_to_the_whole_model_keeping_its_rows()
     {
         using (var old = NewContext())
