@@ -591,7 +591,7 @@ public sealed class WellaliaOnlineActivationClient
             }
 
             using var response = await _httpClient.SendAsync(message, cancellationToken);
-            if ((int)response.StatusCode >= 500 || response.StatusCode is HttpStatusCode.RequestTimeout or HttpStatusCode.TooManyRequests)
+            if (response.StatusCode >= HttpStatusCode.InternalServerError || response.StatusCode is HttpStatusCode.RequestTimeout or HttpStatusCode.TooManyRequests)
             {
                 return failure(Describe(response.StatusCode));
             }
