@@ -1,7 +1,6 @@
 using Madrasati.Data;
 using Madrasati.Domain.Entities;
 using Madrasati.Domain.Licensing;
-using Madrasati.Domain.Roles;
 using Madrasati.Services.Security;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;

@@ -1,7 +1,6 @@
 using System.IO.Compression;
 
 using Madrasati.Data;
-using Madrasati.Domain.Models;
 
 namespace Madrasati.Services.Backup;
 

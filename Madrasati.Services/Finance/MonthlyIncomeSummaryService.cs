@@ -1,5 +1,4 @@
 using Madrasati.Domain.Enums;
-using Madrasati.Domain.Models;
 
 namespace Madrasati.Services.Finance;
 

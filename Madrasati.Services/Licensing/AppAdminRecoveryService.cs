@@ -1,5 +1,4 @@
 using Wellalia.Licensing;
-using Madrasati.Domain.Licensing.Entities;
 using Madrasati.Services.Platform;
 using Microsoft.EntityFrameworkCore;
 

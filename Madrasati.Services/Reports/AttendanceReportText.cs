@@ -1,6 +1,5 @@
 using DomainAttendanceStatus = Madrasati.Domain.Enums.AttendanceStatus;
 using Madrasati.Domain.Enums;
-using Madrasati.Domain.Models;
 using Microsoft.Extensions.DependencyInjection;
 using QuestPDF.Drawing;
 using QuestPDF.Fluent;

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Microsoft.EntityFrameworkCore;
-using Madrasati.Domain.Constants;
 using Madrasati.Domain.Entities;
-using Madrasati.Domain.Localization;
 
 namespace Madrasati.Services.Reports;
 
