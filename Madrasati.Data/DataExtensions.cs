@@ -395,11 +395,11 @@ public static partial class DataExtensions
         // is indexed by i modulo its length, so 20 students use 10 names of each kind.
         for (var i = 0; i < students.Count; i++)
         {
-            var male = i % 2 == 1;
-            students[i].FirstName = male ? femaleNames[i % femaleNames.Length] : maleNames[i % maleNames.Length];
+            var isFemale = i % 2 == 1;
+            students[i].FirstName = isFemale ? femaleNames[i % femaleNames.Length] : maleNames[i % maleNames.Length];
             students[i].LastName = familyNames[i % familyNames.Length];
-            students[i].Gender = male ? Gender.Female : Gender.Male;
-            students[i].ParentName = (male ? "ولي أمر الطالبة " : "ولي أمر الطالب ") + (i + 1);
+            students[i].Gender = isFemale ? Gender.Female : Gender.Male;
+            students[i].ParentName = (isFemale ? "ولي أمر الطالبة " : "ولي أمر الطالب ") + (i + 1);
             // Each group grows with i. For i = 3 the result is "0553 13 23 33", and for i = 19 it
             // is "0569 29 39 49".
             students[i].ParentPhone = $"05{50 + i:00} {10 + i:00} {20 + i:00} {30 + i:00}";
@@ -664,7 +664,7 @@ public static partial class DataExtensions
             .Where(e => students.Select(s => s.Id).Contains(e.StudentId) && e.IsActive)
             .ToListAsync();
 
-        (int sura, string name, int h, int to)[] suras =
+        (int sura, string name, int from, int to)[] suras =
         {
             (1, "الفاتحة", 1, 7), (112, "الإخلاص", 1, 4), (113, "الفلق", 1, 5),
             (114, "الناس", 1, 6), (110, "النصر", 1, 3), (109, "الكافرون", 1, 6)
@@ -688,7 +688,7 @@ public static partial class DataExtensions
                 db.MemorizationRecords.Add(new MemorizationRecord
                 {
                     StudentId = students[i].Id, SurahNumber = s.sura, SurahName = DevSurahName(s.sura),
-                    FromAyah = s.h, ToAyah = s.to, Status = (MemorizationStatus)((j + i) % 5 + 1),
+                    FromAyah = s.from, ToAyah = s.to, Status = (MemorizationStatus)((j + i) % 5 + 1),
                     MemorizedOn = today.AddDays(-(i + j + 2)),
                     ReviewedOn = today.AddDays(-(j + 1)), Notes = marker,
                 });
@@ -708,7 +708,7 @@ public static partial class DataExtensions
                 {
                     StudentId = students[i].Id,
                     TeacherId = teachers.Count > 0 ? teachers[(i + j) % teachers.Count].Id : null,
-                    SurahNumber = s.sura, SurahName = DevSurahName(s.sura), FromAyah = s.h, ToAyah = s.to,
+                    SurahNumber = s.sura, SurahName = DevSurahName(s.sura), FromAyah = s.from, ToAyah = s.to,
                     QiraAh = QiraAh.Hafs,
                     Grade = (HifzSessionGrade)((i + j) % 3), SessionDate = today.AddDays(-(j * 3 + i % 5)), Notes = marker,
                 });
