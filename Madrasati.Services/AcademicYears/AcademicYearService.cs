@@ -163,14 +163,14 @@ public sealed class AcademicYearService : IAcademicYearService
 
         // Takes every active user, not only administrators, ordered by Id so they are inserted in
         // a stable order.
-        var admins = await _db.Users
+        var activeUsers = await _db.Users
             .AsNoTracking()
             .Where(u => u.IsActive)
             .OrderBy(u => u.Id)
             .ToListAsync();
 
         var copy = new List<User>();
-        foreach (var user in admins)
+        foreach (var user in activeUsers)
         {
             copy.Add(new User
             {

@@ -331,14 +331,14 @@ public class FinanceService : IFinanceService
                 .Sum(p => p.Amount);
             // Cash paid but not allocated to charges due by today, floored at zero. For example,
             // paid 30,000 with 25,000 allocated gives 5,000.
-            var balance = Math.Max(0, paid - allocated);
+            var credit = Math.Max(0, paid - allocated);
             var classNames = string.Join(", ", classes
                 .Where(e => e.StudentId == student.Id && e.SchoolClass != null)
                 .Select(e => e.SchoolClass.Name)
                 .Distinct());
             // The fourth value is outstanding: due minus allocated, floored at zero.
             return new StudentFinanceSummary(student, due, allocated,
-                Math.Max(0, due - allocated), balance, classNames, currency);
+                Math.Max(0, due - allocated), credit, classNames, currency);
         }).ToList();
     }
 
@@ -696,7 +696,7 @@ public class FinanceService : IFinanceService
         // 20,000 collected of 50,000 expected gives 40.
         var percent = expected <= 0 ? 0 : Math.Min(100, (double)(collected / expected) * 100);
         // Counts distinct students with any allocation on this month's charges, not payment rows.
-        var totalPayments = monthCharges
+        var paidStudents = monthCharges
             .Where(c => c.Allocations.Count > 0)
             .Select(c => c.StudentId)
             .Distinct()
@@ -704,7 +704,7 @@ public class FinanceService : IFinanceService
         return new MonthlyIncomeSummary(
             monthStart,
             activeStudentCount,
-            totalPayments,
+            paidStudents,
             expectedBreakdown,
             paid,
             remaining,

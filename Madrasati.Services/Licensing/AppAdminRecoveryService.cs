@@ -1,6 +1,5 @@
 using Wellalia.Licensing;
 using Madrasati.Domain.Licensing.Entities;
-using Madrasati.Services.Platform;
 using Microsoft.EntityFrameworkCore;
 
 namespace Madrasati.Services.Licensing;

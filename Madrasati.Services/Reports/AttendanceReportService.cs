@@ -118,7 +118,7 @@ public class AttendanceReportService : IAttendanceReportService
             .Where(a => a.Date.Date >= from && a.Date.Date <= to);
         if (_user.TeacherId is int scopedTeacherId)
             q = q.Where(a => a.SchoolClass.TeacherId == scopedTeacherId);
-        if (classId is int c2) q = q.Where(a => a.SchoolClassId == c2);
+        if (classId is int selectedClassId) q = q.Where(a => a.SchoolClassId == selectedClassId);
         // Counts for all statuses come from one grouped query. A status with no rows has no group,
         // so Count returns 0 for it.
         var counts = await q.GroupBy(a => a.Status).Select(g => new { Status = g.Key, Count = g.Count() }).ToListAsync();

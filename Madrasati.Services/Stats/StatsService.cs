@@ -39,7 +39,7 @@ public class StatsService : IStatsService
         var nextMonth = monthStart.AddMonths(1);
         // This is true only for admins. The teacher branch always passes false instead of this
         // value.
-        var isTeacherView = _user.IsAdmin || _user.User?.Role == UserRole.Admin;
+        var canViewFinance = _user.IsAdmin || _user.User?.Role == UserRole.Admin;
 
         // Any user with a TeacherId takes this scoped branch, even an admin, so their figures
         // cover only their own active classes and pupils.
@@ -72,16 +72,16 @@ public class StatsService : IStatsService
                 .CountAsync(e => e.IsActive && teacherClassIds.Contains(e.SchoolClassId));
 
             // Records with status None are left out of the count.
-            var attendanceQueue = await _db.AttendanceRecords
+            var markedAttendanceToday = await _db.AttendanceRecords
                 .CountAsync(a => a.Date >= today && a.Date < tomorrow
                                  && a.Status != AttendanceStatus.None
                                  && teacherClassIds.Contains(a.SchoolClassId));
 
-            var hifzQueue = await _db.HifzSessions
+            var hifzSessionsThisWeek = await _db.HifzSessions
                 .CountAsync(h => h.SessionDate >= weekStart && h.SessionDate < tomorrow
                                  && teacherStudentIds.Contains(h.StudentId));
 
-            var paymentsQueue = await _db.Payments
+            var paymentsThisMonth = await _db.Payments
                 .CountAsync(p => p.PaidAt >= monthStart && p.PaidAt < nextMonth
                                  && teacherStudentIds.Contains(p.StudentId));
 
@@ -102,9 +102,9 @@ public class StatsService : IStatsService
                 teacherClassIds.Count,
                 presentToday,
                 enrollmentsCount,
-                attendanceQueue,
-                hifzQueue,
-                paymentsQueue,
+                markedAttendanceToday,
+                hifzSessionsThisWeek,
+                paymentsThisMonth,
                 attendanceTrend,
                 hifzTrend,
                 attendanceBreakdown,
@@ -121,10 +121,10 @@ public class StatsService : IStatsService
         var adminPresentToday = await _attendance.GetPresentTodayCountAsync();
 
         var adminEnrollments = await _db.ClassEnrollments.CountAsync(e => e.IsActive);
-        var adminAttendanceQueue = await _db.AttendanceRecords
+        var adminMarkedAttendanceToday = await _db.AttendanceRecords
             .CountAsync(a => a.Date >= today && a.Date < tomorrow && a.Status != AttendanceStatus.None);
-        var adminHifzQueue = await _db.HifzSessions.CountAsync(h => h.SessionDate >= weekStart && h.SessionDate < tomorrow);
-        var adminPaymentsQueue = await _db.Payments.CountAsync(p => p.PaidAt >= monthStart && p.PaidAt < nextMonth);
+        var adminHifzSessionsThisWeek = await _db.HifzSessions.CountAsync(h => h.SessionDate >= weekStart && h.SessionDate < tomorrow);
+        var adminPaymentsThisMonth = await _db.Payments.CountAsync(p => p.PaidAt >= monthStart && p.PaidAt < nextMonth);
 
         // Passing null means no class or pupil filter, so these figures are school-wide.
         var adminAttendanceTrend = await BuildAttendanceTrendAsync(weekStart, tomorrow, null);
@@ -132,9 +132,9 @@ public class StatsService : IStatsService
         var adminAttendanceBreakdown = await BuildAttendanceBreakdownAsync(today, tomorrow, null);
         var adminGenderBreakdown = await GetStudentsByGenderAsync(null);
         var adminTopClasses = await BuildTopClassesAsync(null);
-        var adminWorkQueue = await BuildInsightsAsync(null, today, tomorrow, null, isTeacherView);
-        var adminAttentionItems = await GetAdvancedInsightItemsAsync(today.AddDays(-30), tomorrow, null, null, isTeacherView);
-        var adminRecentActivity = await LoadTodayActivityAsync(today.AddDays(-14), null, null, isTeacherView);
+        var adminWorkQueue = await BuildInsightsAsync(null, today, tomorrow, null, canViewFinance);
+        var adminAttentionItems = await GetAdvancedInsightItemsAsync(today.AddDays(-30), tomorrow, null, null, canViewFinance);
+        var adminRecentActivity = await LoadTodayActivityAsync(today.AddDays(-14), null, null, canViewFinance);
 
         return new DashboardStats(
             studentsCount,
@@ -142,9 +142,9 @@ public class StatsService : IStatsService
             classesCount,
             adminPresentToday,
             adminEnrollments,
-            adminAttendanceQueue,
-            adminHifzQueue,
-            adminPaymentsQueue,
+            adminMarkedAttendanceToday,
+            adminHifzSessionsThisWeek,
+            adminPaymentsThisMonth,
             adminAttendanceTrend,
             adminHifzTrend,
             adminAttendanceBreakdown,

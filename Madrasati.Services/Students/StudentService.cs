@@ -159,12 +159,12 @@ public class StudentService : IStudentService
             return new PagedResult<StudentWithClasses>(Array.Empty<StudentWithClasses>(), total, pageNumber, pageSize);
 
         var ids = students.Select(s => s.Id).ToList();
-        var cne = await _db.ClassEnrollments.AsNoTracking()
+        var enrollments = await _db.ClassEnrollments.AsNoTracking()
             .Where(e => ids.Contains(e.StudentId) && e.IsActive && e.SchoolClass.IsActive)
             .Include(e => e.SchoolClass).ThenInclude(c => c.Teacher)
             .ToListAsync();
 
-        var grouped = cne.GroupBy(e => e.StudentId)
+        var grouped = enrollments.GroupBy(e => e.StudentId)
             .ToDictionary(g => g.Key, g => (IReadOnlyList<SchoolClass>)g.Select(x => x.SchoolClass)
                 .OrderBy(c => c.Name).ToList());
 
