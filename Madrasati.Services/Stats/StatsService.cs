@@ -90,10 +90,10 @@ public class StatsService : IStatsService
             var attendanceBreakdown = await BuildAttendanceBreakdownAsync(today, tomorrow, teacherClassIds);
             var genderBreakdown = await GetStudentsByGenderAsync(teacherStudentIds);
             var topClasses = await BuildTopClassesAsync(teacherClassIds);
-            var workQueue = await BuildInsightsAsync(teacherClassIds, today, tomorrow, teacherStudentIds, false);
+            var workQueue = await BuildWorkQueueAsync(teacherClassIds, today, tomorrow, teacherStudentIds, false);
             // Attention items look back 30 days, while recent activity looks back 14.
-            var attentionItems = await GetAdvancedInsightItemsAsync(today.AddDays(-30), tomorrow, teacherClassIds, teacherStudentIds, false);
-            var recentActivity = await LoadTodayActivityAsync(today.AddDays(-14), teacherStudentIds, teacherClassIds, false);
+            var attentionItems = await GetAttentionItemsAsync(today.AddDays(-30), tomorrow, teacherClassIds, teacherStudentIds, false);
+            var recentActivity = await LoadRecentActivityAsync(today.AddDays(-14), teacherStudentIds, teacherClassIds, false);
 
             // The teacher count is fixed at 1, meaning the viewer themselves.
             return new DashboardStats(
@@ -132,9 +132,9 @@ public class StatsService : IStatsService
         var adminAttendanceBreakdown = await BuildAttendanceBreakdownAsync(today, tomorrow, null);
         var adminGenderBreakdown = await GetStudentsByGenderAsync(null);
         var adminTopClasses = await BuildTopClassesAsync(null);
-        var adminWorkQueue = await BuildInsightsAsync(null, today, tomorrow, null, canViewFinance);
-        var adminAttentionItems = await GetAdvancedInsightItemsAsync(today.AddDays(-30), tomorrow, null, null, canViewFinance);
-        var adminRecentActivity = await LoadTodayActivityAsync(today.AddDays(-14), null, null, canViewFinance);
+        var adminWorkQueue = await BuildWorkQueueAsync(null, today, tomorrow, null, canViewFinance);
+        var adminAttentionItems = await GetAttentionItemsAsync(today.AddDays(-30), tomorrow, null, null, canViewFinance);
+        var adminRecentActivity = await LoadRecentActivityAsync(today.AddDays(-14), null, null, canViewFinance);
 
         return new DashboardStats(
             studentsCount,
@@ -159,7 +159,7 @@ public class StatsService : IStatsService
     /// Returns at most seven dashboard alerts. The range includes from and excludes to. A null
     /// classIds or studentIds means no filter on that dimension.
     /// </summary>
-    public async Task<IReadOnlyList<DashboardInsightItem>> GetAdvancedInsightItemsAsync(
+    public async Task<IReadOnlyList<DashboardInsightItem>> GetAttentionItemsAsync(
         DateTime from,
         DateTime to,
         IReadOnlyCollection<int>? classIds,
@@ -282,7 +282,7 @@ public class StatsService : IStatsService
     /// Feed since from: null studentIds or classIds means no limit; students and sessions filter by
     /// studentIds, absences by classIds.
     /// </summary>
-    private async Task<IReadOnlyList<DashboardInsightItem>> LoadTodayActivityAsync(
+    private async Task<IReadOnlyList<DashboardInsightItem>> LoadRecentActivityAsync(
         DateTime from,
         IReadOnlyCollection<int>? studentIds,
         IReadOnlyCollection<int>? classIds,
@@ -371,7 +371,7 @@ public class StatsService : IStatsService
         return items.OrderByDescending(item => item.Timestamp ?? DateTime.MinValue).Take(7).ToList();
     }
 
-    private async Task<IReadOnlyList<DashboardInsightItem>> BuildInsightsAsync(IReadOnlyCollection<int>? classIds, DateTime today, DateTime tomorrow, IReadOnlyCollection<int>? studentIds, bool canViewFinance)
+    private async Task<IReadOnlyList<DashboardInsightItem>> BuildWorkQueueAsync(IReadOnlyCollection<int>? classIds, DateTime today, DateTime tomorrow, IReadOnlyCollection<int>? studentIds, bool canViewFinance)
     {
         List<DashboardInsightItem> insights = new List<DashboardInsightItem>();
         // Null classIds means every active class; otherwise only the listed ones. Marked counts
