@@ -1042,7 +1042,7 @@ public sealed record StudentFinanceSummary(
     decimal PaidAmount,
     decimal Balance,
     decimal CreditAmount,
-    string FeeLevel,
+    string ClassNames,
     CurrencyCode Currency);
 
 /// <summary>

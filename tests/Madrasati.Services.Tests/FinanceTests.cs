@@ -102,7 +102,7 @@ public sealed class FinanceTests
         await BackdateEnrollmentAsync(host, omar, 2);
         finance = host.Get<IFinanceService>();
 
-        Assert.Equal("Al-Fatiha", Assert.Single(await finance.GetStudentSummariesAsync("omar")).FeeLevel);
+        Assert.Equal("Al-Fatiha", Assert.Single(await finance.GetStudentSummariesAsync("omar")).ClassNames);
         Assert.Equal((8300m, 0m, 8300m, 0m), Balance(await finance.GetStudentSummariesAsync()));
         var charges = await host.Get<AppDbContext>().StudentCharges.OrderBy(c => c.DueDate).ThenBy(c => c.Id).ToListAsync();
         var year = DateTime.Today.Year;
