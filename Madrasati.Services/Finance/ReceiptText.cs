@@ -22,7 +22,7 @@ internal sealed record ReceiptText(
     string GeneratedBy)
 {
     /// <summary>
-    /// Any language other than Arabic or Fr gets the English wording. Language still holds the
+    /// Any language other than Arabic or French gets the English wording. Language still holds the
     /// value passed in, so on fallback it can differ from the language of the text. Only Arabic
     /// switches the font family.
     /// </summary>
