@@ -39,7 +39,7 @@ public class StatsService : IStatsService
         var nextMonth = monthStart.AddMonths(1);
         // This is true only for admins. The teacher branch always passes false instead of this
         // value.
-        var isTeacherView = _user.IsAdmin || _user.User?.Role == UserRole.Admin;
+        var canViewFinance = _user.IsAdmin || _user.User?.Role == UserRole.Admin;
 
         // Any user with a TeacherId takes this scoped branch, even an admin, so their figures
         // cover only their own active classes and pupils.
@@ -72,16 +72,16 @@ public class StatsService : IStatsService
                 .CountAsync(e => e.IsActive && teacherClassIds.Contains(e.SchoolClassId));
 
             // Records with status None are left out of the count.
-            var attendanceQueue = await _db.AttendanceRecords
+            var markedAttendanceToday = await _db.AttendanceRecords
                 .CountAsync(a => a.Date >= today && a.Date < tomorrow
                                  && a.Status != AttendanceStatus.None
                                  && teacherClassIds.Contains(a.SchoolClassId));
 
-            var hifzQueue = await _db.HifzSessions
+            var hifzSessionsThisWeek = await _db.HifzSessions
                 .CountAsync(h => h.SessionDate >= weekStart && h.SessionDate < tomorrow
                                  && teacherStudentIds.Contains(h.StudentId));
 
-            var paymentsQueue = await _db.Payments
+            var paymentsThisMonth = await _db.Payments
                 .CountAsync(p => p.PaidAt >= monthStart && p.PaidAt < nextMonth
                                  && teacherStudentIds.Contains(p.StudentId));
 
@@ -90,10 +90,10 @@ public class StatsService : IStatsService
             var attendanceBreakdown = await BuildAttendanceBreakdownAsync(today, tomorrow, teacherClassIds);
             var genderBreakdown = await GetStudentsByGenderAsync(teacherStudentIds);
             var topClasses = await BuildTopClassesAsync(teacherClassIds);
-            var workQueue = await BuildInsightsAsync(teacherClassIds, today, tomorrow, teacherStudentIds, false);
+            var workQueue = await BuildWorkQueueAsync(teacherClassIds, today, tomorrow, teacherStudentIds, false);
             // Attention items look back 30 days, while recent activity looks back 14.
-            var attentionItems = await GetAdvancedInsightItemsAsync(today.AddDays(-30), tomorrow, teacherClassIds, teacherStudentIds, false);
-            var recentActivity = await LoadTodayActivityAsync(today.AddDays(-14), teacherStudentIds, teacherClassIds, false);
+            var attentionItems = await GetAttentionItemsAsync(today.AddDays(-30), tomorrow, teacherClassIds, teacherStudentIds, false);
+            var recentActivity = await LoadRecentActivityAsync(today.AddDays(-14), teacherStudentIds, teacherClassIds, false);
 
             // The teacher count is fixed at 1, meaning the viewer themselves.
             return new DashboardStats(
@@ -102,9 +102,9 @@ public class StatsService : IStatsService
                 teacherClassIds.Count,
                 presentToday,
                 enrollmentsCount,
-                attendanceQueue,
-                hifzQueue,
-                paymentsQueue,
+                markedAttendanceToday,
+                hifzSessionsThisWeek,
+                paymentsThisMonth,
                 attendanceTrend,
                 hifzTrend,
                 attendanceBreakdown,
@@ -121,10 +121,10 @@ public class StatsService : IStatsService
         var adminPresentToday = await _attendance.GetPresentTodayCountAsync();
 
         var adminEnrollments = await _db.ClassEnrollments.CountAsync(e => e.IsActive);
-        var adminAttendanceQueue = await _db.AttendanceRecords
+        var adminMarkedAttendanceToday = await _db.AttendanceRecords
             .CountAsync(a => a.Date >= today && a.Date < tomorrow && a.Status != AttendanceStatus.None);
-        var adminHifzQueue = await _db.HifzSessions.CountAsync(h => h.SessionDate >= weekStart && h.SessionDate < tomorrow);
-        var adminPaymentsQueue = await _db.Payments.CountAsync(p => p.PaidAt >= monthStart && p.PaidAt < nextMonth);
+        var adminHifzSessionsThisWeek = await _db.HifzSessions.CountAsync(h => h.SessionDate >= weekStart && h.SessionDate < tomorrow);
+        var adminPaymentsThisMonth = await _db.Payments.CountAsync(p => p.PaidAt >= monthStart && p.PaidAt < nextMonth);
 
         // Passing null means no class or pupil filter, so these figures are school-wide.
         var adminAttendanceTrend = await BuildAttendanceTrendAsync(weekStart, tomorrow, null);
@@ -132,9 +132,9 @@ public class StatsService : IStatsService
         var adminAttendanceBreakdown = await BuildAttendanceBreakdownAsync(today, tomorrow, null);
         var adminGenderBreakdown = await GetStudentsByGenderAsync(null);
         var adminTopClasses = await BuildTopClassesAsync(null);
-        var adminWorkQueue = await BuildInsightsAsync(null, today, tomorrow, null, isTeacherView);
-        var adminAttentionItems = await GetAdvancedInsightItemsAsync(today.AddDays(-30), tomorrow, null, null, isTeacherView);
-        var adminRecentActivity = await LoadTodayActivityAsync(today.AddDays(-14), null, null, isTeacherView);
+        var adminWorkQueue = await BuildWorkQueueAsync(null, today, tomorrow, null, canViewFinance);
+        var adminAttentionItems = await GetAttentionItemsAsync(today.AddDays(-30), tomorrow, null, null, canViewFinance);
+        var adminRecentActivity = await LoadRecentActivityAsync(today.AddDays(-14), null, null, canViewFinance);
 
         return new DashboardStats(
             studentsCount,
@@ -142,9 +142,9 @@ public class StatsService : IStatsService
             classesCount,
             adminPresentToday,
             adminEnrollments,
-            adminAttendanceQueue,
-            adminHifzQueue,
-            adminPaymentsQueue,
+            adminMarkedAttendanceToday,
+            adminHifzSessionsThisWeek,
+            adminPaymentsThisMonth,
             adminAttendanceTrend,
             adminHifzTrend,
             adminAttendanceBreakdown,
@@ -159,7 +159,7 @@ public class StatsService : IStatsService
     /// Returns at most seven dashboard alerts. The range includes from and excludes to. A null
     /// classIds or studentIds means no filter on that dimension.
     /// </summary>
-    public async Task<IReadOnlyList<DashboardInsightItem>> GetAdvancedInsightItemsAsync(
+    public async Task<IReadOnlyList<DashboardInsightItem>> GetAttentionItemsAsync(
         DateTime from,
         DateTime to,
         IReadOnlyCollection<int>? classIds,
@@ -172,8 +172,8 @@ public class StatsService : IStatsService
         // recently. At most four rows come back.
         var repeatedAbsenceRows = await _db.AttendanceRecords
             .Where(a => a.Date >= from && a.Date < to &&
-                       (int)a.Status != (int)AttendanceStatus.Present &&
-                       (int)a.Status != (int)AttendanceStatus.Excused &&
+                       a.Status != AttendanceStatus.Present &&
+                       a.Status != AttendanceStatus.Excused &&
                        (classIds == null || classIds.Contains(a.SchoolClassId)))
             .GroupBy(a => new { a.StudentId, FirstName = a.Student.FirstName, LastName = a.Student.LastName })
             .Select(g => new
@@ -282,7 +282,7 @@ public class StatsService : IStatsService
     /// Feed since from: null studentIds or classIds means no limit; students and sessions filter by
     /// studentIds, absences by classIds.
     /// </summary>
-    private async Task<IReadOnlyList<DashboardInsightItem>> LoadTodayActivityAsync(
+    private async Task<IReadOnlyList<DashboardInsightItem>> LoadRecentActivityAsync(
         DateTime from,
         IReadOnlyCollection<int>? studentIds,
         IReadOnlyCollection<int>? classIds,
@@ -371,20 +371,20 @@ public class StatsService : IStatsService
         return items.OrderByDescending(item => item.Timestamp ?? DateTime.MinValue).Take(7).ToList();
     }
 
-    private async Task<IReadOnlyList<DashboardInsightItem>> BuildInsightsAsync(IReadOnlyCollection<int>? classIds, DateTime today, DateTime tomorrow, IReadOnlyCollection<int>? studentIds, bool canViewFinance)
+    private async Task<IReadOnlyList<DashboardInsightItem>> BuildWorkQueueAsync(IReadOnlyCollection<int>? classIds, DateTime today, DateTime tomorrow, IReadOnlyCollection<int>? studentIds, bool canViewFinance)
     {
-        List<DashboardInsightItem> insights = new List<DashboardInsightItem>();
+        var insights = new List<DashboardInsightItem>();
         // Null classIds means every active class; otherwise only the listed ones. Marked counts
         // today's records in [today, tomorrow) that are not None, so a None (not marked) record still
         // counts as unrecorded.
-        var list = await _db.Classes.Where((SchoolClass c) => c.IsActive && (classIds == null || classIds.Contains(c.Id))).Select((SchoolClass c) => new
+        var list = await _db.Classes.Where(c => c.IsActive && (classIds == null || classIds.Contains(c.Id))).Select(c => new
         {
             Id = c.Id,
             Name = c.Name,
             TeacherFirstName = (c.Teacher == null) ? string.Empty : c.Teacher.FirstName,
             TeacherLastName = (c.Teacher == null) ? string.Empty : c.Teacher.LastName,
-            Expected = c.Enrollments.Count((ClassEnrollment e) => e.IsActive && e.Student.IsActive),
-            Marked = _db.AttendanceRecords.Count((AttendanceRecord a) => a.SchoolClassId == c.Id && a.Date >= today && a.Date < tomorrow && a.Status != AttendanceStatus.None)
+            Expected = c.Enrollments.Count(e => e.IsActive && e.Student.IsActive),
+            Marked = _db.AttendanceRecords.Count(a => a.SchoolClassId == c.Id && a.Date >= today && a.Date < tomorrow && a.Status != AttendanceStatus.None)
         }).ToListAsync();
         // Largest shortfall first, ties by class name; e.g. 30 expected and 22 marked gives 8
         // missing.
@@ -393,20 +393,20 @@ public class StatsService : IStatsService
             .ThenBy(row => row.Name)
             .Take(4))
         {
-            insights.Add(new DashboardInsightItem("MissingAttendance", item.Name, StatsService.FormatName(item.TeacherFirstName, item.TeacherLastName), (item.Expected - item.Marked).ToString(), today));
+            insights.Add(new DashboardInsightItem("MissingAttendance", item.Name, FormatName(item.TeacherFirstName, item.TeacherLastName), (item.Expected - item.Marked).ToString(), today));
         }
         // Unassigned students are listed only when the view is not limited to specific students.
         if (studentIds == null)
         {
-            insights.AddRange(from student in await _db.Students.Where((Student s) => s.IsActive && !_db.ClassEnrollments.Any((ClassEnrollment e) => e.StudentId == s.Id && e.IsActive)).OrderBy((Student s) => s.LastName).ThenBy((Student s) => s.FirstName).Take(3)
-                    .Select((Student s) => new
+            insights.AddRange(from student in await _db.Students.Where(s => s.IsActive && !_db.ClassEnrollments.Any(e => e.StudentId == s.Id && e.IsActive)).OrderBy(s => s.LastName).ThenBy(s => s.FirstName).Take(3)
+                    .Select(s => new
                     {
                         s.FirstName,
                         s.LastName,
                         s.ParentPhone
                     })
                     .ToListAsync()
-                select new DashboardInsightItem("UnassignedStudent", StatsService.FormatName(student.FirstName, student.LastName), student.ParentPhone, "!"));
+                select new DashboardInsightItem("UnassignedStudent", FormatName(student.FirstName, student.LastName), student.ParentPhone, "!"));
         }
         // The cap applies after both lists: at most 4 attendance items plus 3 unassigned students,
         // so with 4 attendance alerts the limit of 5 keeps only one student, while 6 keeps two.

@@ -1,5 +1,4 @@
 using Wellalia.Licensing;
-using Madrasati.Services.Platform;
 using Microsoft.EntityFrameworkCore;
 
 namespace Madrasati.Services.Licensing;
