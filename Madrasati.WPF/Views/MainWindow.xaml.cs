@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Madrasati.Services.Security;
-using Madrasati.WPF.PortalV2;
 using Madrasati.WPF.ViewModels.Pages;
 using Madrasati.WPF.Views.Pages;
 using Microsoft.Extensions.DependencyInjection;
@@ -34,7 +33,7 @@ public partial class MainWindow : Window
         AddPage(4, "Nav_Classes", _dashboard.CanAccessClasses, () => new ClassesPage { DataContext = Resolve<ClassesViewModel>() });
         AddPage(5, "Nav_Attendance", _dashboard.CanAccessAttendance, () => new AttendancePage { DataContext = Resolve<AttendanceViewModel>() });
         AddPage(6, "Nav_Hifz", _dashboard.CanAccessMemorization, () => new HifzSessionsPage { DataContext = Resolve<HifzSessionsViewModel>() });
-        AddPage(8, "Nav_Certificates", _dashboard.CanAccessCertificates, () => new PortalV2CertificatesPage { DataContext = Resolve<CertificatesViewModel>() });
+        AddPage(8, "Nav_Certificates", _dashboard.CanAccessCertificates, () => new CertificatesPage { DataContext = Resolve<CertificatesViewModel>() });
         AddPage(9, "Nav_Finance", _dashboard.CanViewExpectedPayments, () => new BillingPlansPage { DataContext = Resolve<BillingPlansViewModel>() });
         AddPage(11, "Nav_AuditLog", _dashboard.CanViewAdminHealth, () => new AuditLogPage { DataContext = Resolve<AuditLogViewModel>() });
         AddPage(12, "Nav_SchoolInfo", _dashboard.CanViewAdminHealth, () => new SchoolInfoPage { DataContext = Resolve<SchoolInfoViewModel>() });

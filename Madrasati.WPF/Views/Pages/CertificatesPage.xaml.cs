@@ -2,14 +2,14 @@ using System.Windows;
 using System.Windows.Controls;
 using Madrasati.Services;
 
-namespace Madrasati.WPF.PortalV2
+namespace Madrasati.WPF.Views.Pages
 {
-    public partial class PortalV2CertificatesPage : UserControl
+    public partial class CertificatesPage : UserControl
     {
         /// <summary>
         /// Certificates page view; its constructor only loads the XAML.
         /// </summary>
-        public PortalV2CertificatesPage()
+        public CertificatesPage()
         {
             InitializeComponent();
         }
