@@ -483,8 +483,7 @@ public partial class SettingsViewModel : ViewModelBase
         CloudBackupStatus = Text("جار تحميل النسخ السحابية...", "Chargement des sauvegardes cloud...", "Loading cloud backups...");
         try
         {
-            var needsReconnect = await _licenseService.NeedsSecureAccountReconnectAsync();
-            NeedsSecureAccountReconnect = needsReconnect;
+            NeedsSecureAccountReconnect = await _licenseService.NeedsSecureAccountReconnectAsync();
             // When the account must be reconnected, the list and all access flags are reset and no
             // entitlement call is made.
             if (NeedsSecureAccountReconnect)
